@@ -108,7 +108,7 @@ internal static class DandyUraniumRepair
         return created;
     }
 
-    private static void CopySettings(AudioSource from, AudioSource to)
+    internal static void CopySettings(AudioSource from, AudioSource to)
     {
         // playOnAwake is forced off, so the loop plays only when Sound starts it. The clip is not
         // copied.

@@ -63,10 +63,10 @@ namespace ValuablesPatchpack
             string owner = source?.Owner;
             // Retained SillyValuables diagnostic fallback only when provenance is absent.
             if (owner == null && _silly && (prefab == "Item Health Turkey Leg" || prefab == "Item Health Pizza"))
-                owner = "examplemodder.SillyValuables";
+                owner = "Sangrento.SillyValuables";
             // Unattributed packs, the semibotrpg owners and disabled modules get no policy, so
             // their light logic stays native.
-            if (string.IsNullOrEmpty(owner) || owner == "rpgmod.semibotrpg" || owner == "samplemodder.semibotrpg" || !ModuleSettings.EnabledFor(owner)) return;
+            if (string.IsNullOrEmpty(owner) || owner == "rpgmod.semibotrpg" || owner == "nakeem.semibotrpg" || !ModuleSettings.EnabledFor(owner)) return;
             Policies.Add(__instance, new Policy { Owner = owner, Name = source?.PrefabName ?? prefab });
         }
 

@@ -18,7 +18,7 @@ internal static class ItemAudioTweak
 }
 internal static class ItemAudioPolicy
 {
-    internal const string Owner = "Tinkerwolf.SillyValuables", Prefab = "Item Gun Riff Ripper";
+    internal const string Owner = "Sangrento.SillyValuables", Prefab = "Item Gun Riff Ripper";
     internal const int DefaultReduction = 65, MinimumReduction = 0, MaximumReduction = 100;
     internal static bool Eligible(string owner, string prefab)
         => owner == Owner && prefab == Prefab;

@@ -115,6 +115,12 @@ internal sealed class MissionItemRegistry : MonoBehaviour
         return entry.Mission;
     }
 
+    /// <summary>
+    /// True once this level's truck scan has run and left no usable truck volume, so no item can
+    /// be a mission item.
+    /// </summary>
+    internal static bool TruckUnknown => _truckReady && Truck.Count == 0;
+
     private static void PrepareTruck()
     {
         if (_truckReady) return;

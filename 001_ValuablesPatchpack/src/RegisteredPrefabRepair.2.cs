@@ -39,6 +39,7 @@ internal sealed class ContentSources {
     }
 }
 
+#if LEGACY_REGISTERED_PREFAB_REPAIR
 /// <summary>
 /// Attributes REPOLib SDK bundles to their source mod and audits the prefabs they register. Only
 /// bundles with an enabled owner are ever recorded.
@@ -170,3 +171,4 @@ internal static class RegisteredPrefabRepair {
         if (Warnings.Add(phase)) _log?.Invoke($"Automatic prefab {phase} audit failed; original content registration continues: {error.GetBaseException().Message}");
     }
 }
+#endif

@@ -72,7 +72,7 @@ internal static class ShopItemToggles
             if (string.IsNullOrWhiteSpace(author) || string.IsNullOrWhiteSpace(name)) return;
             Sources[prefab.item] = new Origin { Id = "sdk:" + author + "/" + name, Name = name + " by " + author, Label = name, Author = author };
             // One fixed author and name pair gets a dotted key instead of the asset: form.
-            var key = author == "SampleAuthor" && name == "SillyValuables" ? "SampleAuthor.SillyValuables" : "asset:" + author + ":" + name;
+            var key = author == "Sangrento" && name == "SillyValuables" ? "Sangrento.SillyValuables" : "asset:" + author + ":" + name;
             ItemTuning.NotePrefab(prefab, key);
         }
         catch (Exception e) { Warn("SDK attribution", e); }

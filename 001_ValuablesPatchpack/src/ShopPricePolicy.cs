@@ -24,6 +24,11 @@ namespace ValuablesPatchpack
         /// Heights clamp to 0.25 through 2, so 3 gives 2; NaN or infinity give 1.5.
         /// </summary>
         internal static float Height(float value) => Clamp(value, 0.25f, 2f, HeightDefault);
+        /// <summary>
+        /// The nearby label limit: 0 or less shows every item in range, up to 512, and larger
+        /// values are held to 512.
+        /// </summary>
+        internal static int Labels(int value) => value <= 0 ? 512 : Math.Min(512, value);
         private static float Clamp(float value, float min, float max, float fallback) =>
             float.IsNaN(value) || float.IsInfinity(value) ? fallback : Math.Max(min, Math.Min(max, value));
 

@@ -48,12 +48,12 @@ internal static class SkipDisposalArena
         var arena = Find(typeof(SemiFunc), "IsLevelArena", typeof(Level));
         var reset = Find(typeof(RunManager), "ResetProgress");
         var select = Find(typeof(RunManager), "SetArenaLevel");
+        if (arena == null || reset == null || select == null) return Unsupported(code);
         int[] checks = Enumerable.Range(0, code.Count).Where(i => code[i].Calls(arena)).ToArray();
         int[] selects = Enumerable.Range(0, code.Count).Where(i => code[i].Calls(select)).ToArray();
         // Expects exactly two arena checks and one arena selection; any other shape means the
         // layout is unfamiliar.
-        if (arena == null || reset == null || select == null
-            || checks.Length != 2 || selects.Length != 1)
+        if (checks.Length != 2 || selects.Length != 1)
             return Unsupported(code);
         int first = checks[0], placement = selects[0];
         // Bounds keep the fixed offsets below inside the list and require the selection to follow

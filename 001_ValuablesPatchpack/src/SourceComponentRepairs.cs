@@ -31,9 +31,9 @@ namespace ValuablesPatchpack
 
         // Only an attributed source whose module is enabled may be repaired;
         // the semibotrpg sources never are.
-        private static bool Allowed(ItemVisualSource source) =>
+        internal static bool Allowed(ItemVisualSource source) =>
             source != null && !string.IsNullOrEmpty(source.Owner) &&
-            source.Owner != "rpgmod.semibotrpg" && source.Owner != "samplemodder.semibotrpg" &&
+            source.Owner != "rpgmod.semibotrpg" && source.Owner != "nakeem.semibotrpg" &&
             ModuleSettings.EnabledFor(source.Owner);
 
         private static Exception NetworkFailure(Photon.Pun.PhotonTransformView __instance, Exception __exception)

@@ -67,7 +67,7 @@ internal static class StanleyLevelRepair
             // All identity checks must pass: the content name, the bundle owner and the level
             // name. `bundle` and `level` use Unity's bool operator, which rejects destroyed
             // objects.
-            if (ModuleSettings.StanleyEnabled && __0 is UnityEngine.Object owner && owner.name == "Level office" && _bundle.GetValue(__0) is AssetBundle bundle && bundle && RegisteredPrefabRepair.OwnerFor(bundle) == "asset:Example_Map_Author:The_Stanley_Parable_Ultra_Deluxe_Level" && _level.GetValue(__0) is Level level && level && level.name == "Level - OFFICE")
+            if (ModuleSettings.StanleyEnabled && __0 is UnityEngine.Object owner && owner.name == "Level office" && _bundle.GetValue(__0) is AssetBundle bundle && bundle && RegisteredPrefabRepair.OwnerFor(bundle) == KnownAssetModules.StanleyOwner && _level.GetValue(__0) is Level level && level && level.name == "Level - OFFICE")
             {
                 // The level is marked even when the preview needs no repair, so load reporting
                 // still applies to it.

@@ -20,6 +20,7 @@ using UnityEngine.UI;
 
 namespace ValuablesPatchpack
 {
+#if LEGACY_OBSERVATION_PLUGIN_1_4_22
     [BepInPlugin(Guid, "patchandtweakpack", "1.4.22")]
     [BepInDependency("Sangrento.SillyValuables", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("SteampunkItems", BepInDependency.DependencyFlags.SoftDependency)]
@@ -536,6 +537,7 @@ namespace ValuablesPatchpack
             }
         }
     }
+#endif
 
     /// <summary>
     /// Removes non-observable ItemMelee entries from a PhotonView's observed list, only for prefabs

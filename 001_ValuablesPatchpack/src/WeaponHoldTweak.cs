@@ -59,13 +59,13 @@ internal static class WeaponHoldPolicy
     /// </summary>
     internal static int Source(string owner, string prefab)
     {
-        if (owner == "Tinkerwolf.SillyValuables"
+        if (owner == "Sangrento.SillyValuables"
             && (prefab == "Item Gun Golden Deagle" || prefab == "Item Gun Healing Gun"
                 || prefab == "Item Gun Freeze Gun" || prefab == "Item Gun Rainbow Pistol"))
         {
             return 1;
         }
-        if (owner == "asset:Tinkerwolf:SillyWardrobe" && prefab == "Item Gun Water Gun")
+        if (owner == KnownAssetModules.WardrobeOwner && prefab == "Item Gun Water Gun")
         {
             return 2;
         }
@@ -110,7 +110,7 @@ internal static class MeleeShellPolicy
     /// A shield that has both Swing Point and Particles is left alone.
     /// </summary>
     internal static bool ShouldDisable(string owner, string prefab, bool hasSwingPoint, bool hasParticles)
-        => owner == "asset:Quillmoor:Gang" && prefab == ShieldPrefab && !(hasSwingPoint && hasParticles);
+        => owner == KnownAssetModules.GangOwner && prefab == ShieldPrefab && !(hasSwingPoint && hasParticles);
 }
 
 internal static class MeleeShellRepair

@@ -37,7 +37,7 @@ internal static class MoreUpgradesInputPatcher
                     var type = module.GetType("MoreUpgrades.Plugin");
                     // Only the expected unsigned plugin with the matching BepInPlugin id is
                     // touched; any other file of that name is skipped.
-                    if (module.Assembly.Name.Name != "MoreUpgrades" || type == null || !type.CustomAttributes.Any(a => a.AttributeType.FullName == "BepInEx.BepInPlugin" && a.ConstructorArguments.Count == 3 && Equals(a.ConstructorArguments[0].Value, "sampleauthor.moreupgrades")) || module.Assembly.Name.HasPublicKey) continue;
+                    if (module.Assembly.Name.Name != "MoreUpgrades" || type == null || !type.CustomAttributes.Any(a => a.AttributeType.FullName == "BepInEx.BepInPlugin" && a.ConstructorArguments.Count == 3 && Equals(a.ConstructorArguments[0].Value, "bulletbot.moreupgrades")) || module.Assembly.Name.HasPublicKey) continue;
                     int changed;
                     var enabled = ModuleSettings.MoreUpgradesEnabled;
                     if (enabled)

@@ -48,6 +48,7 @@ public static class SillyApiCompatPatcher {
         try { LegacySpeedPatcher.Prepare(); } catch (Exception ex) { Log.LogError("Legacy speed preparation failed; other modules continue: " + ex); }
         try { LegacyVignettePatcher.Prepare(); } catch (Exception ex) { Log.LogError("Vignette API preparation failed; other modules continue: " + ex); }
         try { JnlApiPatcher.Prepare(); } catch (Exception ex) { Log.LogError("JNL chat/pitch preparation failed; other modules continue: " + ex); }
+        try { LegacyMemberPatcher.Prepare(); } catch (Exception ex) { Log.LogError("Legacy member API preparation failed; other modules continue: " + ex); }
         // Turning the feature off undoes earlier renames here, before any assembly is patched, so
         // the add-on again calls the game's plain method names.
         if (!ModuleSettings.SillyEnabled) RestoreOriginalCallNames();

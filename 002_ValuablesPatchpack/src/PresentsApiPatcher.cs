@@ -79,7 +79,7 @@ internal static class PresentsApiPatcher {
         var helper=mod.GetType(HelperName);if(helper==null)return v;
         // The API reference is taken from the helper's own body, so restoring needs no REPOLib on
         // disk.
-        var apiRef=mod.GetType(HelperName).Methods.SelectMany(m=>m.Body.Instructions).Select(i=>i.Operand).OfType<MethodReference>().SingleOrDefault(m=>m.DeclaringType.FullName=="REPOLib.Modules.Valuables"&&m.Name=="RegisterValuable");if(apiRef==null)return 0;
+        var apiRef=mod.GetType(HelperName).Methods.SelectMany(m=>m.Body.Instructions).Select(i=>i.Operand).OfType<MethodReference>().SingleOrDefault(m=>m.DeclaringType.FullName=="REPOLib.Modules.Valuables"&&m.Name=="RegisterValuable");if(apiRef==null)return v;
         // This rebuilds a reference to the void overload that the original calls targeted.
         var value=new MethodReference("RegisterValuable",mod.TypeSystem.Void,apiRef.DeclaringType){HasThis=false};value.Parameters.Add(new ParameterDefinition(apiRef.Parameters[0].ParameterType));
         int i=0;foreach(var m in Types(mod.Types).Where(t=>t!=helper).SelectMany(t=>t.Methods).Where(m=>m.HasBody))foreach(var ins in m.Body.Instructions)if(ins.OpCode==OpCodes.Call&&ins.Operand is MethodReference x&&x.DeclaringType.FullName==HelperName){ins.Operand=value;i++;}
