@@ -47,7 +47,15 @@ public static class GameHost
         Console.WriteLine("Game folder: " + Path.GetFullPath(game));
         Start(game);
         PlayerLoopStandIn.Step(frames);
+        // --destroy unloads the plug-ins' objects before the game quits, as a scene change would.
+        if (args.Contains("--destroy"))
+        {
+            foreach (var plugin in Chainloader.Plugins) UnityEngine.Object.Destroy(plugin.gameObject);
+            PlayerLoopStandIn.Step();
+        }
         PlayerLoopStandIn.Quit();
+        var owners = HarmonyLib.Harmony.GetAllPatchedMethods().SelectMany(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners).Distinct();
+        Console.WriteLine("Harmony patch owners left: " + string.Join(", ", owners.OrderBy(o => o)));
         return 0;
     }
 }

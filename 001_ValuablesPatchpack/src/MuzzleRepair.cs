@@ -35,7 +35,7 @@ internal static class MuzzleRepair
     private static bool _rewritten, _failed;
 
     /// <summary>
-    /// True once the game's bullet spawn reads its muzzle through Origin. While it is false the
+    /// True once the game's gun reads its muzzle through Origin. While it is false the
     /// host publishes no muzzle list and no item offers the setting.
     /// </summary>
     internal static bool Available { get; private set; }
@@ -43,9 +43,16 @@ internal static class MuzzleRepair
     internal static void Apply(Harmony harmony, Action<string> log)
     {
         _log = log;
-        var shoot = AccessTools.DeclaredMethod(typeof(ItemGun), "ShootBulletRPC");
-        if (shoot != null && Muzzle?.FieldType == typeof(Transform))
-            harmony.Patch(shoot, transpiler: new HarmonyMethod(typeof(MuzzleRepair), nameof(MuzzleReads)));
+        // Every method of the game's gun that reads the muzzle's position is rewritten; the
+        // position is where the shot's spawn starts.
+        if (Muzzle?.FieldType == typeof(Transform))
+            foreach (var method in typeof(ItemGun).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            {
+                if (method.IsAbstract || method.IsGenericMethod) continue;
+                var body = PatchProcessor.ReadMethodBody(method).ToArray();
+                if (Enumerable.Range(0, Math.Max(0, body.Length - 1)).Any(i => body[i].Key == OpCodes.Ldfld && Equals(body[i].Value, Muzzle) && IsPosition(body[i + 1].Value)))
+                    harmony.Patch(method, transpiler: new HarmonyMethod(typeof(MuzzleRepair), nameof(MuzzleReads)));
+            }
         Available = _rewritten;
         log?.Invoke(Available
             ? "Projectile from Muzzle Fix ready: guns the host enables fire from their estimated barrel exit when it is clear."
@@ -72,11 +79,10 @@ internal static class MuzzleRepair
     internal static IEnumerable<CodeInstruction> MuzzleReads(IEnumerable<CodeInstruction> input)
     {
         var instructions = input.ToList();
-        var position = AccessTools.PropertyGetter(typeof(Transform), nameof(Transform.position));
         for (var i = instructions.Count - 2; i >= 0; i--)
         {
             if (instructions[i].opcode != OpCodes.Ldfld || !Equals(instructions[i].operand, Muzzle) ||
-                !instructions[i + 1].Calls(position) || instructions[i + 1].blocks.Count != 0) continue;
+                !IsPosition(instructions[i + 1].operand) || instructions[i + 1].blocks.Count != 0) continue;
             var gun = new CodeInstruction(OpCodes.Ldarg_0);
             instructions[i + 1].MoveLabelsTo(gun);
             instructions[i + 1].opcode = OpCodes.Call;
@@ -86,6 +92,9 @@ internal static class MuzzleRepair
         }
         return instructions;
     }
+
+    private static bool IsPosition(object operand) =>
+        Equals(operand, AccessTools.PropertyGetter(typeof(Transform), nameof(Transform.position)));
 
     private static Vector3 Origin(Transform muzzle, ItemGun gun)
     {

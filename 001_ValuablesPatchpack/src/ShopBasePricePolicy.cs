@@ -20,13 +20,15 @@ namespace ValuablesPatchpack
             return Math.Max(Minimum, Math.Min(Maximum, multiplier));
         }
 
-        // The game's price scaled, never below the game's lowest price of 1 ($1K): 10 at 0.05
-        // gives 1, not 0.5. A price of nothing or less, and a multiplier of 1 or not finite, leave
-        // it as it is.
+        // The game's price scaled and floored to a whole price, never below the game's lowest
+        // price of 1 ($1K): 10 at 0.05 gives 1, not 0.5. A price of nothing or less, and a
+        // multiplier of 1 or not finite, leave it as it is.
         internal static float Price(float price, float multiplier)
         {
             if (!(price > 0f) || multiplier == 1f || float.IsNaN(multiplier) || float.IsInfinity(multiplier)) return price;
-            return Math.Max(1f, price * multiplier);
+            // Rounded to four places first, as ShopPriceCurvePolicy.Scaled does, so 10 at 0.1
+            // gives 1 and not 0.99999.
+            return (float)Math.Max(1.0, Math.Floor(Math.Round((double)price * multiplier, 4, MidpointRounding.AwayFromZero)));
         }
     }
 }

@@ -56,7 +56,6 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
         public static event Action quitting;
-        public static event Func<bool> wantsToQuit;
         static readonly StackTraceLogType[] StackTypes = { StackTraceLogType.ScriptOnly, StackTraceLogType.ScriptOnly, StackTraceLogType.ScriptOnly, StackTraceLogType.ScriptOnly, StackTraceLogType.ScriptOnly };
 
         public static StackTraceLogType GetStackTraceLogType(LogType logType) => StackTypes[(int)logType];
@@ -78,7 +77,8 @@ namespace UnityEngine
         public static string streamingAssetsPath => dataPath + "/StreamingAssets";
         public static RuntimePlatform platform => Environment.OSVersion.Platform == PlatformID.Win32NT ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
         public static void Quit() => Quit(0);
-        public static void Quit(int exitCode) { quitting?.Invoke(); PlayerLoopStandIn.Quit(); }
+        public static void Quit(int exitCode) => PlayerLoopStandIn.Quit();
+        internal static void RaiseQuitting() => quitting?.Invoke();
 
         /// <summary>Hands a message to the log listeners, with the stack trace the log type asks for.</summary>
         internal static void Dispatch(string message, LogType type, int skipFrames, string stackTrace = null)

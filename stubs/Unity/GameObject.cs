@@ -27,7 +27,9 @@ namespace UnityEngine
         public Transform transform => _transform;
         public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
-        public bool activeInHierarchy => !destroyed && _activeSelf && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => !destroyed && _activeSelf && (_transform.parent == null ? !asset : _transform.parent.gameObject.activeInHierarchy);
+        /// <summary>Part of an asset (a prefab in a bundle), not of the scene.</summary>
+        internal bool inAsset => _transform.root.gameObject.asset;
         public bool isStatic { get; set; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
@@ -67,7 +69,11 @@ namespace UnityEngine
         {
             if (type == typeof(Transform)) return _transform;
             if (type == typeof(RectTransform) && !(_transform is RectTransform)) ReplaceTransform();
-            return type == typeof(RectTransform) ? _transform : Create(type);
+            if (type == typeof(RectTransform)) return _transform;
+            foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (var required in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
+                    if (required != null && GetComponent(required) == null) AddSilently(required);
+            return Create(type);
         }
 
         void ReplaceTransform()
@@ -86,7 +92,7 @@ namespace UnityEngine
         {
             if (destroyed) return null;
             var c = AddSilently(componentType);
-            c.Refresh();
+            foreach (var added in components.ToArray()) if (!added.awoken) added.Refresh();
             return c;
         }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));

@@ -20,6 +20,8 @@ namespace UnityEngine
         readonly int _id = ++_nextId;
         internal bool destroyed;
         internal bool dontDestroyOnLoad;
+        /// <summary>Held by an asset bundle rather than the scene (see AssetBundle.AddAsset).</summary>
+        internal bool asset;
         internal float destroyAt = -1f;
         string _name = "";
 
@@ -73,11 +75,12 @@ namespace UnityEngine
         }
 
         // ---- search ----
-        internal static IEnumerable<T> Query<T>(Type type, bool includeInactive)
+        internal static IEnumerable<T> Query<T>(Type type, bool includeInactive, bool includeAssets = false)
         {
             foreach (var o in Live.ToArray())
             {
                 if (o.destroyed || !type.IsInstanceOfType(o) || !(o is T t)) continue;
+                if (!includeAssets && (o is Component a ? a.gameObject != null && a.gameObject.inAsset : o is GameObject ag ? ag.inAsset : o.asset)) continue;
                 if (!includeInactive && o is Component c && !c.gameObject.activeInHierarchy) continue;
                 if (!includeInactive && o is GameObject g && !g.activeInHierarchy) continue;
                 yield return t;
@@ -189,10 +192,10 @@ namespace UnityEngine
 
     public static class Resources
     {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Query<T>(typeof(T), true).ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.Query<Object>(type, true).ToArray();
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Query<T>(typeof(T), true, true).ToArray();
+        public static Object[] FindObjectsOfTypeAll(Type type) => Object.Query<Object>(type, true, true).ToArray();
         /// <summary>The stand-in has no asset files: assets are the live objects outside any scene (scriptable objects and such).</summary>
-        public static T[] LoadAll<T>(string path) where T : Object => Object.Query<T>(typeof(T), true).Where(o => !(o is Component) && !(o is GameObject)).ToArray();
+        public static T[] LoadAll<T>(string path) where T : Object => Object.Query<T>(typeof(T), true, true).Where(o => !(o is Component) && !(o is GameObject)).ToArray();
         public static T Load<T>(string path) where T : Object => LoadAll<T>(path).FirstOrDefault(o => o.name == System.IO.Path.GetFileName(path));
     }
 

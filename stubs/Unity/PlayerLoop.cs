@@ -150,7 +150,7 @@ namespace UnityEngine
     /// <summary>
     /// Stand-in only (not part of Unity): drives the player loop. Step advances Time by whole frames and sends Start
     /// (once, before the first Update), FixedUpdate, Update, due Invokes, coroutines, LateUpdate, end-of-frame coroutines
-    /// and timed destroys. Quit sends OnApplicationQuit and destroys every object; Reset destroys every object.
+    /// and timed destroys. Quit sends OnApplicationQuit, raises Application.quitting and destroys every object; Reset destroys every object.
     /// </summary>
     public static class PlayerLoopStandIn
     {
@@ -206,6 +206,7 @@ namespace UnityEngine
         public static void Quit()
         {
             foreach (var b in Object.Live.OfType<MonoBehaviour>().ToArray()) if (b.awoken && !b.destroyed) Messages.Send(b, "OnApplicationQuit");
+            Application.RaiseQuitting();
             Reset();
         }
 

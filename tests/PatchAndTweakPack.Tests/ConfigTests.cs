@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace PatchAndTweakPack.Tests;
@@ -10,8 +9,8 @@ public class ConfigTests(HostFixture host)
 {
     private static string Cfg(string game, string name) => Path.Combine(game, "BepInEx", "config", name);
 
-    private static string[] ModsKeys(string text) =>
-        Regex.Match(text, @"\[Mods\]([^\[]*)").Groups[1].Value.Split('\n').Where(l => l.Contains(" = ")).Select(l => l.Split(" = ")[0]).ToArray();
+    private static string[] ModsKeys(string text) => text.Split('\n').SkipWhile(l => l != "[Mods]").Skip(1).TakeWhile(l => !l.StartsWith("["))
+        .Where(l => l.Contains(" = ") && !l.StartsWith("#")).Select(l => l.Split(" = ")[0]).ToArray();
 
     [Fact]
     public void PreloaderWritesEveryModSwitch()
