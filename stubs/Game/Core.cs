@@ -142,11 +142,11 @@ public partial class LevelGenerator : MonoBehaviour
         }
     }
 
-    public GameObject EnemySpawnObject(PrefabRef _enemy, Vector3 _position, EnemySetup _setup)
+    public void EnemySpawnObject(PrefabRef _enemy, Vector3 _position, EnemySetup _setup)
     {
-        if (_enemy?.Prefab == null) return null;
+        if (_enemy?.Prefab == null) return;
         EnemiesSpawnTarget++;
-        return Instantiate(_enemy.Prefab, _position, Quaternion.identity);
+        Instantiate(_enemy.Prefab, _position, Quaternion.identity);
     }
 }
 

@@ -94,8 +94,10 @@ public partial class Enemy : MonoBehaviour
 {
     public EnemyRigidbody Rigidbody;
     public bool Stunned;
-    public int health = 100;
+    public int health = 100, orbsDropped;
     public void Hurt(int _damage) => health -= _damage;
+    // A killed enemy drops its valuable orb.
+    public void OrbDrop() => orbsDropped++;
 }
 
 public partial class EnemyJump : MonoBehaviour { public Enemy enemy; }

@@ -22,11 +22,7 @@ namespace UnityEngine
         public void AddAsset(string path, Object asset)
         {
             _assets.Add((path.ToLowerInvariant(), asset));
-            var go = asset as GameObject ?? (asset as Component)?.gameObject;
-            if (go == null) { asset.asset = true; return; }
-            go = go.transform.root.gameObject;
-            go.asset = true;
-            go.RefreshTree();
+            MarkAsset(asset);
         }
 
         public string[] GetAllAssetNames() => _assets.Select(a => a.Path).ToArray();

@@ -68,6 +68,16 @@ namespace UnityEngine
             else obj.MarkDestroyed();
         }
 
+        /// <summary>Moves an object out of the scene into the assets; a GameObject's whole hierarchy becomes a prefab.</summary>
+        internal static void MarkAsset(Object asset)
+        {
+            var go = asset as GameObject ?? (asset as Component)?.gameObject;
+            if (go == null) { asset.asset = true; return; }
+            go = go.transform.root.gameObject;
+            go.asset = true;
+            go.RefreshTree();
+        }
+
         internal void MarkDestroyed()
         {
             destroyed = true;
@@ -190,13 +200,31 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>The Resources folders: assets held in memory under their paths (without extension), put in by stand-in code with Add.</summary>
     public static class Resources
     {
+        static readonly List<(string Path, Object Asset)> Assets = new List<(string, Object)>();
+
+        /// <summary>Stand-in only: makes an asset loadable under a path such as "Items/Item Gun"; a GameObject becomes a prefab.</summary>
+        public static void Add(string path, Object asset)
+        {
+            Assets.Add((path.Trim('/').ToLowerInvariant(), asset));
+            Object.MarkAsset(asset);
+        }
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Query<T>(typeof(T), true, true).ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => Object.Query<Object>(type, true, true).ToArray();
-        /// <summary>The stand-in has no asset files: assets are the live objects outside any scene (scriptable objects and such).</summary>
-        public static T[] LoadAll<T>(string path) where T : Object => Object.Query<T>(typeof(T), true, true).Where(o => !(o is Component) && !(o is GameObject)).ToArray();
-        public static T Load<T>(string path) where T : Object => LoadAll<T>(path).FirstOrDefault(o => o.name == System.IO.Path.GetFileName(path));
+        public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
+        public static Object Load(string path) => Load(path, typeof(Object));
+        public static Object Load(string path, Type systemTypeInstance)
+        {
+            path = path.Trim('/').ToLowerInvariant();
+            return Assets.Where(a => a.Path == path).Select(a => a.Asset).FirstOrDefault(a => a != null && systemTypeInstance.IsInstanceOfType(a));
+        }
+        public static T[] LoadAll<T>(string path) where T : Object
+        {
+            path = path.Trim('/').ToLowerInvariant();
+            return Assets.Where(a => path.Length == 0 || a.Path == path || a.Path.StartsWith(path + "/")).Select(a => a.Asset).OfType<T>().Where(a => a != null).ToArray();
+        }
     }
 
     public class MissingComponentException : Exception

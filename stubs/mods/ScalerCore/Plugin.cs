@@ -1,6 +1,6 @@
 // Stand-in for the ScalerCore mod (not the real mod): scales enemies about the point they stand on. It finds that point
-// by probing each enemy component for a feetTransform field with Harmony's AccessTools.Field, which reports every
-// component that has none.
+// by probing each enemy component for a feetTransform field with Harmony's AccessTools.Field, which under BepInEx's
+// Harmony logs a warning for every component that has none (Lib.Harmony, used here, writes it to its debug log only).
 using System.Reflection;
 using BepInEx;
 using HarmonyLib;

@@ -1,6 +1,7 @@
 // Stand-in for the SharedUpgradesPlus mod (not the real mod): shares upgrades with the team. It tells the game's own
 // upgrades from modded ones by probing StatsManager for a field of each upgrade's name with Harmony's
-// AccessTools.Field, which reports every modded upgrade as a missing field.
+// AccessTools.Field, which under BepInEx's Harmony logs a warning for every modded upgrade (Lib.Harmony, used here,
+// writes it to its debug log only).
 using System.Collections.Generic;
 using BepInEx;
 using HarmonyLib;
