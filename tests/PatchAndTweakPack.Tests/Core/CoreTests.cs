@@ -285,12 +285,13 @@ public class CoreTests(HostFixture host)
     [Fact]
     public void PresentsInvertedValueBoundsAreSwapped()
     {
-        var prefabs = (Dictionary<string, GameObject>)Pack.Mod("REPOPresents").GetType().GetField("registeredPrefabs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Pack.Mod("REPOPresents"));
+        var presents = Pack.Mod("REPOPresents");
+        var prefabs = (Dictionary<string, GameObject>)presents.GetType().GetField("registeredPrefabs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(presents);
         var small = prefabs["Valuable Present Small"].GetComponent<ValuableObject>().valuePreset;
         var medium = prefabs["Valuable Present Medium"].GetComponent<ValuableObject>().valuePreset;
         Assert.Equal((200f, 500f), (small.valueMin, small.valueMax));
         Assert.Equal((600f, 900f), (medium.valueMin, medium.valueMax));
-        Assert.Single(host.Lines, l => l.Contains("REPOPresents: normalized inverted value bounds for "));
-        Assert.Contains(host.Lines, l => l.Contains("REPOPresents: normalized inverted value bounds for Valuable Present Small to 200-500; original endpoints retained."));
+        Assert.EndsWith("REPOPresents: normalized inverted value bounds for Valuable Present Small to 200-500; original endpoints retained.",
+            Assert.Single(host.Lines, l => l.Contains("REPOPresents: normalized inverted value bounds for ")));
     }
 }

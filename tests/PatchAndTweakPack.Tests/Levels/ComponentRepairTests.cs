@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Photon.Pun;
 using PatchAndTweakPack.Tests.Core;
 using PatchAndTweakPack.Tests.Mods;

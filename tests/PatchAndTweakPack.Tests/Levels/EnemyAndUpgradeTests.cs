@@ -7,7 +7,7 @@ namespace PatchAndTweakPack.Tests.Levels;
 
 /// <summary>Repairs of other mods' enemies and upgrades met in a level, driven as the game or the mod calls them.</summary>
 [Collection("Host")]
-public class EnemyAndUpgradeTests(HostFixture host)
+public class EnemyAndUpgradeTests
 {
     [Fact]
     public void LostDroidGoesBackToTheChaseWhenItsTargetIsGone()

@@ -50,7 +50,7 @@ public class LevelRepairTests(HostFixture host)
     {
         using var scene = new Scene();
         var floor = new GameObject("Breakable Floor").AddComponent<BreakableFloor>();
-        PhysGrabObject crate = Body("Crate"), vase = Body("Vase");
+        PhysGrabObject crate = LevelWorld.Body("Crate"), vase = LevelWorld.Body("Vase");
         floor.physGrabObjects.AddRange(new[] { crate, vase });
         UnityEngine.Object.Destroy(vase.gameObject);
         int from = host.Lines.Length;
@@ -63,7 +63,7 @@ public class LevelRepairTests(HostFixture host)
     public void HalloweenTowerLinksAParentBodyAndLeavesOutAContactWithNone()
     {
         using var scene = new Scene();
-        PhysGrabObject pumpkin = Body("Pumpkin");
+        PhysGrabObject pumpkin = LevelWorld.Body("Pumpkin");
         pumpkin.transform.position = Vector3.up * 2f;
         var child = new GameObject("Pumpkin Contact");
         child.transform.SetParent(pumpkin.transform);
@@ -118,12 +118,5 @@ public class LevelRepairTests(HostFixture host)
             Assert.Same(sound, prop.audioPreset);
         }
         finally { UnityEngine.Object.Destroy(hinge); UnityEngine.Object.Destroy(weight); UnityEngine.Object.Destroy(sound); }
-    }
-
-    static PhysGrabObject Body(string name)
-    {
-        var body = new GameObject(name);
-        body.AddComponent<Rigidbody>();
-        return body.AddComponent<PhysGrabObject>();
     }
 }

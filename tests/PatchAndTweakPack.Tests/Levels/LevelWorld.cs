@@ -34,6 +34,14 @@ internal static class LevelWorld
         return box;
     }
 
+    /// <summary>A grabbable body with its Rigidbody.</summary>
+    public static PhysGrabObject Body(string name)
+    {
+        var body = new GameObject(name);
+        body.AddComponent<Rigidbody>();
+        return body.AddComponent<PhysGrabObject>();
+    }
+
     public static ValuableVolume Volume(Transform module, Vector3 position)
     {
         var volume = new GameObject("Valuable Volume Medium");

@@ -16,7 +16,6 @@ public class ValuableRescueTests(HostFixture host)
     {
         using var scene = new Scene();
         using var enabled = Pack.Set("Trapped valuable rescue", "Enabled", true);
-        if (!Photon.Pun.PhotonNetwork.InRoom) Photon.Pun.PhotonNetwork.CreateRoom("offline room"); //TEMP
         LevelWorld.Run("Level - Rescue");
         new GameObject("Game Director").AddComponent<GameDirector>();
         var player = new GameObject("Player").AddComponent<PlayerAvatar>();
