@@ -251,7 +251,9 @@ internal sealed class CosmeticCoinSkip : MonoBehaviour
                 || value[2] is not int round || round != Round || value[3] is not int[] reported) continue;
             _paid.TryGetValue(holder.ActorNumber, out var paid);
             owed += CosmeticCoinSkipPolicy.Owed(reported, paid, out var remember);
-            if (_paid.Count > 64 && !_paid.ContainsKey(holder.ActorNumber)) _paid.Clear();
+            // Past 64 remembered players only those who left are forgotten; clearing all would pay the others again.
+            if (_paid.Count > 64 && !_paid.ContainsKey(holder.ActorNumber))
+                foreach (var gone in new List<int>(_paid.Keys)) if (Array.FindIndex(PhotonNetwork.PlayerList, p => p?.ActorNumber == gone) < 0) _paid.Remove(gone);
             _paid[holder.ActorNumber] = remember;
         }
         Pay(owed);

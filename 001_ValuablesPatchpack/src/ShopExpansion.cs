@@ -339,24 +339,24 @@ namespace ValuablesPatchpack
             // 400s as the originals.
             if (_gameTargets == null)
             {
-                _gameTargets = new[] { __instance.itemSpawnTargetAmount, __instance.itemUpgradesAmount, __instance.itemHealthPacksAmount };
+                _gameTargets = new[] { __instance.itemSpawnTargetAmount, __instance.itemUpgradesAmount, __instance.itemHealthPacksAmount, __instance.itemConsumablesAmount };
             }
             // Raised far above the shop's usual targets. The game values stay in _gameTargets for
             // when the expansion is turned off.
-            Write(__instance, new[] { 400, 400, 400 });
-            __instance.itemConsumablesAmount = 400;
+            Write(__instance, new[] { 400, 400, 400, 400 });
             _log?.Invoke($"Shop expansion stock: {__instance.potentialItems.Count} items, {__instance.potentialItemUpgrades.Count} upgrades, {__instance.potentialItemConsumables.Count} crystals, {__instance.potentialItemHealthPacks.Count} health packs available.");
         }
 
         /// <summary>
-        /// targets must hold spawn, upgrade and health-pack amounts in that order, the same order
-        /// used when they were captured.
+        /// targets must hold spawn, upgrade, health-pack and crystal amounts in that order, the same
+        /// order used when they were captured.
         /// </summary>
         private static void Write(ShopManager shop, int[] targets)
         {
             shop.itemSpawnTargetAmount = targets[0];
             shop.itemUpgradesAmount = targets[1];
             shop.itemHealthPacksAmount = targets[2];
+            shop.itemConsumablesAmount = targets[3];
         }
 
         private static void TruckStart()

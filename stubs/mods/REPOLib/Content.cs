@@ -57,6 +57,7 @@ namespace REPOLib.Modules
 
         public static IReadOnlyDictionary<string, GameObject> Prefabs => _prefabs;
         public static IReadOnlyDictionary<string, PrefabRef> PrefabRefs => _prefabRefs;
+        public static bool TryGetNetworkPrefab(string prefabId, out GameObject prefab) => _prefabs.TryGetValue(prefabId, out prefab);
 
         /// <summary>Registers <paramref name="prefab"/> under <paramref name="prefabId"/>; an ID already taken keeps its prefab.</summary>
         public static PrefabRef RegisterNetworkPrefab(string prefabId, GameObject prefab)

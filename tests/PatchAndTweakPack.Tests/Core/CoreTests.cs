@@ -280,6 +280,21 @@ public class CoreTests(HostFixture host)
             Assert.Equal(18, stats.runStats["currency"]);
         }
         finally { PhotonNetwork.CurrentRoom.RemovePlayer(client); }
+
+        // Past 64 claiming players, those who left are forgotten, never what the others were already paid.
+        var crowd = Enumerable.Range(10, 65).Select(actor => new Player(actor)).ToList();
+        crowd.ForEach(p => p.CustomProperties["DorbeRo.patchandtweakpack.cosmeticCoinCash.v1"] = new object[] { 1, epoch, run.levelsCompleted, new[] { 1, 0, 0, 0 } });
+        try
+        {
+            crowd.Take(63).ToList().ForEach(p => PhotonNetwork.CurrentRoom.AddPlayer(p));
+            PlayerLoopStandIn.Step(3, 0.25f);
+            Assert.Equal(18 + 63 * 2, stats.runStats["currency"]);
+            crowd.Take(2).ToList().ForEach(p => PhotonNetwork.CurrentRoom.RemovePlayer(p));
+            crowd.Skip(63).ToList().ForEach(p => PhotonNetwork.CurrentRoom.AddPlayer(p));
+            PlayerLoopStandIn.Step(3, 0.25f);
+            Assert.Equal(18 + 65 * 2, stats.runStats["currency"]);
+        }
+        finally { crowd.ForEach(p => PhotonNetwork.CurrentRoom.RemovePlayer(p)); }
     }
 
     [Fact]

@@ -36,6 +36,12 @@ public class ShopTests(HostFixture host)
         Assert.Equal((1, 10), (gun.maxAmountInShop, world.Shop.totalCurrency));
         Assert.Equal((400, 400, 400, 400), (world.Shop.itemSpawnTargetAmount, world.Shop.itemUpgradesAmount, world.Shop.itemHealthPacksAmount, world.Shop.itemConsumablesAmount));
 
+        // Switched off again, the next shop gets the game's own targets back, crystals included.
+        world.Set("Shop expansion", "Enabled", false);
+        world.Shop.GetAllItemsFromStatsManager();
+        Assert.Equal((8, 3, 3, 3), (world.Shop.itemSpawnTargetAmount, world.Shop.itemUpgradesAmount, world.Shop.itemHealthPacksAmount, world.Shop.itemConsumablesAmount));
+        world.Set("Shop expansion", "Enabled", true);
+
         // The truck takes up to the cap too.
         var truck = world.Make("Item Manager").AddComponent<ItemManager>();
         world.Stats.SetItemPurchase(gun, 3);
