@@ -1,5 +1,5 @@
 // Stand-in for Unity's Input System actions (not the real engine): named actions with bindings and an enabled state;
-// no devices.
+// no devices (a stand-in-only Press/Release changes a button's state).
 using System.Collections.Generic;
 
 namespace UnityEngine.InputSystem
@@ -37,10 +37,17 @@ namespace UnityEngine.InputSystem
         {
             for (int i = 0; i < _bindings.Count; i++) { var b = _bindings[i]; b.overridePath = null; _bindings[i] = b; }
         }
-        public bool IsPressed() => false;
-        public bool WasPressedThisFrame() => false;
-        public bool WasReleasedThisFrame() => false;
-        public bool triggered => false;
+        // Stand-in only (there are no devices): Press/Release put the button down/up from the next frame the player loop
+        // runs, as a device's press would land; IsPressed reads the state of the current frame, and WasPressed/
+        // WasReleasedThisFrame (triggered) are true only in the frame the state changed. A disabled action reads nothing.
+        bool _down; int _changed = -1;
+        public void Press() => Set(true);
+        public void Release() => Set(false);
+        void Set(bool down) { if (_down != down) (_down, _changed) = (down, Time.frameCount + 1); }
+        public bool IsPressed() => enabled && (Time.frameCount >= _changed ? _down : !_down);
+        public bool WasPressedThisFrame() => enabled && _down && Time.frameCount == _changed;
+        public bool WasReleasedThisFrame() => enabled && !_down && Time.frameCount == _changed;
+        public bool triggered => WasPressedThisFrame();
         public override string ToString() => name;
     }
 }

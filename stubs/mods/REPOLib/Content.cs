@@ -1,7 +1,9 @@
 // Stand-in for the REPOLib library mod (not the real library), its content side: bundles of content assets (items,
-// valuables, levels) loaded with the loading-screen text showing, the network prefab registry, level registration and
-// the logger's warnings. The loading text is tested with a plain reference check, which a destroyed text passes.
+// valuables, levels) with the mod asset naming their author, loaded with the loading-screen text showing, the network
+// prefab registry, level registration and the logger's warnings. The loading text is tested with a plain reference
+// check, which a destroyed text passes.
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx.Logging;
 using REPOLib.Modules;
 using REPOLib.Objects.Sdk;
@@ -24,14 +26,15 @@ namespace REPOLib
             public string Path { get; }
         }
 
-        /// <summary>Registers every content asset of a loaded bundle.</summary>
+        /// <summary>Registers every content asset of a loaded bundle, as content of the bundle's mod asset (if any).</summary>
         public static void LoadBundleContent(LoadOperation operation, AssetBundle bundle)
         {
             BundleLoaderLoadingText.Show();
+            Mod mod = bundle.LoadAllAssets<Mod>().FirstOrDefault();
             foreach (Content content in bundle.LoadAllAssets<Content>())
             {
                 content.Bundle = bundle;
-                content.Initialize();
+                content.Initialize(mod);
             }
             BundleLoaderLoadingText.Hide();
         }
@@ -79,29 +82,36 @@ namespace REPOLib.Modules
 
 namespace REPOLib.Objects.Sdk
 {
+    /// <summary>The mod a bundle's content comes from.</summary>
+    public class Mod : ScriptableObject
+    {
+        public string Author { get; set; }
+        public string Name { get; set; }
+    }
+
     /// <summary>A content asset of a bundle.</summary>
     public abstract class Content : ScriptableObject
     {
         public AssetBundle Bundle { get; set; }
-        public abstract void Initialize();
+        public abstract void Initialize(Mod mod);
     }
 
     public class ItemContent : Content
     {
         public ItemAttributes Prefab { get; set; }
-        public override void Initialize() => Items.RegisterItem(Prefab);
+        public override void Initialize(Mod mod) => Items.RegisterItem(Prefab);
     }
 
     public class ValuableContent : Content
     {
         public ValuableObject Prefab { get; set; }
-        public override void Initialize() => Valuables.RegisterValuable(Prefab, null);
+        public override void Initialize(Mod mod) => Valuables.RegisterValuable(Prefab, null);
     }
 
     public class LevelContent : Content
     {
         public Level Level { get; set; }
         public List<GameObject> StartRooms { get; set; } = new List<GameObject>();
-        public override void Initialize() => Levels.RegisterLevel(this);
+        public override void Initialize(Mod mod) => Levels.RegisterLevel(this);
     }
 }

@@ -11,7 +11,7 @@ namespace REPOLib.Objects.Sdk
     {
         public EnemySetup Setup { get; set; }
         public List<GameObject> SpawnObjects { get; set; } = new List<GameObject>();
-        public override void Initialize() => Enemies.RegisterEnemy(this);
+        public override void Initialize(Mod mod) => Enemies.RegisterEnemy(this);
     }
 }
 

@@ -54,6 +54,11 @@ public class MissionAndEnemyTests(HostFixture host)
         var requester = world.Remote(2);
         PlayerAvatar holder = ItemWorld.Player("PTP Crystal Holder", new Vector3(345f, 0f, -1f), local: false, actor: 2);
         holder.physGrabber.grabbedPhysGrabObject = body.GetComponent<PhysGrabObject>();
+        GameObject own = ItemWorld.Make(crystal.name, new Vector3(346f, 1f, 0f), typeof(PhotonView), typeof(PhysGrabObject), typeof(PowerCrystal));
+        own.GetComponent<PhotonView>().ViewID = 8102;
+        own.AddComponent<ItemAttributes>().item = crystal;
+        ItemWorld.Player("PTP Crystal Host", new Vector3(346f, 0f, -1f)).physGrabber.grabbedPhysGrabObject = own.GetComponent<PhysGrabObject>();
+        var input = ItemWorld.Make("Input Manager", Vector3.zero).AddComponent<InputManager>();
         ItemWorld.Step();
         level.Generated = true;
         ItemWorld.Step(8, 0.5f);
@@ -66,6 +71,12 @@ public class MissionAndEnemyTests(HostFixture host)
         Assert.Equal((0.75f, 75, 3, 3), (charger.chargeFloat, charger.chargeTotal, charger.chargeInt, charger.crystals.Count));
         Assert.True(body == null);
         Assert.Equal(3, StatsManager.instance.GetItemPurchased(crystal));
+
+        // The host presses Interact holding its own: used at once.
+        input.inputActions[InputKey.Interact].Press();
+        ItemWorld.Step();
+        Assert.Equal((1f, 4, 4), (charger.chargeFloat, charger.crystals.Count, StatsManager.instance.GetItemPurchased(crystal)));
+        Assert.True(own == null);
     }
 
     [Fact]

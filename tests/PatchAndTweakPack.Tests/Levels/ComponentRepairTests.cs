@@ -53,6 +53,14 @@ public class ComponentRepairTests(HostFixture host)
         Assert.Same(body, Mod.Get(sync, "rb"));
         Mod.Call(sync, "NetworkWriteUpdateRequired");
 
+        // The RPG mod's own components are left as they are.
+        var rpg = new GameObject("Item Rpg Orb");
+        Mod.Source(rpg, "nakeem.semibotrpg");
+        var rpgSync = rpg.AddComponent<PhotonTransformView>();
+        rpg.AddComponent<Rigidbody>();
+        Assert.Throws<NullReferenceException>(() => Mod.Call(rpgSync, "NetworkWriteUpdateRequired"));
+        Assert.Null(Mod.Get(rpgSync, "rb"));
+
         item.AddComponent<AudioSource>().volume = 0.4f;
         var box = item.AddComponent<MusicBoxTrap>();
         box.MusicBoxLid = new GameObject("Lid").transform;

@@ -107,19 +107,24 @@ public class GameRepairTests(HostFixture host)
     public void HealthPackWithoutLightStillFadesItsGlow()
     {
         using var scene = new Scene();
-        var leg = new GameObject("Item Health Turkey Leg");
-        Mod.Source(leg, "Sangrento.SillyValuables");
-        new GameObject("Light").AddComponent<PropLight>().transform.SetParent(leg.transform);
-        leg.AddComponent<ItemToggle>();
-        var pack = leg.AddComponent<ItemHealthPack>();
-        pack.mesh = leg.AddComponent<MeshRenderer>();
-        pack.mesh.sharedMaterial = new Material(Shader.Find("Standard"));
-        pack.Start();
+        // SillyValuables' packs, marked by the audit or known by name; the RPG mod's pack keeps the game's own logic.
+        foreach (var (name, owner) in new[] { ("Item Health Turkey Leg", "Sangrento.SillyValuables"), ("Item Health Pizza", null), ("Item Health Mana Potion", "nakeem.semibotrpg") })
+        {
+            var food = new GameObject(name);
+            if (owner != null) Mod.Source(food, owner);
+            new GameObject("Light").AddComponent<PropLight>().transform.SetParent(food.transform);
+            food.AddComponent<ItemToggle>();
+            var pack = food.AddComponent<ItemHealthPack>();
+            pack.mesh = food.AddComponent<MeshRenderer>();
+            pack.mesh.sharedMaterial = new Material(Shader.Find("Standard"));
+            pack.Start();
 
-        pack.lightTimer = 0.5f;
-        Mod.Call(pack, "LightLogic");
-        Assert.True(pack.material.GetFloat("_EmissionStrength") < 1f);
-        Assert.Contains(host.Lines, l => l.Contains("Item Health Turkey Leg: skipped only the missing health-use light"));
+            pack.lightTimer = 0.5f;
+            if (owner == "nakeem.semibotrpg") { Assert.Throws<System.NullReferenceException>(() => Mod.Call(pack, "LightLogic")); continue; }
+            Mod.Call(pack, "LightLogic");
+            Assert.True(pack.material.GetFloat("_EmissionStrength") < 1f);
+            Assert.Contains(host.Lines, l => l.Contains("[Sangrento.SillyValuables] " + name + ": skipped only the missing health-use light"));
+        }
     }
 
     [Fact]

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using BepInEx;
+using PatchAndTweakPack.Tests.Items;
 using Photon.Pun;
 using Photon.Realtime;
 using TMPro;
@@ -121,6 +123,17 @@ public class ShopTests(HostFixture host)
         var candidates = new List<Item> { crate, lamp };
         PunManager.instance.SpawnShopItem(world.Make("Volume").AddComponent<ItemVolume>(), candidates);
         Assert.Equal(new[] { lamp }, candidates);
+
+        // An item of SillyValuables' own SDK bundle (mod SillyValuables by Sangrento), wherever the bundle lies, is
+        // SillyValuables': its Riff Ripper imports that mod's volume reduction.
+        Item riff = world.Item("PTP Test Sdk Riff Ripper", SemiFunc.itemType.gun, 1f);
+        var gun = world.Make("Item Gun Riff Ripper").AddComponent<ItemAttributes>();
+        gun.item = riff;
+        Directory.CreateDirectory(Path.Combine(Paths.PluginPath, "PTP Test Sdk Pack"));
+        ItemWorld.LoadBundle("PTP Test Sdk Pack", "sillyvaluables.repobundle", gun.gameObject, ItemWorld.Content("ItemContent", "Riff Content", ("Prefab", gun)),
+            ItemWorld.Content("Mod", "Silly Mod", ("Author", "Sangrento"), ("Name", "SillyValuables")));
+        world.Shop.GetAllItemsFromStatsManager();
+        Assert.Equal(65, ItemWorld.Entry<int>(riff, "Volume reduction percent").Value);
     }
 
     [Fact]
