@@ -1,4 +1,8 @@
 using System.Collections;
+using System.IO;
+using System.Linq;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
 using UnityEngine;
 using Xunit;
 using static PatchAndTweakPack.Tests.Preloaded;
@@ -33,6 +37,20 @@ public class PresentsTests(HostFixture host)
         string[] restored = Calls(Disabled(host), "REPOPresents.dll");
         Has(restored, string.Format(pool, ""));
         Lacks(restored, "__ModlistOriginal_");
+
+        // A registration helper without its REPOLib call still lets the pool's restore be written.
+        string game = Copy(host), cfg = Path.Combine(game, "BepInEx", "config", "PatchAndTweakPack.cfg");
+        string dll = Directory.GetFiles(Path.Combine(game, "BepInEx", "plugins"), "REPOPresents.dll", SearchOption.AllDirectories).Single();
+        using (var module = ModuleDefinition.ReadModule(new MemoryStream(File.ReadAllBytes(dll))))
+        {
+            var body = module.GetType("ModlistPatchpackCompat.REPOPresentsValuableApi").Methods.Single().Body;
+            body.Instructions.Clear();
+            body.GetILProcessor().Emit(OpCodes.Ret);
+            module.Write(dll);
+        }
+        File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("REPOPresents = true", "REPOPresents = false"));
+        HostProcess.Run(game, "--frames", "1");
+        Has(Calls(game, "REPOPresents.dll"), string.Format(pool, ""));
     }
 
     [Fact]
