@@ -151,6 +151,16 @@ public class CoreTests(HostFixture host)
     }
 
     [Fact]
+    public void ConfigMenuWithAnotherMenuApiIsLeftAloneAndSaysSo()
+    {
+        // Handed a plug-in whose assembly has no ConfigMenu of the known shape, as a REPOConfig with another API would be.
+        var lines = new List<string>();
+        object[] args = { new HarmonyLib.Harmony("test.configmenu"), Pack.Mod("bulletbot.keybindlib"), Pack.Settings, new Action<string>(lines.Add) };
+        Assert.False((bool)Pack.Call("InGameConfigMenu", "Apply", args));
+        Assert.Equal(new[] { "REPOConfig's menu API is unsupported; settings remain available in PatchAndTweakPack.cfg." }, lines);
+    }
+
+    [Fact]
     public void KeybindLibKeysAreRegisteredWithoutTheRemovedToggleField()
     {
         var plugin = Pack.Mod("bulletbot.keybindlib");

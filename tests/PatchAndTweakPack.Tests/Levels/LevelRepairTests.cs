@@ -99,14 +99,17 @@ public class LevelRepairTests(HostFixture host)
     }
 
     [Fact]
-    public void VaultlineDoorWithoutPresetsGetsTheWoodDoorOnes()
+    public void VaultlineDoorsWithoutPresetsAndPeachsCastleSilentDoorsGetWoodDoorOnes()
     {
         using var scene = new Scene();
-        LevelWorld.Run("Level - Vaultline");
+        RunManager run = LevelWorld.Run("Level - Vaultline");
         var hinge = ScriptableObject.CreateInstance<HingeAudio>();
         hinge.name = "HingeAudio - Wood Door";
+        hinge.moveLoop.Sounds = new[] { AudioClip.Create("Creak", 4410, 1, 44100, false) };
         var weight = ScriptableObject.CreateInstance<PhysAttribute>();
         weight.name = "PhysAttribute Medium";
+        var light = ScriptableObject.CreateInstance<PhysAttribute>();
+        light.name = "PhysAttribute Light++";
         var sound = ScriptableObject.CreateInstance<PhysAudio>();
         sound.name = "PhysAudio - Wood Door";
         try
@@ -116,7 +119,19 @@ public class LevelRepairTests(HostFixture host)
             Assert.Same(hinge, door.AddComponent<PhysGrabHinge>().hingeAudio);
             Assert.Same(weight, prop.physAttributePreset);
             Assert.Same(sound, prop.audioPreset);
+
+            // Peach's Castle: a door whose hinge has no sounds gets the sounding Wood Door one, and Light++ as it has no physics preset.
+            run.levelCurrent = LevelWorld.Level("Level - PeachCastle");
+            var silent = new GameObject("Peach Door");
+            silent.SetActive(false);
+            var peachProp = silent.AddComponent<NotValuableObject>();
+            var peachHinge = silent.AddComponent<PhysGrabHinge>();
+            peachHinge.hingeAudio = ScriptableObject.CreateInstance<HingeAudio>();
+            silent.SetActive(true);
+            Assert.Same(hinge, peachHinge.hingeAudio);
+            Assert.Same(light, peachProp.physAttributePreset);
+            Assert.Same(sound, peachProp.audioPreset);
         }
-        finally { UnityEngine.Object.Destroy(hinge); UnityEngine.Object.Destroy(weight); UnityEngine.Object.Destroy(sound); }
+        finally { UnityEngine.Object.Destroy(hinge); UnityEngine.Object.Destroy(weight); UnityEngine.Object.Destroy(light); UnityEngine.Object.Destroy(sound); }
     }
 }

@@ -1,3 +1,5 @@
+using System.Linq;
+using PatchAndTweakPack.Tests.Core;
 using UnityEngine;
 
 namespace PatchAndTweakPack.Tests.Levels;
@@ -17,7 +19,7 @@ internal static class LevelWorld
         return run;
     }
 
-    static Level Level(string name)
+    public static Level Level(string name)
     {
         var level = ScriptableObject.CreateInstance<Level>();
         level.name = name;
@@ -40,6 +42,39 @@ internal static class LevelWorld
         var body = new GameObject(name);
         body.AddComponent<Rigidbody>();
         return body.AddComponent<PhysGrabObject>();
+    }
+
+    /// <summary>
+    /// A level being generated for the trapped valuable rescue: a walkable floor, the local player in a corner
+    /// and a module with a 2 m wall centred on (0, 1, 0) to build in. Remove the navmesh after use.
+    /// </summary>
+    public static (ValuableDirector Director, LevelGenerator Generator, Transform Module) RescueLevel()
+    {
+        Run("Level - Rescue");
+        new GameObject("Game Director").AddComponent<GameDirector>();
+        var player = new GameObject("Player").AddComponent<PlayerAvatar>();
+        player.isLocal = true;
+        player.transform.position = new Vector3(-8f, 0f, -8f);
+        var generator = new GameObject("Level Generator").AddComponent<LevelGenerator>();
+        var director = new GameObject("Valuable Director").AddComponent<ValuableDirector>();
+        var module = new GameObject("Module").AddComponent<Module>().transform;
+        Box("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f), module);
+        Box("Wall", Vector3.up, Vector3.one * 2f, module);
+        UnityEngine.AI.NavMesh.AddWalkableArea(Vector3.zero, 40f, 40f);
+        return (director, generator, module);
+    }
+
+    /// <summary>Ends generation and runs frames until the rescue logs its summary, which it returns.</summary>
+    public static string Rescue(LevelGenerator generator, HostFixture host, int from)
+    {
+        generator.Generated = true;
+        for (int frame = 0; frame < 3000; frame++)
+        {
+            PlayerLoopStandIn.Step(1, 0.05f);
+            string summary = host.Since(from).FirstOrDefault(l => l.Contains("Trapped valuable rescue: tracked"));
+            if (summary != null) return summary;
+        }
+        return null;
     }
 
     public static ValuableVolume Volume(Transform module, Vector3 position)
