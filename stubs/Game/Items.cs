@@ -106,8 +106,6 @@ public partial class ItemBattery : MonoBehaviour
         if (smallDeductionTimer > 0f) smallDeductionTimer -= Time.deltaTime;
     }
 
-    // Not inlined into Update (as the game's runtime doesn't), so a Harmony patch on it takes effect there too.
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     void BatteryChargingVisuals() => batteryVisualLogic.BatteryBarsSet(batteryLifeInt);
 
     public void DrainContinuous(float _drainRate, float _deltaTime) => batteryLife = Mathf.Max(0f, batteryLife - _drainRate * _deltaTime);
@@ -280,8 +278,6 @@ public partial class PhysGrabCart : MonoBehaviour
         valueScreen.UpdateValue(total);
     }
 
-    // Not inlined into Start (as the game's runtime doesn't), so a Harmony patch on it takes effect there too.
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void RefreshLocalizations()
     {
         cartModeStrongText = Text(localizedCartModeStrong, "Strong");
