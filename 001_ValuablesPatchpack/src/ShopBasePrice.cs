@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
+using BepInEx;
+using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
 
@@ -11,8 +13,9 @@ namespace ValuablesPatchpack
     // The base price multipliers: each item's "Base price multiplier" (bound by ItemTuning) and
     // the shop-wide "All items percent". They scale the price the game works out inside GetValue,
     // before it is stored, so discounts, markups and the Shop price curve all start from the new
-    // price and price colors take it as the usual one. Host only. Prices are set when the shop is
-    // stocked, so a change shows in the next shop.
+    // price and price colors take it as the usual one. AdvanceMyShop's prefix stores its own price
+    // and skips that body, so while its module is on the prefix gets the same scale. Host only.
+    // Prices are set when the shop is stocked, so a change shows in the next shop.
     internal static class ShopBasePrice
     {
         private static readonly AccessTools.FieldRef<ItemAttributes, bool> ForSale
@@ -43,10 +46,29 @@ namespace ValuablesPatchpack
             // the store; PriceBaselineCapture then inserts its observer between the two and records
             // the scaled price.
             harmony.Patch(value, transpiler: new HarmonyMethod(typeof(ShopBasePrice), nameof(Transpile)) { priority = Priority.First });
+            bool native = _applied;
+            ApplyAdvance(harmony, log);
             if (log != null)
-                log(_applied
+                log(native
                     ? "Base price multipliers ready: the host's per-item and all-items price scales apply from the next shop."
                     : "Base price multipliers unavailable: the game's price layout has changed; prices stay as they are.");
+        }
+
+        private static void ApplyAdvance(Harmony harmony, Action<string> log)
+        {
+            // The AdvanceMyShop prefix is patched only when that module is enabled, as for the
+            // price baselines.
+            Chainloader.PluginInfos.TryGetValue("Dj_Haski.AdvanceMyShop", out PluginInfo shop);
+            if (shop?.Instance == null || !ModuleSettings.AdvanceMyShopEnabled) return;
+            MethodInfo prefix = shop.Instance.GetType().Assembly
+                .GetType("AdvanceMyShop.ItemAttributesPatch")?
+                .GetMethod("Prefix", BindingFlags.Static | BindingFlags.Public
+                    | BindingFlags.NonPublic, null, new[] { typeof(ItemAttributes) }, null);
+            _applied = false;
+            if (prefix != null)
+                harmony.Patch(prefix, transpiler: new HarmonyMethod(typeof(ShopBasePrice), nameof(TranspileAdvance)) { priority = Priority.First });
+            if (!_applied && log != null)
+                log("Base price multipliers do not reach AdvanceMyShop's prices: its pricing layout has changed.");
         }
 
         internal static IEnumerable<CodeInstruction> Transpile(IEnumerable<CodeInstruction> instructions)
@@ -71,6 +93,47 @@ namespace ValuablesPatchpack
             var item = new CodeInstruction(OpCodes.Ldarg_0);
             conversion.MoveLabelsTo(item);
             code.InsertRange(stores[0] - 1, new[] { item, new CodeInstruction(OpCodes.Call, scale) });
+            _applied = true;
+            return code;
+        }
+
+        internal static IEnumerable<CodeInstruction> TranspileAdvance(
+            IEnumerable<CodeInstruction> instructions, MethodBase __originalMethod)
+        {
+            List<CodeInstruction> code = instructions.ToList();
+            MethodInfo scale = AccessTools.Method(typeof(ShopBasePrice), nameof(Scale));
+            if (code.Any(i => i.Calls(scale))) return code;
+            // The layout PriceBaselineCapture checks: one individualApply read, the float local 2
+            // as the price after its rolls, and the single store of the price reading it after.
+            int[] reads = Enumerable.Range(0, code.Count).Where(
+                i => code[i].opcode == OpCodes.Ldsfld
+                    && code[i].operand is FieldInfo field
+                    && field.DeclaringType?.FullName == "AdvanceMyShop.PluginConfig"
+                    && field.Name == "individualApply").ToArray();
+            int[] stores = Enumerable.Range(2, Math.Max(0, code.Count - 2)).Where(
+                i => code[i].opcode == OpCodes.Stfld
+                    && code[i].operand is FieldInfo field
+                    && field.DeclaringType == typeof(ItemAttributes)
+                    && field.Name == "value").ToArray();
+            IList<LocalVariableInfo> locals = __originalMethod?.GetMethodBody()?.LocalVariables;
+            if (reads.Length != 1 || stores.Length != 1 || stores[0] <= reads[0]
+                || code[stores[0] - 1].opcode != OpCodes.Conv_I4
+                || code[stores[0] - 2].opcode != OpCodes.Ldloc_2
+                || locals == null || locals.Count <= 2 || locals[2].LocalType != typeof(float)
+                || code[reads[0]].blocks.Count != 0)
+                return code;
+            // Local 2 is scaled once before the read, so its own per-item multiplier works from
+            // the new price and PriceBaselineCapture, inserted after this, records it there as the
+            // usual price.
+            var load = new CodeInstruction(OpCodes.Ldloc_2);
+            code[reads[0]].MoveLabelsTo(load);
+            code.InsertRange(reads[0], new[]
+            {
+                load,
+                new CodeInstruction(OpCodes.Ldarg_0),
+                new CodeInstruction(OpCodes.Call, scale),
+                new CodeInstruction(OpCodes.Stloc_2)
+            });
             _applied = true;
             return code;
         }

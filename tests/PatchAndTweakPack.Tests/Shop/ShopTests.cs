@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using PatchAndTweakPack.Tests.Items;
 using Photon.Pun;
@@ -264,17 +265,26 @@ public class ShopTests(HostFixture host)
     public void BasePriceMultipliersScaleTheGamesPrice()
     {
         using var world = new ShopWorld();
-        world.Set(ShopWorld.Mod(AdvanceMyShop).GetType("AdvanceMyShop.PluginConfig", true), "enabled", false);
-        Item crate = world.Item("PTP Test Base Priced Crate", SemiFunc.itemType.tool, 10f);
+        Type advance = ShopWorld.Mod(AdvanceMyShop).GetType("AdvanceMyShop.PluginConfig", true);
+        world.Set(advance, "enabled", false);
+        Item crate = world.Item("PTP Test Base Priced Crate", SemiFunc.itemType.tool, 40f);
         world.Register(crate);
         world.Shop.GetAllItemsFromStatsManager();
-        world.Set(crate, " - Base price multiplier", 2f);
+        world.Set(crate, " - Base price multiplier", 2.5f);
         ItemAttributes sale = world.ForSale(crate, Vector3.zero);
         PlayerLoopStandIn.Step();
-        Assert.Equal(20, sale.value);
+        Assert.Equal(100, sale.value);
 
-        // With all items at 50%: 10; at a tenth of that the game's lowest price, 1, still holds.
-        world.Set("Shop price scale", "All items percent", 50);
+        // AdvanceMyShop pricing the item: scaled once as well, and its price baseline is the scaled one.
+        world.Set(advance, "enabled", true);
+        sale.GetValue();
+        var baseline = new object[] { sale, 0 };
+        Assert.True((bool)ShopWorld.Pack.GetType("ValuablesPatchpack.ShopPriceBaselines", true).GetMethod("TryGet", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, baseline));
+        Assert.Equal((100, 100), (sale.value, (int)baseline[1]));
+
+        // With all items at 10%: 10; at a tenth of that the game's lowest price, 1, still holds.
+        world.Set(advance, "enabled", false);
+        world.Set("Shop price scale", "All items percent", 10);
         sale.GetValue();
         Assert.Equal(10, sale.value);
         world.Set(crate, " - Base price multiplier", 0.1f);
