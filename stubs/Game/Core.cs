@@ -18,7 +18,7 @@ public partial class SemiFunc
     public enum itemSecretShopType { NotSecret, SecretSmall, SecretLarge }
     public enum Rarity { Common, Uncommon, Rare, UltraRare }
 
-    public static bool IsMultiplayer() => PhotonNetwork.InRoom;
+    public static bool IsMultiplayer() => PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode;
     public static bool IsMasterClient() => IsMultiplayer() && PhotonNetwork.IsMasterClient;
     public static bool IsNotMasterClient() => IsMultiplayer() && !PhotonNetwork.IsMasterClient;
     public static bool IsMasterClientOrSingleplayer() => !IsMultiplayer() || PhotonNetwork.IsMasterClient;

@@ -1,5 +1,7 @@
 // Stand-in for PUN's PhotonNetwork (not the real library): one local player (actor 1) who is the
-// master client of an offline room from the start. Nothing is sent over a network.
+// master client of an offline room from the start, as in a single-player game. A scenario that
+// needs a multiplayer game switches OfflineMode off and creates an online room. Nothing is sent
+// over a network.
 using System;
 using System.Linq;
 using Photon.Realtime;
@@ -13,6 +15,13 @@ namespace Photon.Pun
         public static LoadBalancingClient NetworkingClient { get; } = new LoadBalancingClient();
 
         public static bool InRoom => CurrentRoom != null;
+        // Switching it leaves the current room; the next room created is offline or online by it.
+        public static bool OfflineMode
+        {
+            get => _offline;
+            set { if (value != _offline) LeaveRoom(); _offline = value; }
+        }
+        private static bool _offline = true;
         public static Player MasterClient => CurrentRoom?.MasterClient;
         public static bool IsMasterClient => InRoom && MasterClient == LocalPlayer;
         public static Player[] PlayerList => CurrentRoom?.PlayerList ?? Array.Empty<Player>();

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using BepInEx.Logging;
 using PatchAndTweakPack.Host;
+using Photon.Pun;
 using Xunit;
 
 namespace PatchAndTweakPack.Tests;
@@ -27,6 +28,26 @@ public sealed class HostFixture : ILogListener
     public string[] Lines { get { lock (_lines) return _lines.ToArray(); } }
 
     public static string NewGame() => Directory.CreateTempSubdirectory("ptp-game-").FullName;
+
+    /// <summary>
+    /// A multiplayer game until disposed: an online room with the local player as its master client. The host
+    /// otherwise plays a single-player game, in an offline room, which this then opens again.
+    /// </summary>
+    public static IDisposable Multiplayer()
+    {
+        PhotonNetwork.OfflineMode = false;
+        PhotonNetwork.CreateRoom("online room");
+        return new Online();
+    }
+
+    private sealed class Online : IDisposable
+    {
+        public void Dispose()
+        {
+            PhotonNetwork.OfflineMode = true;
+            PhotonNetwork.CreateRoom("offline room");
+        }
+    }
 
     public void LogEvent(object sender, LogEventArgs eventArgs) { lock (_lines) _lines.Add(eventArgs.ToString()); }
 

@@ -259,6 +259,7 @@ public class CoreTests(HostFixture host)
     [Fact]
     public void CosmeticTokensUnlockAtOnceAndOwnedSetsPayEachPlayerOnce()
     {
+        using var online = HostFixture.Multiplayer();
         var run = new GameObject("Run").AddComponent<RunManager>();
         run.levelShop = run.levelCurrent = ScriptableObject.CreateInstance<Level>();
         var stats = new GameObject("Stats").AddComponent<StatsManager>();

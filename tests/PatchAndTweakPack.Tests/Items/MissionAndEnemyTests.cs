@@ -38,6 +38,7 @@ public class MissionAndEnemyTests(HostFixture host)
     [Fact]
     public void HostConsumesAHeldMissionPowerCrystalToRechargeTheTruck()
     {
+        using var online = HostFixture.Multiplayer();
         using var world = new ItemWorld();
         world.Set("Mission items", "Use Power Crystals to recharge truck", true);
         LevelGenerator level = ItemWorld.Level();

@@ -170,17 +170,13 @@ public class ModRepairTests(HostFixture host)
     [Fact]
     public void HeartOfGoldSendsNothingThroughAnUnregisteredView()
     {
+        using var online = HostFixture.Multiplayer();
         using var scene = new Scene();
-        PhotonNetwork.CreateRoom("Heart of Gold");
-        try
-        {
-            var manager = new GameObject("Golden Heart");
-            PhotonView view = manager.AddComponent<PhotonView>();
-            Component heart = manager.AddComponent(Mod.Type("SolarAaron.SLRUpgradePack", "SLRUpgradePack.UpgradeManagers.GoldenHeart"));
-            Mod.Call(heart, "CreateOnlyMe");
-            Assert.Empty(view.RpcCalls);
-        }
-        finally { PhotonNetwork.LeaveRoom(); }
+        var manager = new GameObject("Golden Heart");
+        PhotonView view = manager.AddComponent<PhotonView>();
+        Component heart = manager.AddComponent(Mod.Type("SolarAaron.SLRUpgradePack", "SLRUpgradePack.UpgradeManagers.GoldenHeart"));
+        Mod.Call(heart, "CreateOnlyMe");
+        Assert.Empty(view.RpcCalls);
     }
 
     [Fact]

@@ -89,6 +89,7 @@ public class ShopTests(HostFixture host)
     [Fact]
     public void ShopExpansionClientsBuildTheHostsShelves()
     {
+        using var online = HostFixture.Multiplayer();
         using var world = new ShopWorld();
         world.Room("Module - Shop - N - Corner Stands (Clone)", 12f);
         world.Level.Generated = true;
