@@ -35,13 +35,15 @@ public static class GameHost
     {
         Lay(game);
         Paths.SetGameRoot(game, Managed(game));
+        // The player's log, which the engine writes beside the game here.
+        Application.consoleLogPath = Path.Combine(Paths.GameRootPath, "Player.log");
         AssemblyPatcher.Run();
         Chainloader.Start();
     }
 
     public static int Main(string[] args)
     {
-        string game = args.FirstOrDefault(a => !a.StartsWith("--")) ?? Path.Combine(Path.GetTempPath(), "patchandtweakpack-" + Guid.NewGuid().ToString("N")[..8]);
+        string game = args.Length > 0 && !args[0].StartsWith("--") ? args[0] : Path.Combine(Path.GetTempPath(), "patchandtweakpack-" + Guid.NewGuid().ToString("N")[..8]);
         int frames = args.SkipWhile(a => a != "--frames").Skip(1).Select(int.Parse).FirstOrDefault(10);
         BepInEx.Logging.Logger.Listeners.Add(new ConsoleLogListener());
         Console.WriteLine("Game folder: " + Path.GetFullPath(game));

@@ -26,6 +26,7 @@ namespace BepInEx.Bootstrap
             AppDomain.CurrentDomain.AssemblyResolve -= AssemblyPatcher.Resolve;
             AppDomain.CurrentDomain.AssemblyResolve += AssemblyPatcher.Resolve;
             Logger.Sources.Add(new UnityLogSource());
+            Logger.Listeners.Add(new DiskLogListener("LogOutput.log"));
             var found = new Dictionary<string, (string File, string TypeName, BepInPlugin Meta, BepInDependency[] Deps)>();
             foreach (string file in Directory.EnumerateFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
             {

@@ -1,6 +1,7 @@
 // Stand-in for BepInEx's logging (not the real loader): sources raise events that every listener receives.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
 
 namespace BepInEx.Logging
@@ -112,5 +113,17 @@ namespace BepInEx.Logging
     {
         public void LogEvent(object sender, LogEventArgs eventArgs) => Console.WriteLine(eventArgs.ToString());
         public void Dispose() { }
+    }
+
+    /// <summary>Writes every event to a file in the BepInEx folder, a line each as soon as it is logged, as BepInEx's LogOutput.log.</summary>
+    public class DiskLogListener : ILogListener
+    {
+        private readonly StreamWriter _writer;
+
+        public DiskLogListener(string localPath) =>
+            _writer = new StreamWriter(new FileStream(Path.Combine(Paths.BepInExRootPath, localPath), FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete)) { AutoFlush = true };
+
+        public void LogEvent(object sender, LogEventArgs eventArgs) { lock (_writer) _writer.WriteLine(eventArgs.ToString()); }
+        public void Dispose() { lock (_writer) _writer.Dispose(); }
     }
 }

@@ -1,7 +1,9 @@
-// Stand-in for Unity's Debug, logging and Application (not the real engine): Debug calls go through the internal
-// DebugLogHandler (patched by name) to Application.logMessageReceived, as in Unity.
+// Stand-in for Unity's Debug, logging and Application (not the real engine): Debug calls go through
+// Debug.unityLogger's handler, at first the internal DebugLogHandler (patched by name), to Application.logMessageReceived, as in Unity, and into the player's log file at
+// Application.consoleLogPath (set by the host).
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.CompilerServices;
 
 namespace UnityEngine
@@ -15,6 +17,11 @@ namespace UnityEngine
     {
         void LogFormat(LogType logType, Object context, string format, params object[] args);
         void LogException(Exception exception, Object context);
+    }
+
+    public interface ILogger
+    {
+        ILogHandler logHandler { get; set; }
     }
 
     /// <summary>The engine's log handler; its two methods are the managed entry points of every Debug call.</summary>
@@ -31,7 +38,9 @@ namespace UnityEngine
 
     public static class Debug
     {
-        static readonly ILogHandler Handler = new DebugLogHandler();
+        public static ILogger unityLogger { get; } = new UnityLogger();
+        static ILogHandler Handler => unityLogger.logHandler;
+        sealed class UnityLogger : ILogger { public ILogHandler logHandler { get; set; } = new DebugLogHandler(); }
         public static bool isDebugBuild => false;
         static string Text(object message) => message?.ToString() ?? "Null";
 
@@ -61,7 +70,23 @@ namespace UnityEngine
         public static StackTraceLogType GetStackTraceLogType(LogType logType) => StackTypes[(int)logType];
         public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) => StackTypes[(int)logType] = stackTraceType;
         public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.BelowNormal;
-        public static string consoleLogPath { get; set; } = "";
+        // Setting it starts the player's log afresh there, as the player does at start; "" writes none.
+        public static string consoleLogPath
+        {
+            get => _logPath;
+            set
+            {
+                lock (StackTypes)
+                {
+                    _log?.Dispose();
+                    _logPath = value ?? "";
+                    _log = _logPath.Length == 0 ? null
+                        : new StreamWriter(new FileStream(_logPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete)) { AutoFlush = true };
+                }
+            }
+        }
+        static string _logPath = "";
+        static StreamWriter _log;
         public static bool runInBackground { get; set; }
         public static bool isPlaying => true;
         public static bool isEditor => false;
@@ -85,6 +110,11 @@ namespace UnityEngine
         {
             if (stackTrace == null)
                 stackTrace = GetStackTraceLogType(type) == StackTraceLogType.None ? "" : new StackTrace(skipFrames, false).ToString();
+            lock (StackTypes)
+            {
+                _log?.WriteLine(message);
+                if (stackTrace.Length > 0) _log?.WriteLine(stackTrace);
+            }
             logMessageReceivedThreaded?.Invoke(message, stackTrace, type);
             logMessageReceived?.Invoke(message, stackTrace, type);
         }

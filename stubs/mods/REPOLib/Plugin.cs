@@ -1,6 +1,7 @@
 // Stand-in for the REPOLib library mod (not the real library): its plug-in, logger and the current valuable API.
 // Registration returns the game's PrefabRef and takes the level presets to add the valuable to; spawning takes a
-// PrefabRef; the lookup by name is deprecated and only logs an error with a stack trace.
+// PrefabRef; the lookup by name is deprecated and only logs an error with a stack trace. A valuable whose name is
+// already registered is skipped with an error.
 using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Logging;
@@ -41,6 +42,11 @@ namespace REPOLib.Modules
         {
             presets ??= new List<string> { "Valuables - Generic" };
             var prefab = new PrefabRef { ResourcePath = "Valuables/" + valuable.name, Prefab = valuable.gameObject };
+            if (Registered.Exists(other => other.ResourcePath == prefab.ResourcePath))
+            {
+                Logger.LogError("Failed to register valuable \"" + valuable.name + "\". A valuable prefab is already registered with the same name.");
+                return null;
+            }
             Registered.Add(prefab);
             Logger.LogInfo("Registered valuable " + valuable.name + " for " + (presets.Count == 0 ? "no level preset" : string.Join(", ", presets)));
             return prefab;

@@ -191,7 +191,11 @@ public class CoreTests(HostFixture host)
         BepInEx.Logging.Logger.CreateLogSource("Stall test").LogInfo(marker);
 
         Assert.True(SpinWait.SpinUntil(() => File.Exists(report) && File.ReadAllText(report).Contains(marker), 25000));
-        Assert.Contains("seconds without a frame", File.ReadAllText(report));
+        // The marker finished logging: LogOutput.log ends with it, and Unity's log is there to read too.
+        string text = File.ReadAllText(report);
+        Assert.Contains("seconds without a frame", text);
+        Assert.Contains("The newest line finished logging, so the game stopped in game or mod code after it", text);
+        Assert.DoesNotContain("Unavailable", text);
         PlayerLoopStandIn.Step();
         Assert.True(SpinWait.SpinUntil(() => host.Since(from).Any(l => l.Contains("Stall record: The game carried on after about")), 3000));
     }

@@ -203,13 +203,11 @@ public class ModRepairTests(HostFixture host)
     [Fact]
     public void SuppressedLogsStillShowOtherCodesExceptions()
     {
-        object unity = Activator.CreateInstance(typeof(Debug).Assembly.GetType("UnityEngine.DebugLogHandler", true), true);
-        object handler = Activator.CreateInstance(Mod.Type("Sangrento.SillyValuables", "SuprimirLogsUnity+CustomLogHandler"), unity);
-        Exception thrown;
+        // SillyValuables' suppressor handles Unity's log since it started.
+        Assert.Same(Mod.Type("Sangrento.SillyValuables", "SuprimirLogsUnity+CustomLogHandler"), Debug.unityLogger.logHandler.GetType());
         try { throw new InvalidOperationException("ptp-unrelated-failure"); }
-        catch (Exception e) { thrown = e; }
+        catch (Exception e) { Debug.LogException(e); }
 
-        Mod.Call(handler, "LogException", thrown, null);
         Assert.Contains(host.Lines, l => l.Contains("ptp-unrelated-failure"));
     }
 }

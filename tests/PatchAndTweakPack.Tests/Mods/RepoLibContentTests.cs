@@ -59,8 +59,15 @@ public class RepoLibContentTests(HostFixture host)
     [Fact]
     public void DuplicateValuableNameIsAWarning()
     {
+        using var scene = new Scene();
         string message = "Failed to register valuable \"Ptp Vase\". A valuable prefab is already registered with the same name.";
-        Mod.Call(RepoLib("REPOLib.Logger"), "LogError", message, false);
+        // A second valuable under a name already registered.
+        for (int i = 0; i < 2; i++)
+        {
+            var vase = new GameObject("Ptp Vase");
+            vase.AddComponent<ValuableObject>();
+            RepoLib("REPOLib.Modules.Valuables").GetMethod("RegisterValuable", new[] { typeof(GameObject) }).Invoke(null, new object[] { vase });
+        }
         Assert.Contains(host.Lines, l => l.Contains("Warning") && l.Contains(message + " Existing prefab retained"));
         Assert.DoesNotContain(host.Lines, l => l.Contains("Error") && l.Contains("Ptp Vase"));
     }
