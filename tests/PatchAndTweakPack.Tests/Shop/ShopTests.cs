@@ -282,6 +282,12 @@ public class ShopTests(HostFixture host)
         var baseline = new object[] { sale, 0 };
         Assert.True((bool)ShopWorld.Pack.GetType("ValuablesPatchpack.ShopPriceBaselines", true).GetMethod("TryGet", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, baseline));
         Assert.Equal((100, 100), (sale.value, (int)baseline[1]));
+        // The Shop price curve standing AdvanceMyShop down: the game's price is scaled, still once.
+        world.Set("Shop price curve", "Enabled", true);
+        world.Set("Shop price curve", "Items rolled percent", 0);
+        sale.GetValue();
+        Assert.Equal(100, sale.value);
+        world.Set("Shop price curve", "Enabled", false);
 
         // With all items at 10%: 10; at a tenth of that the game's lowest price, 1, still holds.
         world.Set(advance, "enabled", false);
