@@ -1,6 +1,7 @@
 // Stand-in for Unity's Debug, logging and Application (not the real engine): Debug calls go through
-// Debug.unityLogger's handler, at first the internal DebugLogHandler (patched by name), to Application.logMessageReceived, as in Unity, and into the player's log file at
-// Application.consoleLogPath (set by the host).
+// Debug.unityLogger's handler, at first the internal DebugLogHandler (patched by name), to
+// Application.logMessageReceived, as in Unity, and into the player's log file at Application.consoleLogPath (set by
+// the host).
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -76,7 +77,7 @@ namespace UnityEngine
             get => _logPath;
             set
             {
-                lock (StackTypes)
+                lock (LogGate)
                 {
                     _log?.Dispose();
                     _logPath = value ?? "";
@@ -85,6 +86,7 @@ namespace UnityEngine
                 }
             }
         }
+        static readonly object LogGate = new object();
         static string _logPath = "";
         static StreamWriter _log;
         public static bool runInBackground { get; set; }
@@ -110,7 +112,7 @@ namespace UnityEngine
         {
             if (stackTrace == null)
                 stackTrace = GetStackTraceLogType(type) == StackTraceLogType.None ? "" : new StackTrace(skipFrames, false).ToString();
-            lock (StackTypes)
+            lock (LogGate)
             {
                 _log?.WriteLine(message);
                 if (stackTrace.Length > 0) _log?.WriteLine(stackTrace);
