@@ -226,7 +226,7 @@ public sealed class ObservationRepairPlugin : BaseUnityPlugin
         }
         catch (Exception ex)
         {
-            Logger.LogWarning("Shop item controls unavailable: " + ex.Message);
+            Logger.LogWarning("Shop item controls unavailable: " + ex.GetBaseException().Message);
         }
         try
         {

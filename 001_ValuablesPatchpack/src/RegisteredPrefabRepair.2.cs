@@ -149,7 +149,7 @@ internal static class RegisteredPrefabRepair {
         // SDK content types without both properties are skipped silently.
         if (properties[0] == null || properties[1] == null) return;
         var bundle = properties[0].GetValue(__instance) as AssetBundle;
-        if (bundle is null || !Owners.TryGetValue(bundle, out var guid)) return;
+        if (OwnerFor(bundle) is not string guid) return;
         var prefab = properties[1].GetValue(__instance) as Component;
         if (prefab is null) return;
         ItemLightRepair.Audit(prefab.gameObject, guid);

@@ -213,9 +213,9 @@ internal static class RegisteredPrefabRepair
 		{
 			WeaponHoldTweak.Mark( prefab.gameObject, packageOwner );
 		}
-		if ( !Owners.TryGetValue( bundle, out string owner ) )
+		if ( OwnerFor( bundle ) is not string owner )
 		{
-			return; // no module source has claimed this item bundle
+			return; // no enabled module source has claimed this item bundle
 		}
 		MeleeShellRepair.Audit( prefab.gameObject, owner, _log );
 		ItemLightRepair.Audit( prefab.gameObject, owner );

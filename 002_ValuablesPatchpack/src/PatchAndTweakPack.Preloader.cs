@@ -148,7 +148,7 @@ public static class SillyApiCompatPatcher {
                     };
                     w.Mods.Add(modName);
                 }
-            } catch { }
+            } catch (Exception ex) { Log.LogWarning("Couldn't scan " + dll + " for outdated calls, skipped. " + ex.Message); }
         }
         return result;
     }
@@ -232,6 +232,8 @@ public static class SillyApiCompatPatcher {
             // correctly.
             case ulong l: il.Emit(OpCodes.Ldc_I8, (long)l); return;
             case string s: il.Emit(OpCodes.Ldstr, s); return;
+            // The cast keeps the same 32 bits, so uint values above int.MaxValue load correctly.
+            case uint u: il.Emit(OpCodes.Ldc_I4, unchecked((int)u)); return;
             // Remaining small integer types and char all fit in an int32 and are loaded as Ldc_I4.
             default: il.Emit(OpCodes.Ldc_I4, Convert.ToInt32(p.Constant)); return;
         }

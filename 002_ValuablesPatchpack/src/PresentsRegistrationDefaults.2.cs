@@ -7,7 +7,7 @@ using Mono.Cecil.Cil;
 namespace ValuablesPatchpack;
 
 /// <summary>
-/// Redirects a one-argument RegisterValuable wrapper to the two-argument GameObject overload,
+/// Redirects a one-argument RegisterValuable wrapper to the two-argument overload of its type,
 /// passing a list holding only the default "Valuables - Generic" tag. Returns 1 when rewritten, 0
 /// when any shape check fails.
 /// </summary>
@@ -42,7 +42,7 @@ internal static class PresentsRegistrationDefaults {
         il.Emit(OpCodes.Dup);
         il.Emit(OpCodes.Ldstr, "Valuables - Generic");
         il.Emit(OpCodes.Callvirt, add);
-        il.Emit(OpCodes.Call, mod.ImportReference(overload));
+        il.Emit(OpCodes.Call, mod.ImportReference(call.Parameters[0].ParameterType.FullName == "ValuableObject" ? fallback : overload));
         il.Emit(OpCodes.Pop);
         il.Emit(OpCodes.Ret);
         return 1;

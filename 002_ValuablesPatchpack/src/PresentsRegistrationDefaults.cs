@@ -79,7 +79,10 @@ internal static class PresentsRegistrationDefaults
         il.Emit(OpCodes.Dup);
         il.Emit(OpCodes.Ldstr, "Valuables - Generic");
         il.Emit(OpCodes.Callvirt, listAdd);
-        il.Emit(OpCodes.Call, mod.ImportReference(target));
+        // The shim's argument goes to the overload that takes its type, so a ValuableObject shim
+        // calls the ValuableObject overload.
+        il.Emit(OpCodes.Call, mod.ImportReference(
+            sdk.Parameters[0].ParameterType.FullName == "ValuableObject" ? fallback : target));
         // Discard the returned PrefabRef, as the original body did.
         il.Emit(OpCodes.Pop);
         il.Emit(OpCodes.Ret);

@@ -23,6 +23,25 @@ public class PresentsTests(HostFixture host)
         Assert.Contains(host.Lines, l => l.Contains("Registered valuable Gift Box for Valuables - Generic"));
 
         Has(Calls(Disabled(host), "REPOPresents.dll"), "Plugin::Register: call System.Void REPOLib.Modules.Valuables::RegisterValuable(UnityEngine.GameObject)");
+
+        // A shim that forwards a ValuableObject registers through the ValuableObject overload.
+        string game = Copy(host);
+        string dll = Directory.GetFiles(Path.Combine(game, "BepInEx", "plugins"), "REPOPresents.dll", SearchOption.AllDirectories).Single();
+        using (var module = ModuleDefinition.ReadModule(new MemoryStream(File.ReadAllBytes(dll))))
+        {
+            var shim = module.GetType("ModlistPatchpackCompat.REPOPresentsValuableApi").Methods.Single();
+            var call = (MethodReference)shim.Body.Instructions.Single(i => i.OpCode == OpCodes.Call).Operand;
+            var sdk = new MethodReference(call.Name, call.ReturnType, call.DeclaringType);
+            sdk.Parameters.Add(new ParameterDefinition(shim.Parameters[0].ParameterType = module.GetTypeReferences().Single(t => t.FullName == "ValuableObject")));
+            shim.Body = new MethodBody(shim);
+            foreach (var op in new[] { OpCodes.Ldarg_0, OpCodes.Call, OpCodes.Pop, OpCodes.Ret })
+                shim.Body.Instructions.Add(op == OpCodes.Call ? Instruction.Create(op, sdk) : Instruction.Create(op));
+            module.Write(dll);
+        }
+        HostProcess.Run(game, "--frames", "1");
+        using (var module = ModuleDefinition.ReadModule(new MemoryStream(File.ReadAllBytes(dll))))
+            Assert.Contains(module.GetType("ModlistPatchpackCompat.REPOPresentsValuableApi").Methods.Single().Body.Instructions, i => i.OpCode == OpCodes.Call
+                && ((MethodReference)i.Operand).FullName == "PrefabRef REPOLib.Modules.Valuables::RegisterValuable(ValuableObject,System.Collections.Generic.List`1<System.String>)");
     }
 
     [Fact]
