@@ -196,7 +196,8 @@ public static class SillyApiCompatPatcher {
         if (target.HasThis) il.Emit(OpCodes.Ldarg_0);
         for (int i = 0; i < n; i++) il.Emit(OpCodes.Ldarg, shim.Parameters[i]);
         foreach (ParameterDefinition p in target.Parameters.Skip(n)) EmitDefault(il, p);
-        il.Emit(OpCodes.Call, target);
+        // A virtual target is called virtually, as the outdated call was, so overrides still run.
+        il.Emit(target.IsVirtual ? OpCodes.Callvirt : OpCodes.Call, target);
         il.Emit(OpCodes.Ret);
         return shim;
     }
@@ -214,11 +215,12 @@ public static class SillyApiCompatPatcher {
 
     static bool CanEmitDefault(ParameterDefinition p) {
         // Only constants that can be loaded with a single IL instruction qualify; by-ref
-        // parameters and null defaults for value types are rejected.
+        // parameters, null defaults for value types and non-null defaults of nullable (generic)
+        // parameter types are rejected.
         if (!p.HasConstant || p.ParameterType.IsByReference) return false;
         object c = p.Constant;
         if (c == null) return p.ParameterType.IsValueType is false;
-        return c is bool or int or uint or short or ushort or byte or sbyte or char or long or ulong or float or double or string;
+        return !p.ParameterType.IsGenericInstance && c is bool or int or uint or short or ushort or byte or sbyte or char or long or ulong or float or double or string;
     }
 
     static void EmitDefault(ILProcessor il, ParameterDefinition p) {
