@@ -31,11 +31,16 @@ public class PresentsTests(HostFixture host)
         {
             var shim = module.GetType("ModlistPatchpackCompat.REPOPresentsValuableApi").Methods.Single();
             var call = (MethodReference)shim.Body.Instructions.Single(i => i.OpCode == OpCodes.Call).Operand;
+            var valuable = module.GetTypeReferences().Single(t => t.FullName == "ValuableObject");
             var sdk = new MethodReference(call.Name, call.ReturnType, call.DeclaringType);
-            sdk.Parameters.Add(new ParameterDefinition(shim.Parameters[0].ParameterType = module.GetTypeReferences().Single(t => t.FullName == "ValuableObject")));
+            sdk.Parameters.Add(new ParameterDefinition(valuable));
+            shim.Parameters[0].ParameterType = valuable;
             shim.Body = new MethodBody(shim);
-            foreach (var op in new[] { OpCodes.Ldarg_0, OpCodes.Call, OpCodes.Pop, OpCodes.Ret })
-                shim.Body.Instructions.Add(op == OpCodes.Call ? Instruction.Create(op, sdk) : Instruction.Create(op));
+            var il = shim.Body.GetILProcessor();
+            il.Emit(OpCodes.Ldarg_0);
+            il.Emit(OpCodes.Call, sdk);
+            il.Emit(OpCodes.Pop);
+            il.Emit(OpCodes.Ret);
             module.Write(dll);
         }
         HostProcess.Run(game, "--frames", "1");
