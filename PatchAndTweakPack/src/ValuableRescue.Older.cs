@@ -91,7 +91,7 @@ namespace ValuablesPatchpack
         private void Record(ValuableDirector director, ValuableVolume volume, ValuableObject item)
         {
             Context context = ContextFor(director);
-            if (context == null || context.Items.Count >= 512 || !OrdinaryVolume(volume) || !context.Seen.Add(item.GetInstanceID())) return;
+            if (context == null || context.Items.Count >= ValuableRescuePolicy.MaxTracked || !OrdinaryVolume(volume) || !context.Seen.Add(item.GetInstanceID())) return;
             context.Items.Add(new Spawn
             {
                 Item = item,
@@ -109,7 +109,7 @@ namespace ValuablesPatchpack
             try
             {
                 Context context = _instance.ContextFor(ValuableDirector.instance);
-                if (context == null || context.Items.Count >= 512 || !context.Seen.Add(item.GetInstanceID())) return;
+                if (context == null || context.Items.Count >= ValuableRescuePolicy.MaxTracked || !context.Seen.Add(item.GetInstanceID())) return;
                 context.Items.Add(new Spawn
                 {
                     ShopItem = item,
@@ -129,7 +129,7 @@ namespace ValuablesPatchpack
         private bool Alive(Context context) => !_failed && _enabled.Value && Authority() && ReferenceEquals(_active, context) &&
             context.Director != null && ReferenceEquals(context.Director, ValuableDirector.instance) && context.Generator != null && ReferenceEquals(context.Generator, LevelGenerator.Instance) &&
             context.Room == (PhotonNetwork.InRoom ? PhotonNetwork.CurrentRoom : null) && context.Host == (PhotonNetwork.InRoom ? PhotonNetwork.MasterClient?.ActorNumber ?? 0 : 0) &&
-            Time.unscaledTime <= context.Deadline && context.Queries < 8192;
+            Time.unscaledTime <= context.Deadline && context.Queries < ValuableRescuePolicy.MaxQueries;
 
         private bool Shapes(Spawn spawn)
         {
@@ -148,7 +148,7 @@ namespace ValuablesPatchpack
                 if (collider.attachedRigidbody != spawn.Body.rb) return false;
                 if (!(collider is BoxCollider || collider is SphereCollider || collider is CapsuleCollider || (collider is MeshCollider convex && convex.convex))) return false;
                 shapes.Add(collider);
-                if (shapes.Count > 6) return false;
+                if (shapes.Count > ValuableRescuePolicy.MaxShapes) return false;
                 if (first) { spawn.Bounds = collider.bounds; first = false; }
                 else spawn.Bounds.Encapsulate(collider.bounds);
             }
@@ -176,7 +176,7 @@ namespace ValuablesPatchpack
             }
             context.Queries++;
             context.FrameQueries++;
-            return context.FrameQueries >= 16 || Stopwatch.GetTimestamp() - context.FrameStarted >= Stopwatch.Frequency / 1000L;
+            return context.FrameQueries >= ValuableRescuePolicy.QueriesPerFrame || Stopwatch.GetTimestamp() - context.FrameStarted >= Stopwatch.Frequency / 1000L;
         }
 
         private IEnumerator Run(Context context)
@@ -189,9 +189,9 @@ namespace ValuablesPatchpack
                 yield return wait;
             }
             if (!Alive(context)) yield break;
-            yield return new WaitForSecondsRealtime(3f);
+            yield return new WaitForSecondsRealtime(ValuableRescuePolicy.SettleSeconds);
             if (!Alive(context)) yield break;
-            context.Deadline = Time.unscaledTime + 30f;
+            context.Deadline = Time.unscaledTime + ValuableRescuePolicy.PassSeconds;
             if (context.Items.Count == 0) yield break;
             PlayerAvatar avatar = SemiFunc.PlayerAvatarLocal();
             if (avatar == null) yield break;
@@ -206,7 +206,7 @@ namespace ValuablesPatchpack
             int volumeCount = 0;
             foreach (ValuableVolume volume in UnityEngine.Object.FindObjectsByType<ValuableVolume>(FindObjectsSortMode.None))
             {
-                if (++volumeCount > 2048) break;
+                if (++volumeCount > ValuableRescuePolicy.MaxVolumes) break;
                 if (OrdinaryVolume(volume)) context.Volumes.Add(volume);
                 if ((volumeCount % 32) == 0) yield return null;
                 if (!Alive(context)) yield break;
@@ -237,7 +237,7 @@ namespace ValuablesPatchpack
                 context.Volumes[i] = context.Volumes[other];
                 context.Volumes[other] = item;
             }
-            for (int index = 0; index < context.Items.Count && Alive(context) && context.Pending.Count < 24; index++)
+            for (int index = 0; index < context.Items.Count && Alive(context) && context.Pending.Count < ValuableRescuePolicy.MaxSuspects; index++)
             {
                 Spawn spawn = context.Items[index];
                 if (Eligible(context, spawn) && Shapes(spawn))
@@ -257,7 +257,7 @@ namespace ValuablesPatchpack
             foreach (Spawn spawn in context.Pending)
             {
                 if (!Alive(context) || context.Moved >= context.Limit) break;
-                while (Alive(context) && Time.unscaledTime - spawn.FirstAt < 0.75f) yield return wait;
+                while (Alive(context) && Time.unscaledTime - spawn.FirstAt < ValuableRescuePolicy.ConfirmSeconds) yield return wait;
                 if (!Eligible(context, spawn) || (spawn.Body.transform.position - spawn.ConfirmPosition).sqrMagnitude > 0.0025f || !Shapes(spawn)) continue;
                 Evidence confirmed = new Evidence();
                 yield return Inspect(context, spawn, confirmed);
@@ -268,7 +268,7 @@ namespace ValuablesPatchpack
                 {
                     if (!Alive(context) || !Eligible(context, spawn) || Time.unscaledTime - confirmedAt > 3f) break;
                     if (!OrdinaryVolume(volume) || volume.VolumeType != spawn.Origin.VolumeType || ReferenceEquals(volume, spawn.Origin)) continue;
-                    if (checks++ >= 24) break;
+                    if (checks++ >= ValuableRescuePolicy.MaxAttempts) break;
                     var destination = new Destination { Position = volume.transform.position, Rotation = volume.transform.rotation };
                     yield return CheckDestination(context, spawn, destination);
                     if (!destination.Safe || !Alive(context) || !Eligible(context, spawn)) continue;
@@ -427,7 +427,7 @@ namespace ValuablesPatchpack
             int queries = 0;
             bool Take()
             {
-                if (++queries > 16 || !Alive(context)) return false;
+                if (++queries > ValuableRescuePolicy.MaxAtomicQueries || !Alive(context)) return false;
                 Charge(context);
                 return Alive(context);
             }
@@ -554,7 +554,7 @@ namespace ValuablesPatchpack
             internal readonly List<Spawn> Items = new List<Spawn>(), Pending = new List<Spawn>();
             internal readonly List<ValuableVolume> Volumes = new List<ValuableVolume>();
             internal readonly HashSet<int> Seen = new HashSet<int>();
-            internal readonly Collider[] Overlaps = new Collider[96];
+            internal readonly Collider[] Overlaps = new Collider[ValuableRescuePolicy.MaxNearby];
             internal readonly NavMeshPath Path = new NavMeshPath();
             internal readonly System.Random Random = new System.Random();
         }

@@ -52,7 +52,7 @@ namespace ValuablesPatchpack {
 			/// of the last. A count equal to the length means the results may be truncated, and
 			/// every caller treats that as unusable.
 			/// </summary>
-			internal readonly Collider[] Overlaps = new Collider[96];
+			internal readonly Collider[] Overlaps = new Collider[ValuableRescuePolicy.MaxNearby];
 			internal readonly List<LiftPair> LiftPairs = new List<LiftPair>();
 			/// <summary>
 			/// Sized for the largest pair list ProbeLifts can build: at most 6 shapes times at most
@@ -73,8 +73,8 @@ namespace ValuablesPatchpack {
 			_log = log;
 			_enabled = ModuleSettings.File.Bind("Trapped valuable rescue", "Enabled", false,
 				"Host only. Relocate untouched generated valuables that are wedged in a wall or floor to clear reachable spawn spots. Keeps the same item and exact value. Runs one bounded pass after a level generates; takes effect on the next level. Clients' local choices are ignored.");
-			_attempts = ModuleSettings.File.Bind("Trapped valuable rescue", "Attempts per item", 24,
-				new ConfigDescription("Host only. Maximum destination spots to try for each trapped item. Every eligible item is considered. The host spreads checks across frames.", new AcceptableValueRange<int>(1, 48)));
+			_attempts = ModuleSettings.File.Bind("Trapped valuable rescue", "Attempts per item", ValuableRescuePolicy.DefaultAttempts,
+				new ConfigDescription("Host only. Maximum destination spots to try for each trapped item. Every eligible item is considered. The host spreads checks across frames.", new AcceptableValueRange<int>(1, ValuableRescuePolicy.MaxAttempts)));
 			_shopItems = ModuleSettings.File.Bind("Trapped valuable rescue", "Include mission shop items", true,
 				"Also check initially generated mission shop items, including supported weapons and Power Crystals from item-spawner mods. Requires rescue Enabled. Uses the same conservative geometry checks and an authored nearby spawn-volume category. Never moves carried-in truck equipment, used/held/equipped items or later drops. Host only; next level.");
 			MethodInfo method = AccessTools.DeclaredMethod(typeof(ValuableDirector), "SpawnValuable", new[] { typeof(PrefabRef), typeof(ValuableVolume) });
@@ -190,7 +190,7 @@ namespace ValuablesPatchpack {
 					!(collider is BoxCollider || collider is SphereCollider || collider is CapsuleCollider || collider is MeshCollider mesh && mesh.convex)) return false;
 				// More than 6 shapes is rejected, which also keeps the lift pair list within its
 				// buffer.
-				shapes.Add(collider); if (shapes.Count > 6) return false;
+				shapes.Add(collider); if (shapes.Count > ValuableRescuePolicy.MaxShapes) return false;
 				if (first) { spawn.Bounds = collider.bounds; first = false; } else spawn.Bounds.Encapsulate(collider.bounds);
 			}
 			spawn.Shapes = shapes.ToArray(); return shapes.Count > 0 && ValidBounds(spawn.Bounds);
@@ -218,7 +218,7 @@ namespace ValuablesPatchpack {
 			StartFrame(context);
 			// A frame's budget is spent after 16 queries or 1 ms, since Stopwatch.Frequency / 1000
 			// ticks is one millisecond.
-			return context.FrameQueries >= 16 || Stopwatch.GetTimestamp() - context.FrameStarted >= Stopwatch.Frequency / 1000;
+			return context.FrameQueries >= ValuableRescuePolicy.QueriesPerFrame || Stopwatch.GetTimestamp() - context.FrameStarted >= Stopwatch.Frequency / 1000;
 		}
 
 		IEnumerator Run(Context context) {
@@ -233,7 +233,7 @@ namespace ValuablesPatchpack {
 			if (!Alive(context)) yield break;
 			// Gives spawns 3 s to settle. Items registered during this wait are still collected,
 			// and anything later is ignored.
-			yield return new WaitForSecondsRealtime(3f);
+			yield return new WaitForSecondsRealtime(ValuableRescuePolicy.SettleSeconds);
 			if (!Alive(context)) yield break;
 			context.Collecting = false;
 			if (context.Items.Count == 0) yield break;
@@ -293,7 +293,7 @@ namespace ValuablesPatchpack {
 				context.ItemQueries = 0;
 				// The per-item query budget is 1536 for inspection. The destination search gets a
 				// fresh budget of 4096.
-				context.ItemBudget = 1536;
+				context.ItemBudget = ValuableRescuePolicy.InspectionQueries;
 				if (!Eligible(context, spawn)) Count(context, Why(spawn));
 				else if (!Shapes(spawn)) Count(context, "unsupported colliders");
 				else {
@@ -315,16 +315,16 @@ namespace ValuablesPatchpack {
 
 			foreach (Spawn spawn in context.Pending) {
 				if (!Alive(context)) break;
-				while (Alive(context) && Time.unscaledTime - spawn.FirstAt < .75f) yield return wait;
+				while (Alive(context) && Time.unscaledTime - spawn.FirstAt < ValuableRescuePolicy.ConfirmSeconds) yield return wait;
 				if (!Eligible(context, spawn) || !SamePose(spawn) || !Shapes(spawn)) continue;
 				CapturePose(spawn);
 				context.ItemQueries = 0;
-				context.ItemBudget = 1536;
+				context.ItemBudget = ValuableRescuePolicy.InspectionQueries;
 				Evidence evidence = new Evidence();
 				yield return Inspect(context, spawn, evidence);
 				if (!CanProbe(context) || !SamePose(spawn) || !Trapped(spawn, evidence)) continue;
 				context.ItemQueries = 0;
-				context.ItemBudget = 4096;
+				context.ItemBudget = ValuableRescuePolicy.DestinationQueries;
 				int attempts = 0, movedBefore = context.Moved;
 				// A random start on the shuffled list varies which destinations are tried first.
 				int start = context.Random.Next(context.Volumes.Count);
@@ -442,7 +442,7 @@ namespace ValuablesPatchpack {
 		IEnumerator Views(Context context, Spawn spawn, Vector3 center, bool currentObject, Evidence result) {
 			List<Vector3> visited = new List<Vector3>(LiftDirections);
 			for (int angle = 0; angle < LiftDirections && CanProbe(context); angle++) {
-				float heading = angle * Mathf.PI * 2f / 8;
+				float heading = angle * Mathf.PI * 2f / LiftDirections;
 				// Samples eight points 1.5 m out and 0.5 m below the centre. A hit more than 0.5 m
 				// above the centre or more than 2.5 m below it is rejected.
 				Vector3 requested = center + new Vector3(Mathf.Cos(heading) * 1.5f, -.5f, Mathf.Sin(heading) * 1.5f);
@@ -553,7 +553,7 @@ namespace ValuablesPatchpack {
 		bool CommitClear(Context context, Spawn spawn, Destination destination, Collider[] blockers) {
 			int queries = 0;
 			bool Take() {
-				if (++queries > 16 || !CanProbe(context)) return false;
+				if (++queries > ValuableRescuePolicy.MaxAtomicQueries || !CanProbe(context)) return false;
 				Charge(context);
 				return CanProbe(context);
 			}
