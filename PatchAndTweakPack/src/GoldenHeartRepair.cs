@@ -44,12 +44,12 @@ internal static class GoldenHeartRepair
         {
             var instructions = PatchProcessor.ReadMethodBody(method)
                 .ToList();
-            var pureInterface = instructions.FindIndex(i => Equals(i.Value, canSend));
+            var canSendCall = instructions.FindIndex(i => Equals(i.Value, canSend));
             var photonSend = instructions.FindIndex(i =>
                 i.Value is MethodInfo sent &&
                 sent.DeclaringType == typeof(PhotonView) && sent.Name == nameof(PhotonView.RPC));
-            if (pureInterface >= 0 && pureInterface + 1 < photonSend &&
-                instructions[pureInterface + 1].Key.FlowControl == FlowControl.Cond_Branch)
+            if (canSendCall >= 0 && canSendCall + 1 < photonSend &&
+                instructions[canSendCall + 1].Key.FlowControl == FlowControl.Cond_Branch)
             {
                 log?.Invoke(
                     "SLRUpgradePack: Heart of Gold checks its PhotonView ID before sending. " +

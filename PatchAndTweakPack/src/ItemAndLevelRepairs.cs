@@ -168,12 +168,12 @@ namespace ValuablesPatchpack
                     throw new MissingMethodException(type.Name + ".Start");
                 harmony.Patch(target, prefix: prefix);
             }
-            MethodInfo startSync = AccessTools.DeclaredMethod(typeof(Trap), "TrapActivateSyncRPC", new[] { typeof(PhotonMessageInfo) });
+            MethodInfo activateSync = AccessTools.DeclaredMethod(typeof(Trap), "TrapActivateSyncRPC", new[] { typeof(PhotonMessageInfo) });
             // If the RPC is missing or has another shape, the activation guard and
             // required-reference patches are skipped instead of failing startup.
-            if (startSync?.ReturnType == typeof(void) && !startSync.IsStatic)
+            if (activateSync?.ReturnType == typeof(void) && !activateSync.IsStatic)
             {
-                harmony.Patch(startSync, prefix: new HarmonyMethod(typeof(UnwiredTrapRepair), "AllowActivation"));
+                harmony.Patch(activateSync, prefix: new HarmonyMethod(typeof(UnwiredTrapRepair), "AllowActivation"));
                 InstallRequiredReferences(harmony, typeof(IceSawValuable), "blade", "Rotate", "meshTransform");
                 InstallRequiredReferences(harmony, typeof(GrandfatherClockTrap), "pendulum", "set_localEulerAngles");
             }

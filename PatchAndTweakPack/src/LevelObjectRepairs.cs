@@ -38,11 +38,11 @@ internal static class LevelObjectRepairs
             floor = true;
         }
 
-        var desired = AccessTools.DeclaredMethod(typeof(ExtractionHalloweenContact), "Awake");
+        var contactAwake = AccessTools.DeclaredMethod(typeof(ExtractionHalloweenContact), "Awake");
         var height = AccessTools.DeclaredMethod(typeof(ExtractionHalloweenTower), "HeightContactsFind");
-        if (desired != null && height != null)
+        if (contactAwake != null && height != null)
         {
-            harmony.Patch(desired, postfix: new HarmonyMethod(typeof(LevelObjectRepairs), nameof(LinkContact)));
+            harmony.Patch(contactAwake, postfix: new HarmonyMethod(typeof(LevelObjectRepairs), nameof(LinkContact)));
             harmony.Patch(height, postfix: new HarmonyMethod(typeof(LevelObjectRepairs), nameof(LinkHeightContacts)));
             tower = true;
         }

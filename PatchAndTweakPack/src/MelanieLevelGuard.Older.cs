@@ -43,15 +43,15 @@ namespace ValuablesPatchpack
             if (!ModuleSettings.MelanieEnabled || __0 == null) return true;
             try
             {
-                var level = __0 as UnityEngine.Object;
+                var meta = __0 as UnityEngine.Object;
                 // Every identity check (content name, owning bundle, level name) has to match;
                 // anything else registers normally.
-                if (level is null || level.name != "MelanieMausoleumLevel") return true;
+                if (meta is null || meta.name != "MelanieMausoleumLevel") return true;
                 var bundle = _bundle.GetValue(__0) as AssetBundle;
                 if (bundle is null ||
                     RegisteredPrefabRepair.OwnerFor(bundle) != KnownAssetModules.MelanieOwner) return true;
-                var unity = _level.GetValue(__0) as Level;
-                if (unity is null || unity.name != "Mel Mausoleum") return true;
+                var level = _level.GetValue(__0) as Level;
+                if (level is null || level.name != "Mel Mausoleum") return true;
                 var starts = _starts.GetValue(__0) as System.Collections.IList;
                 if (starts != null)
                     foreach (var start in starts)

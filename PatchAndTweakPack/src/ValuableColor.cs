@@ -127,13 +127,13 @@ namespace ValuablesPatchpack
             // then.
             ids = prices = null;
             names = null;
-            object[] a = raw as object[];
-            if (a == null || a.Length != 5 || !(a[0] is int)
-                || (int)a[0] != 1 || !(a[1] is int) || (int)a[1] != round)
+            object[] packet = raw as object[];
+            if (packet == null || packet.Length != 5 || !(packet[0] is int)
+                || (int)packet[0] != 1 || !(packet[1] is int) || (int)packet[1] != round)
                 return false;
-            ids = a[2] as int[];
-            prices = a[3] as int[];
-            names = a[4] as string[];
+            ids = packet[2] as int[];
+            prices = packet[3] as int[];
+            names = packet[4] as string[];
             if (ids == null || prices == null || names == null
                 || ids.Length > MaxEntries || ids.Length != prices.Length
                 || ids.Length != names.Length)

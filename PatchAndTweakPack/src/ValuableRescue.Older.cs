@@ -136,8 +136,8 @@ namespace ValuablesPatchpack
             spawn.Body = spawn.Root.GetComponent<PhysGrabObject>();
             if (spawn.Body.transform.parent != null)
             {
-                Vector3 parent = spawn.Body.transform.parent.lossyScale;
-                if (parent.x <= 0f || parent.y <= 0f || parent.z <= 0f || Mathf.Abs(parent.x - parent.y) > 0.001f || Mathf.Abs(parent.x - parent.z) > 0.001f) return false;
+                Vector3 scale = spawn.Body.transform.parent.lossyScale;
+                if (scale.x <= 0f || scale.y <= 0f || scale.z <= 0f || Mathf.Abs(scale.x - scale.y) > 0.001f || Mathf.Abs(scale.x - scale.z) > 0.001f) return false;
             }
             Collider[] candidates = spawn.Body.GetComponentsInChildren<Collider>();
             var shapes = new List<Collider>();
@@ -146,7 +146,7 @@ namespace ValuablesPatchpack
             {
                 if (!collider.enabled || collider.isTrigger || !collider.gameObject.activeInHierarchy) continue;
                 if (collider.attachedRigidbody != spawn.Body.rb) return false;
-                if (!(collider is BoxCollider || collider is SphereCollider || collider is CapsuleCollider || (collider is MeshCollider convex && convex.convex))) return false;
+                if (!(collider is BoxCollider || collider is SphereCollider || collider is CapsuleCollider || (collider is MeshCollider mesh && mesh.convex))) return false;
                 shapes.Add(collider);
                 if (shapes.Count > ValuableRescuePolicy.MaxShapes) return false;
                 if (first) { spawn.Bounds = collider.bounds; first = false; }
@@ -233,9 +233,9 @@ namespace ValuablesPatchpack
             for (int i = context.Volumes.Count - 1; i > 0; i--)
             {
                 int other = context.Random.Next(i + 1);
-                ValuableVolume item = context.Volumes[i];
+                ValuableVolume swap = context.Volumes[i];
                 context.Volumes[i] = context.Volumes[other];
-                context.Volumes[other] = item;
+                context.Volumes[other] = swap;
             }
             for (int index = 0; index < context.Items.Count && Alive(context) && context.Pending.Count < ValuableRescuePolicy.MaxSuspects; index++)
             {

@@ -511,10 +511,10 @@ namespace ValuablesPatchpack {
 				}
 			}
 			if (!CanProbe(context) || !SamePose(spawn)) yield break;
-			Vector3 base0 = center - Vector3.up * extents.y;
+			Vector3 baseCenter = center - Vector3.up * extents.y;
 			// The ray starts 4 cm above the base and runs 16 cm, so the floor must be within 12 cm
 			// below. A normal y of at least 0.7 rejects slopes steeper than about 46 degrees.
-			bool supported = Physics.Raycast(base0 + Vector3.up * .04f, Vector3.down, out RaycastHit support, .16f, ~0, QueryTriggerInteraction.Ignore);
+			bool supported = Physics.Raycast(baseCenter + Vector3.up * .04f, Vector3.down, out RaycastHit support, .16f, ~0, QueryTriggerInteraction.Ignore);
 			if (Charge(context)) yield return null;
 			if (!CanProbe(context) || !supported || support.normal.y < .7f ||
 				!MapGeometry(support.collider, spawn) || StorageHierarchy(support.collider.transform)) yield break;
