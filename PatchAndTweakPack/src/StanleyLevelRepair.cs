@@ -117,7 +117,7 @@ internal static class StanleyLevelRepair
             {
                 if (registered.TryGetValue(path, out GameObject prefab) && prefab) return false;
                 if (pool?.ResourceCache != null && pool.ResourceCache.TryGetValue(path, out GameObject cached)
-                    && cached && cached) return false;
+                    && cached) return false;
                 return !(fallback != null && fallback.TryGetValue(path, out UnityEngine.Object native)
                     && native is GameObject nativePrefab && nativePrefab);
             }).ToArray();

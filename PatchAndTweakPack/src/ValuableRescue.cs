@@ -63,7 +63,7 @@ namespace ValuablesPatchpack {
 			internal readonly System.Random Random = new System.Random();
 			internal long FrameStarted;
 		}
-		ValuableRescue.Context _active;
+		Context _active;
 		bool _failed;
 		LevelGenerator _finished;
 		const float StorageMargin = .25f;
@@ -374,7 +374,7 @@ namespace ValuablesPatchpack {
 
 		static bool SamePose(Spawn spawn) {
 			// Tolerance is sqrt(0.0004) ≈ 0.02 m of position and 2 degrees of rotation.
-			return spawn.Body != null && (spawn.Body.transform.position - spawn.ConfirmPosition).sqrMagnitude <= .0002f * 2 &&
+			return spawn.Body != null && (spawn.Body.transform.position - spawn.ConfirmPosition).sqrMagnitude <= .0004f &&
 				Quaternion.Angle(spawn.Body.transform.rotation, spawn.ConfirmRotation) <= 2f;
 		}
 
