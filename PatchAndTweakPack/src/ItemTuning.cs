@@ -242,10 +242,10 @@ namespace ValuablesPatchpack
             }
             // Optional plugin: its battery helper is wrapped only when the type exists and has a
             // void method with exactly this signature.
-            if (Chainloader.PluginInfos.TryGetValue("SolarAaron.SLRUpgradePack", out var punchcard)
-                && punchcard.Instance != null)
+            if (Chainloader.PluginInfos.TryGetValue("SolarAaron.SLRUpgradePack", out var upgradePack)
+                && upgradePack.Instance != null)
             {
-                var helper = AccessTools.Method(punchcard.Instance.GetType().Assembly
+                var helper = AccessTools.Method(upgradePack.Instance.GetType().Assembly
                         .GetType("SLRUpgradePack.UpgradeManagers.SafeTriggerRoll"), "SetBatteryLifeWithSafeTrigger",
                     new[] { typeof(ItemBattery), typeof(float) });
                 if (helper?.ReturnType == typeof(void))
@@ -587,9 +587,9 @@ namespace ValuablesPatchpack
             var projectile = UnityEngine.Object.Instantiate(prefab, position, rotation);
             // Tuned only when the emitter belongs to a bound item and the spawned object can deal
             // damage.
-            if (projectile != null && emitter != null && Instances.TryGetValue(emitter, out var entry)
+            if (projectile != null && emitter != null && Instances.TryGetValue(emitter, out var bound)
                 && projectile.GetComponentInChildren<HurtCollider>(true) != null)
-                RegisterProjectile(projectile, entry.Entry);
+                RegisterProjectile(projectile, bound.Entry);
             return projectile;
         }
 
@@ -896,9 +896,9 @@ namespace ValuablesPatchpack
                     instructions[i].opcode = OpCodes.Call;
                     instructions[i].operand = AccessTools.Method(typeof(ItemTuning), nameof(BatterySet));
                 }
-                else if (instructions[i].opcode == OpCodes.Stfld && instructions[i].operand is FieldInfo punchedField
-                    && punchedField.DeclaringType == typeof(ItemBattery) && punchedField.Name == nameof(ItemBattery.batteryLife)
-                    && punchedField.FieldType == typeof(float) && i >= 2 && instructions[i - 2].opcode == OpCodes.Sub
+                else if (instructions[i].opcode == OpCodes.Stfld && instructions[i].operand is FieldInfo clampedField
+                    && clampedField.DeclaringType == typeof(ItemBattery) && clampedField.Name == nameof(ItemBattery.batteryLife)
+                    && clampedField.FieldType == typeof(float) && i >= 2 && instructions[i - 2].opcode == OpCodes.Sub
                     && instructions[i - 1].operand is MethodInfo clamp && IsMinimumClamp(clamp)
                     && instructions[i - 1].blocks.Count == 0)
                 {

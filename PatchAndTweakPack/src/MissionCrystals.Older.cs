@@ -442,8 +442,8 @@ internal sealed class MissionCrystals : MonoBehaviour
                 if (_seen.Count > 64)
                     _seen.Clear();
                 _seen[player.ActorNumber] = sequence;
-                var actual = PhotonView.Find(view);
-                var item = actual == null ? null : actual.GetComponent<ItemAttributes>();
+                var owned = PhotonView.Find(view);
+                var item = owned == null ? null : owned.GetComponent<ItemAttributes>();
                 foreach (var avatar in SemiFunc.PlayerGetAll())
                     if (avatar != null && avatar.photonView != null && avatar.photonView.OwnerActorNr == player.ActorNumber)
                     {
@@ -467,13 +467,13 @@ internal sealed class MissionCrystals : MonoBehaviour
             station == null || station.item != item.item || stats == null ||
             PunManager.instance == null)
             return;
-        var actual = item.GetComponent<PhysGrabObject>();
+        var body = item.GetComponent<PhysGrabObject>();
         var view = item.GetComponent<PhotonView>();
         // Distance is capped at 8 units (64 squared), and in a room the host must own the view to
         // destroy it.
-        if (actual == null || !actual.gameObject.activeInHierarchy ||
-            Held(player.physGrabber) != actual ||
-            (actual.transform.position - player.transform.position).sqrMagnitude > 64f ||
+        if (body == null || !body.gameObject.activeInHierarchy ||
+            Held(player.physGrabber) != body ||
+            (body.transform.position - player.transform.position).sqrMagnitude > 64f ||
             (PhotonNetwork.InRoom && (view == null || view.ViewID <= 0 || !view.IsMine)))
             return;
         var stock = stats.GetItemPurchased(station.item);
@@ -500,8 +500,8 @@ internal sealed class MissionCrystals : MonoBehaviour
         // The item is marked before destruction so a later poll in the same frame cannot consume
         // it again.
         _consumed.Add(item, new());
-        actual.DestroyPhysGrabObject();
-        ItemManager.instance?.powerCrystals.Remove(actual);
+        body.DestroyPhysGrabObject();
+        ItemManager.instance?.powerCrystals.Remove(body);
         CrystalVisualReserve.RestoreOne(station);
         Fraction(station) = charge;
         Total(station) = total;

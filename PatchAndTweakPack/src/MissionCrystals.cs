@@ -107,16 +107,16 @@ namespace ValuablesPatchpack
 
         private void Scope()
         {
-            var value = LevelGenerator.Instance;
-            var group = PhotonNetwork.InRoom ? (object)PhotonNetwork.CurrentRoom : null;
+            var generation = LevelGenerator.Instance;
+            var room = PhotonNetwork.InRoom ? (object)PhotonNetwork.CurrentRoom : null;
             int master = PhotonNetwork.InRoom && PhotonNetwork.MasterClient != null
                 ? PhotonNetwork.MasterClient.ActorNumber : 0;
             // A new level generator or room starts a fresh scope. Receipts, seen sequences, the
             // epoch and logged refusals are all reset.
-            if (_generation != value || _room != group)
+            if (_generation != generation || _room != room)
             {
-                _generation = value;
-                _room = group;
+                _generation = generation;
+                _room = room;
                 _consumed = new ConditionalWeakTable<ItemAttributes, Receipt>();
                 _seen.Clear();
                 _epoch = null;
@@ -179,10 +179,10 @@ namespace ValuablesPatchpack
             else if (PhotonNetwork.MasterClient.CustomProperties.TryGetValue(SettingKey, out var raw)
                      && raw is object[] value && value.Length == 4 && value[0] is int version
                      && version == 1 && value[1] is int keyedRound && keyedRound == Round
-                     && value[2] is string point && point.Length == 32
+                     && value[2] is string epoch && epoch.Length == 32
                      && value[3] is bool enabled)
             {
-                _epoch = point;
+                _epoch = epoch;
                 _effective = enabled;
             }
         }
@@ -340,8 +340,8 @@ namespace ValuablesPatchpack
                 if (sender != null && sender.CustomProperties.TryGetValue(RequestKey, out var raw)
                     && raw is object[] value && value.Length == 4 && value[0] is int version && version == 1
                     && value[1] is string epoch && epoch == _epoch
-                    && value[2] is int id && id > 0 && value[3] is int value3 && value3 > 0
-                    && (!_seen.TryGetValue(sender.ActorNumber, out int seen) || value3 > seen))
+                    && value[2] is int id && id > 0 && value[3] is int sequence && sequence > 0
+                    && (!_seen.TryGetValue(sender.ActorNumber, out int seen) || sequence > seen))
                 {
                     // Clearing the whole map once it holds more than 64 entries keeps it bounded
                     // across joins.
@@ -349,7 +349,7 @@ namespace ValuablesPatchpack
                     {
                         _seen.Clear();
                     }
-                    _seen[sender.ActorNumber] = value3;
+                    _seen[sender.ActorNumber] = sequence;
                     var owned = PhotonView.Find(id);
                     var item = owned != null ? owned.GetComponent<ItemAttributes>() : null;
                     foreach (var avatar in SemiFunc.PlayerGetAll())

@@ -59,9 +59,9 @@ namespace ValuablesPatchpack
                 return Repair(__instance, source.gameObject, source.Owner, source.PrefabName);
             for (Transform t = __instance.transform; t != null; t = t.parent)
             {
-                string kvOwner;
-                if (MeleeObservationRepair.Modules.TryGetLightModule(t.gameObject.name, out kvOwner) && ModuleSettings.EnabledFor(kvOwner))
-                    return Repair(__instance, t.gameObject, kvOwner, t.gameObject.name);
+                string owner;
+                if (MeleeObservationRepair.Modules.TryGetLightModule(t.gameObject.name, out owner) && ModuleSettings.EnabledFor(owner))
+                    return Repair(__instance, t.gameObject, owner, t.gameObject.name);
             }
             return true;
         }

@@ -163,9 +163,9 @@ internal sealed class VoodooTweaks : MonoBehaviour
 
     static MethodInfo VoidMethod(Type type, string name)
     {
-        var methodName = type == null ? null :
+        var method = type == null ? null :
             AccessTools.DeclaredMethod(type, name, Type.EmptyTypes, null);
-        return methodName?.ReturnType == typeof(void) ? methodName : null;
+        return method?.ReturnType == typeof(void) ? method : null;
     }
 
     void FindSetup(Type voodoo)

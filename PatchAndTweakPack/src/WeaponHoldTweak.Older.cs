@@ -58,7 +58,7 @@ internal sealed class WeaponHoldTweak : MonoBehaviour
                 new AcceptableValueRange<float>(WeaponHoldPolicy.Minimum, WeaponHoldPolicy.Maximum)));
             // A module counts as available only when its source is present and its patch master is
             // enabled; otherwise its toggle never takes effect.
-            _sillyAvailable = Chainloader.PluginInfos.TryGetValue("Sangrento.SillyValuables", out var si) && si.Instance != null && ModuleSettings.SillyEnabled;
+            _sillyAvailable = Chainloader.PluginInfos.TryGetValue("Sangrento.SillyValuables", out var info) && info.Instance != null && ModuleSettings.SillyEnabled;
             var wardrobeBundle = Path.Combine(Paths.PluginPath, "Sangrento-SillyWardrobe", "SillyValuables2.repobundle");
             // Wardrobe guns require the bundle file to resolve to the expected asset owner, not
             // merely to exist.

@@ -15,10 +15,10 @@ internal static class WeaponHoldTweak
     private static ConfigEntry<float> _distance;
     internal static void Apply(Harmony harmony, GameObject owner, Action<string> log)
     {
-        var f = ModuleSettings.File;
-        _silly = f.Bind("Weapon hold position", "SillyValuables guns", false, new ConfigDescription("Legacy import only. Verified zero-distance guns inherit this choice when their per-item sliders are first created. Existing per-item values take precedence.", null, new object[] { "HideREPOConfig" }));
-        _wardrobe = f.Bind("Weapon hold position", "SillyWardrobe guns", false, new ConfigDescription("Legacy import only. Verified zero-distance guns inherit this choice when their per-item sliders are first created. Existing per-item values take precedence.", null, new object[] { "HideREPOConfig" }));
-        _distance = f.Bind("Weapon hold position", "Forward distance metres", WeaponHoldPolicy.Default, new ConfigDescription("Legacy import only. Verified zero-distance guns inherit this choice when their per-item sliders are first created. Existing per-item values take precedence.", new AcceptableValueRange<float>(WeaponHoldPolicy.Minimum, WeaponHoldPolicy.Maximum), new object[] { "HideREPOConfig" }));
+        var file = ModuleSettings.File;
+        _silly = file.Bind("Weapon hold position", "SillyValuables guns", false, new ConfigDescription("Legacy import only. Verified zero-distance guns inherit this choice when their per-item sliders are first created. Existing per-item values take precedence.", null, new object[] { "HideREPOConfig" }));
+        _wardrobe = file.Bind("Weapon hold position", "SillyWardrobe guns", false, new ConfigDescription("Legacy import only. Verified zero-distance guns inherit this choice when their per-item sliders are first created. Existing per-item values take precedence.", null, new object[] { "HideREPOConfig" }));
+        _distance = file.Bind("Weapon hold position", "Forward distance metres", WeaponHoldPolicy.Default, new ConfigDescription("Legacy import only. Verified zero-distance guns inherit this choice when their per-item sliders are first created. Existing per-item values take precedence.", new AcceptableValueRange<float>(WeaponHoldPolicy.Minimum, WeaponHoldPolicy.Maximum), new object[] { "HideREPOConfig" }));
     }
     /// <summary>
     /// Returns 0 unless the gun has a listed source, that source's module is enabled and its
@@ -26,15 +26,15 @@ internal static class WeaponHoldTweak
     /// </summary>
     internal static float ImportedDistance(string owner, string prefab, float authored)
     {
-        int s = WeaponHoldPolicy.Source(owner, prefab);
-        if (!((s == 1 && ModuleSettings.SillyEnabled) || (s == 2 && ModuleSettings.WardrobeEnabled))
-            || authored != 0 || s == 0)
+        int source = WeaponHoldPolicy.Source(owner, prefab);
+        if (!((source == 1 && ModuleSettings.SillyEnabled) || (source == 2 && ModuleSettings.WardrobeEnabled))
+            || authored != 0 || source == 0)
         {
             return 0;
         }
         // Before Apply runs, the entries are null and this falls back to both toggles off and the
         // default distance.
-        return WeaponHoldPolicy.Distance(authored, s, _silly?.Value ?? false, _wardrobe?.Value ?? false, _distance?.Value ?? WeaponHoldPolicy.Default);
+        return WeaponHoldPolicy.Distance(authored, source, _silly?.Value ?? false, _wardrobe?.Value ?? false, _distance?.Value ?? WeaponHoldPolicy.Default);
     }
     internal static void Mark(GameObject prefab, string owner)
     {
@@ -44,9 +44,9 @@ internal static class WeaponHoldTweak
             return;
         }
         // Reuses an existing component, so marking the same prefab twice never adds a second one.
-        var s = prefab.GetComponent<ItemVisualSource>() ?? prefab.AddComponent<ItemVisualSource>();
-        s.Owner = owner;
-        s.PrefabName = prefab.name;
+        var source = prefab.GetComponent<ItemVisualSource>() ?? prefab.AddComponent<ItemVisualSource>();
+        source.Owner = owner;
+        source.PrefabName = prefab.name;
     }
 }
 
@@ -91,8 +91,8 @@ internal static class WeaponHoldPolicy
         distance = Default;
         // Anything but exactly {1, bool, bool, in-range float} is rejected, leaving both toggles
         // off and 0.8.
-        if (raw is not object[] v || v.Length != 4 || v[0] is not int version || version != 1
-            || v[1] is not bool s || v[2] is not bool w || v[3] is not float d
+        if (raw is not object[] values || values.Length != 4 || values[0] is not int version || version != 1
+            || values[1] is not bool s || values[2] is not bool w || values[3] is not float d
             || float.IsNaN(d) || float.IsInfinity(d) || d < Minimum || d > Maximum)
         {
             return false;

@@ -53,12 +53,12 @@ internal static class WeaponValuableFilter
         // changed ValuableDirector.
         _lists = ListNames.Select(name =>
         {
-            FieldInfo f = HarmonyLib.AccessTools.DeclaredField(typeof(ValuableDirector), name);
-            if (f?.FieldType != typeof(List<PrefabRef>))
+            FieldInfo field = HarmonyLib.AccessTools.DeclaredField(typeof(ValuableDirector), name);
+            if (field?.FieldType != typeof(List<PrefabRef>))
             {
                 throw new MissingFieldException(nameof(ValuableDirector), name);
             }
-            return HarmonyLib.AccessTools.FieldRefAccess<ValuableDirector, List<PrefabRef>>(f);
+            return HarmonyLib.AccessTools.FieldRefAccess<ValuableDirector, List<PrefabRef>>(field);
         }).ToArray();
         MethodInfo spawn = HarmonyLib.AccessTools.DeclaredMethod(typeof(ValuableDirector),
             "SpawnValuable", new[] { typeof(PrefabRef), typeof(ValuableVolume) });
@@ -128,11 +128,11 @@ internal static class WeaponValuableFilter
         try
         {
             // If the owner field is null, the singleton is used instead.
-            ValuableDirector d = _owner.GetValue(__instance) as ValuableDirector ?? ValuableDirector.instance;
-            if (d == null) { return; }
+            ValuableDirector director = _owner.GetValue(__instance) as ValuableDirector ?? ValuableDirector.instance;
+            if (director == null) { return; }
             var removed = new List<string>();
             foreach (var field in _lists)
-                WeaponValuablePolicy.Filter(field(d), e =>
+                WeaponValuablePolicy.Filter(field(director), e =>
                 {
                     if (!Blocked(e, false)) return false;
                     removed.Add(Name(e));
