@@ -338,8 +338,7 @@ namespace ValuablesPatchpack
                 prefab.GetComponentInChildren<ParticleScriptExplosion>(true) != null));
             // Also patches battery writes and projectile spawns in foreign controllers. A prefab
             // with a damaging projectile field counts as weapon-like.
-            var gunController = prefab != null && InspectControllers(prefab, item);
-            weaponLike |= gunController;
+            weaponLike |= prefab != null && InspectControllers(prefab, item);
             var kind = weaponLike ? "Weapon or throwable" : powered ? "Powered item" : "Other item";
             if (weaponLike)
                 entry.Damage = file.Bind(section, key + " - Damage multiplier", 1f, new ConfigDescription(
@@ -449,8 +448,7 @@ namespace ValuablesPatchpack
                                 if (!(body[i - 1].Value is MethodInfo minimumCall) ||
                                     !IsMinimumClamp(minimumCall)) return false;
                             }
-                            var batteryWrite = body[i].Value;
-                            return batteryWrite is FieldInfo batteryField && batteryField.DeclaringType == typeof(ItemBattery) &&
+                            return body[i].Value is FieldInfo batteryField && batteryField.DeclaringType == typeof(ItemBattery) &&
                                 batteryField.Name == nameof(ItemBattery.batteryLife) && batteryField.FieldType == typeof(float);
                         }))
                             _harmony.Patch(method, transpiler: new HarmonyMethod(typeof(ItemTuning), nameof(BatteryWrites)) { priority = Priority.Last });

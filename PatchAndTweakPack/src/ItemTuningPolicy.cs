@@ -133,10 +133,10 @@ internal static class ItemTuningPolicy
             if (!(bundle[5] is float[] ox && bundle[6] is float[] oy && bundle[7] is float[] oz && bundle[8] is int[] ad
                 && ox.Length == ids.Length && oy.Length == ids.Length && oz.Length == ids.Length && ad.Length == ids.Length))
                 return false;
-            x = (float[])bundle[5];
-            y = (float[])bundle[6];
-            z = (float[])bundle[7];
-            audio = (int[])bundle[8];
+            x = ox;
+            y = oy;
+            z = oz;
+            audio = ad;
         }
         var result = new Dictionary<string, Shared>();
         for (var i = 0; i < ids.Length; i++)
