@@ -311,14 +311,14 @@ namespace ValuablesPatchpack
                 // X/Y/Z.
                 entry.Hold = file.Bind(section, key + " - Hold distance metres", preserved, new ConfigDescription(
                     "Retained baseline from the old hold-distance control. XYZ position offsets start from this distance, or authored handling when 0. Existing saved values stay intact; use the XYZ sliders for new adjustments.",
-                    new AcceptableValueRange<float>(0f, 2f), "HideREPOConfig"));
+                    new AcceptableValueRange<float>(0f, ItemTuningPolicy.MaximumHold), "HideREPOConfig"));
                 const string holdText = "Host-controlled offset from the item's existing held position, in " +
                     "metres. Positive X = right, Y = forward, Z = up from the player's view; negative " +
                     "values reverse those directions. Zero keeps that axis unchanged. Existing hold " +
                     "distance is retained as the baseline. Applies to keyboard/mouse and controller, " +
                     "without accumulating offsets. Physical collisions remain active. Climbing and " +
                     "scripted grab-point overrides keep their own targets.";
-                var offsetRange = new AcceptableValueRange<float>(-2f, 2f);
+                var offsetRange = new AcceptableValueRange<float>(-ItemTuningPolicy.MaximumOffset, ItemTuningPolicy.MaximumOffset);
                 entry.X = file.Bind(section, key + " - Hold position X right metres", 0f,
                     new ConfigDescription(holdText, offsetRange));
                 entry.Y = file.Bind(section, key + " - Hold position Y forward metres", 0f,
@@ -345,20 +345,20 @@ namespace ValuablesPatchpack
                     kind + ". Host-controlled native HurtCollider enemy/player damage and item-owned explosions. " +
                     "1 = unchanged, 0 = no damage, 2 = double, up to 100. Does not scale blast radius, force, " +
                     "healing, valuable breakage or unrelated enemy attacks. Mods using their own direct damage code may bypass this control.",
-                    new AcceptableValueRange<float>(0f, 100f)));
+                    new AcceptableValueRange<float>(0f, ItemTuningPolicy.MaximumDamage)));
             if (powered)
                 entry.Drain = file.Bind(section, key + " - Battery use multiplier", 1f, new ConfigDescription(
                     kind + ". Host-controlled native battery/durability use: 1 = unchanged, 0 = no charge " +
                     "consumed, 0.5 = half use, 2 = twice use; up to 20. Supports continuous drains, " +
                     "native weapon hit/shot drains and full-bar costs, including SLR's battery helper. " +
                     "Charging and saved battery values stay unchanged. Custom scripts writing batteryLife directly may bypass it.",
-                    new AcceptableValueRange<float>(0f, 20f)));
+                    new AcceptableValueRange<float>(0f, ItemTuningPolicy.MaximumDrain)));
             entry.Price = file.Bind(section, key + " - Base price multiplier", 1f, new ConfigDescription(
                 "Host only. Multiplies this item's base shop price before discounts and markups, so " +
                 "sales and the Shop price curve work from the new price. 1 = unchanged, 0.5 = half, 2 = " +
-                "double; from " + 0.1f + " to " + 10f + ". The game's lowest price " +
+                "double; from " + ShopBasePricePolicy.Minimum + " to " + ShopBasePricePolicy.Maximum + ". The game's lowest price " +
                 "of $1K still applies. Takes effect on the next shop.",
-                new AcceptableValueRange<float>(0.1f, 10f)));
+                new AcceptableValueRange<float>(ShopBasePricePolicy.Minimum, ShopBasePricePolicy.Maximum)));
             BindMuzzle(item, prefab, entry, section, key);
             // Price is absent here: it is not shared and is read through BasePrice instead.
             foreach (var live in new[] { entry.Hold, entry.X, entry.Y, entry.Z, entry.Damage, entry.Drain }.Where(e => e != null))
@@ -969,8 +969,8 @@ namespace ValuablesPatchpack
                     Y = ItemTuningPolicy.Offset(entry.Y?.Value ?? 0f),
                     Z = ItemTuningPolicy.Offset(entry.Z?.Value ?? 0f),
                     Audio = Mathf.Clamp(entry.Audio?.Value ?? 0, 0, 100),
-                    Damage = ItemTuningPolicy.Clamp(entry.Damage?.Value ?? 1f, 100f, 1f),
-                    Drain = ItemTuningPolicy.Clamp(entry.Drain?.Value ?? 1f, 20f, 1f)
+                    Damage = ItemTuningPolicy.Clamp(entry.Damage?.Value ?? 1f, ItemTuningPolicy.MaximumDamage, 1f),
+                    Drain = ItemTuningPolicy.Clamp(entry.Drain?.Value ?? 1f, ItemTuningPolicy.MaximumDrain, 1f)
                 }).Where(entry => entry.Hold != 0f || entry.X != 0f || entry.Y != 0f || entry.Z != 0f ||
                     entry.Audio != 0 || entry.Damage != 1f || entry.Drain != 1f)
                     .OrderBy(entry => entry.Id, StringComparer.Ordinal).ToArray();

@@ -47,7 +47,7 @@ internal static class ItemTuningPolicy
     internal static float Volume(int reduction)
     {
         // The reduction is a percent clamped to 0..100, so 25 gives 0.75 and 150 gives 0.
-        return 1f - Math.Max(0, Math.Min(100, reduction)) / MaximumDamage;
+        return 1f - Math.Max(0, Math.Min(100, reduction)) / 100f;
     }
 
     internal static float Rate(float amount, float multiplier)
@@ -62,7 +62,7 @@ internal static class ItemTuningPolicy
         // multiplier of 2 drains that to 50.
         return bars <= 0 || cost <= 0
             ? life
-            : Math.Max(0f, Drain(life, life - cost * (MaximumDamage / bars), multiplier));
+            : Math.Max(0f, Drain(life, life - cost * (100f / bars), multiplier));
     }
     internal static int Damage(int value, float multiplier)
     {

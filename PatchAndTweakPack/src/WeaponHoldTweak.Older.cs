@@ -53,7 +53,7 @@ internal sealed class WeaponHoldTweak : MonoBehaviour
                 "Move the verified zero-distance Golden Deagle, Healing Gun, Freeze Gun and Rainbow Pistol forward while held. Does not change already-positive hold distances, aiming offsets, recoil or damage. Requires the SillyValuables patch master. Current host controls this option; save changes to apply live. Default off.");
             _wardrobe = ModuleSettings.File.Bind("Weapon hold position", "SillyWardrobe guns", false,
                 "Move SillyWardrobe's verified zero-distance Water Gun forward while held. Requires the SillyWardrobe patch master and the actual source bundle. Current host controls this option; save changes to apply live. Default off.");
-            _distance = ModuleSettings.File.Bind("Weapon hold position", "Forward distance metres", 0.8f, new ConfigDescription(
+            _distance = ModuleSettings.File.Bind("Weapon hold position", "Forward distance metres", WeaponHoldPolicy.Default, new ConfigDescription(
                 "Host-controlled hold distance for the enabled affected guns. Default 0.8m matches Golden AK47's authored hold distance; limited to 0.5-1.2m. Weapons with an already-positive authored distance are retained.",
                 new AcceptableValueRange<float>(WeaponHoldPolicy.Minimum, WeaponHoldPolicy.Maximum)));
             // A module counts as available only when its source is present and its patch master is
@@ -62,7 +62,7 @@ internal sealed class WeaponHoldTweak : MonoBehaviour
             var wardrobeBundle = Path.Combine(Paths.PluginPath, "Sangrento-SillyWardrobe", "SillyValuables2.repobundle");
             // Wardrobe guns require the bundle file to resolve to the expected asset owner, not
             // merely to exist.
-            _wardrobeAvailable = ModuleSettings.WardrobeEnabled && KnownAssetModules.Resolve(wardrobeBundle) == "asset:Sangrento:SillyWardrobe";
+            _wardrobeAvailable = ModuleSettings.WardrobeEnabled && KnownAssetModules.Resolve(wardrobeBundle) == KnownAssetModules.WardrobeOwner;
             if (!_sillyAvailable && !_wardrobeAvailable)
             {
                 _ready = false;
@@ -161,7 +161,7 @@ internal static class WeaponHoldPolicy
     /// Returns 1 for the listed SillyValuables guns, 2 for the Wardrobe water gun, and 0 for
     /// anything else.
     /// </summary>
-    internal static int Source(string owner, string prefab) { return owner == "Sangrento.SillyValuables" && (prefab == "Item Gun Golden Deagle" || prefab == "Item Gun Healing Gun" || prefab == "Item Gun Freeze Gun" || prefab == "Item Gun Rainbow Pistol") ? 1 : owner == "asset:Sangrento:SillyWardrobe" && prefab == "Item Gun Water Gun" ? 2 : 0; }
+    internal static int Source(string owner, string prefab) { return owner == "Sangrento.SillyValuables" && (prefab == "Item Gun Golden Deagle" || prefab == "Item Gun Healing Gun" || prefab == "Item Gun Freeze Gun" || prefab == "Item Gun Rainbow Pistol") ? 1 : owner == KnownAssetModules.WardrobeOwner && prefab == "Item Gun Water Gun" ? 2 : 0; }
     internal static float Clamp(float value) { return float.IsNaN(value) || float.IsInfinity(value) ? Default : Math.Max(Minimum, Math.Min(Maximum, value)); }
     /// <summary>
     /// Only an authored distance of exactly 0 is replaced; for example, authored 0 with target 2.0

@@ -183,7 +183,7 @@ internal static class WeaponValuableFilter
         string path = ((PrefabRef<GameObject>)entry)?.ResourcePath;
         if (string.IsNullOrEmpty(path))
         {
-            return 0;
+            return WeaponValuablePolicy.None;
         }
         if (Kinds.TryGetValue(path, out int known))
         {
@@ -193,14 +193,14 @@ internal static class WeaponValuableFilter
         // Left uncached so a later call with mayLoad can still resolve it.
         if (go == null)
         {
-            return 0;
+            return WeaponValuablePolicy.None;
         }
-        int kind = 0;
+        int kind = WeaponValuablePolicy.None;
         // Only valuables count. Passing true also finds inactive children.
         if (go.GetComponent<ValuableObject>() != null)
         {
-            if (go.GetComponentInChildren<ItemMelee>(true) != null) { kind |= 1; }
-            if (go.GetComponentInChildren<ItemGun>(true) != null) { kind |= 2; }
+            if (go.GetComponentInChildren<ItemMelee>(true) != null) { kind |= WeaponValuablePolicy.Melee; }
+            if (go.GetComponentInChildren<ItemGun>(true) != null) { kind |= WeaponValuablePolicy.Gun; }
         }
         Kinds[path] = kind;
         return kind;
