@@ -72,12 +72,11 @@ namespace ValuablesPatchpack
             _adapted = false;
             // Code that already calls into this class is returned untouched, so patching twice
             // can't push a second owner argument.
-            if (code.Any(c => (c.operand as MethodInfo) is MethodInfo added && added.DeclaringType == typeof(ColliderMaterialCompat))) return code;
+            if (code.Any(c => c.operand is MethodInfo added && added.DeclaringType == typeof(ColliderMaterialCompat))) return code;
             bool Matches(CodeInstruction c)
             {
                 if (c.opcode != OpCodes.Callvirt || !(c.operand is MethodInfo m) || m.DeclaringType != typeof(Collider) || m.Name != "set_material") return false;
-                var p = m.GetParameters();
-                return p.Select(x => x.ParameterType).SequenceEqual(new[] { typeof(PhysicsMaterial) });
+                return m.GetParameters().Select(x => x.ParameterType).SequenceEqual(new[] { typeof(PhysicsMaterial) });
             }
             var assignments = Enumerable.Range(0, code.Count).Where(i => Matches(code[i])).ToArray();
             // There must be exactly one assignment, with at least two instructions before it for

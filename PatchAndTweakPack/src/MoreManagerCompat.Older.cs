@@ -19,8 +19,7 @@ namespace ValuablesPatchpack
         internal static void Apply(HarmonyLib.Harmony harmony, object plugin, Action<string> log)
         {
             if (plugin == null || !ModuleSettings.MoreUpgradesEnabled) return;
-            var asm = plugin.GetType().Assembly;
-            var manager = asm.GetType("MoreUpgrades.Classes.MoreUpgradesManager");
+            var manager = plugin.GetType().Assembly.GetType("MoreUpgrades.Classes.MoreUpgradesManager");
             var field = manager?.GetField("instance", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
             var awake = manager?.GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             if (field == null || awake == null || field.FieldType != manager) return;

@@ -40,7 +40,7 @@ namespace ValuablesPatchpack
             // Falls back to the guessed Items/ path when the item has no prefab or an empty
             // registered path. A null item gives "Items/".
             return item?.prefab == null || string.IsNullOrEmpty(item.prefab.ResourcePath)
-                ? "Items/" + ((UnityEngine.Object)item)?.name
+                ? "Items/" + item?.name
                 : item.prefab.ResourcePath;
         }
 
