@@ -118,8 +118,8 @@ internal static class DandyUraniumRepair
         to.priority = from.priority; to.bypassEffects = from.bypassEffects; to.bypassListenerEffects = from.bypassListenerEffects;
         to.bypassReverbZones = from.bypassReverbZones; to.spatialize = from.spatialize; to.spatializePostEffects = from.spatializePostEffects;
         to.ignoreListenerPause = from.ignoreListenerPause; to.ignoreListenerVolume = from.ignoreListenerVolume; to.velocityUpdateMode = from.velocityUpdateMode;
-        foreach (var curve in new[] { AudioSourceCurveType.CustomRolloff, AudioSourceCurveType.SpatialBlend, AudioSourceCurveType.ReverbZoneMix, AudioSourceCurveType.Spread })
-        { var value = from.GetCustomCurve(curve); if (value != null) to.SetCustomCurve(curve, value); }
+        foreach (var type in new[] { AudioSourceCurveType.CustomRolloff, AudioSourceCurveType.SpatialBlend, AudioSourceCurveType.ReverbZoneMix, AudioSourceCurveType.Spread })
+        { var curve = from.GetCustomCurve(type); if (curve != null) to.SetCustomCurve(type, curve); }
     }
 
     private static void Report(ItemVisualSource source, string kind, string message)

@@ -190,12 +190,12 @@ namespace ValuablesPatchpack
         {
             List<PrefabRef> refs = new List<PrefabRef>();
             if (level?.ValuablePresets != null)
-                foreach (LevelValuables presets in level.ValuablePresets)
+                foreach (LevelValuables preset in level.ValuablePresets)
                 {
-                    if (presets == null) continue;
+                    if (preset == null) continue;
                     // Volume types 0 to 6 map tiny through veryTall. Any other value and null
                     // presets contribute nothing, which leaves an empty pool.
-                    List<PrefabRef> pool = volume == 6 ? presets.veryTall : volume == 5 ? presets.tall : volume == 4 ? presets.wide : volume == 3 ? presets.big : volume == 2 ? presets.medium : volume == 1 ? presets.small : volume == 0 ? presets.tiny : null;
+                    List<PrefabRef> pool = volume == 6 ? preset.veryTall : volume == 5 ? preset.tall : volume == 4 ? preset.wide : volume == 3 ? preset.big : volume == 2 ? preset.medium : volume == 1 ? preset.small : volume == 0 ? preset.tiny : null;
                     if (pool != null) refs.AddRange(pool);
                 }
             // ConditionalWeakTable.Add throws on an existing key. Removing first lets a repeated

@@ -24,10 +24,10 @@ internal static class NikkiNetworkPrefabRepair
             return;
         var nikkiAssembly = nikki.Instance.GetType().Assembly;
         var expected = nikkiAssembly.GetType("NikkiUpgrades.UpgradeManager.InvestorManager");
-        var repairType = repo.Instance.GetType().Assembly.GetType("REPOLib.Modules.NetworkPrefabs");
-        var registry = repairType?.GetProperty("PrefabRefs", BindingFlags.Static | BindingFlags.Public)?
+        var networkPrefabs = repo.Instance.GetType().Assembly.GetType("REPOLib.Modules.NetworkPrefabs");
+        var registry = networkPrefabs?.GetProperty("PrefabRefs", BindingFlags.Static | BindingFlags.Public)?
             .GetValue(null) as IReadOnlyDictionary<string, PrefabRef>;
-        var register = repairType?.GetMethod("RegisterNetworkPrefab",
+        var register = networkPrefabs?.GetMethod("RegisterNetworkPrefab",
             new[] { typeof(string), typeof(GameObject) });
         // An existing investormanager entry means registration already happened, so it is not
         // repeated.
@@ -80,8 +80,8 @@ internal static class RegisteredPrefabCachePolicy
             // A live GameObject in the singleplayer pool takes precedence, so registered prefabs
             // never shadow native content.
             if (nativeFallback != null && nativeFallback(path)) continue;
-            if (!registered.TryGetValue(path, out var domain) || !alive(domain)) continue;
-            cache[path] = domain;
+            if (!registered.TryGetValue(path, out var prefab) || !alive(prefab)) continue;
+            cache[path] = prefab;
             cached++;
             first ??= path;
         }

@@ -37,10 +37,10 @@ internal static class ShowEnemyHealthRepair
 
         var code = PatchProcessor.ReadMethodBody(method).ToArray();
         var bodyLoads = code.Where(i => i.Key == OpCodes.Ldfld && Equals(i.Value, _body)).ToArray();
-        var bodyStores = code.Where(i => i.Key == OpCodes.Stfld).ToArray();
+        var stores = code.Where(i => i.Key == OpCodes.Stfld).ToArray();
         // Patch only the expected shape: one read of the body field, one store into the Vector3
         // targetWorldspaceOffset, and a GetComponentsInChildren<Collider> call.
-        if (bodyLoads.Length != 1 || bodyStores.Length != 1 || bodyStores[0].Value is not FieldInfo offsetField || offsetField.DeclaringType != controller || offsetField.Name != "targetWorldspaceOffset" || offsetField.FieldType != typeof(Vector3) || !code.Any(i => i.Value is MethodInfo m && m.DeclaringType == typeof(Component) && m.Name == "GetComponentsInChildren" && m.IsGenericMethod && m.GetGenericArguments().SequenceEqual(new[] { typeof(Collider) }))) return;
+        if (bodyLoads.Length != 1 || stores.Length != 1 || stores[0].Value is not FieldInfo offsetField || offsetField.DeclaringType != controller || offsetField.Name != "targetWorldspaceOffset" || offsetField.FieldType != typeof(Vector3) || !code.Any(i => i.Value is MethodInfo m && m.DeclaringType == typeof(Component) && m.Name == "GetComponentsInChildren" && m.IsGenericMethod && m.GetGenericArguments().SequenceEqual(new[] { typeof(Collider) }))) return;
         var native = AccessTools.DeclaredField(typeof(Enemy), "Rigidbody");
         if (native?.FieldType != typeof(EnemyRigidbody)) return;
 

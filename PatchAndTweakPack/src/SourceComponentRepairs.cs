@@ -21,9 +21,9 @@ namespace ValuablesPatchpack
         internal static void Apply(Harmony harmony, Action<string> log)
         {
             _log = log;
-            MethodInfo m = typeof(Photon.Pun.PhotonTransformView).GetMethod("NetworkWriteUpdateRequired", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (m != null && Body?.FieldType == typeof(Rigidbody))
-                harmony.Patch(m, finalizer: new HarmonyMethod(typeof(SourceComponentRepairs), nameof(NetworkFailure)));
+            MethodInfo networkWrite = typeof(Photon.Pun.PhotonTransformView).GetMethod("NetworkWriteUpdateRequired", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            if (networkWrite != null && Body?.FieldType == typeof(Rigidbody))
+                harmony.Patch(networkWrite, finalizer: new HarmonyMethod(typeof(SourceComponentRepairs), nameof(NetworkFailure)));
             MethodInfo start = typeof(MusicBoxTrap).GetMethod("Start", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             if (start != null && Music?.FieldType == typeof(Sound))
                 harmony.Patch(start, postfix: new HarmonyMethod(typeof(SourceComponentRepairs), nameof(MusicStart)));
@@ -75,11 +75,11 @@ namespace ValuablesPatchpack
             bool repaired = Allowed(source) && sources.Length == 1 && sound.Sounds != null && sound.Sounds.Length > 0;
             if (repaired)
             {
-                GameObject parent = new GameObject("PatchAndTweak Music Loop");
+                GameObject holder = new GameObject("PatchAndTweak Music Loop");
                 // worldPositionStays false puts the child at the trap's local origin, so the loop
                 // plays from the trap.
-                parent.transform.SetParent(__instance.transform, false);
-                AudioSource loop = parent.AddComponent<AudioSource>();
+                holder.transform.SetParent(__instance.transform, false);
+                AudioSource loop = holder.AddComponent<AudioSource>();
                 DandyUraniumRepair.CopySettings(sources[0], loop);
                 sound.Source = loop;
             }

@@ -72,14 +72,14 @@ internal static class ColliderMaterialCompat
     private sealed class Policy { internal string Owner, Name, Key; internal bool Reported; }
     private static Policy PolicyFor(PhysGrabObject owner)
     {
-        if (Policies.TryGetValue(owner, out Policy value)) return value;
+        if (Policies.TryGetValue(owner, out Policy existing)) return existing;
         var source = owner.GetComponentInParent<ItemVisualSource>();
         // Objects with no ItemVisualSource fall back to the GameObject name with a null owner,
         // which gives the key "unknown|name".
-        var next = new Policy { Owner = source?.Owner, Name = source?.PrefabName ?? owner.gameObject.name };
-        next.Key = (next.Owner ?? "unknown") + "|" + next.Name;
-        Policies.Add(owner, next);
-        return next;
+        var policy = new Policy { Owner = source?.Owner, Name = source?.PrefabName ?? owner.gameObject.name };
+        policy.Key = (policy.Owner ?? "unknown") + "|" + policy.Name;
+        Policies.Add(owner, policy);
+        return policy;
     }
     private static void RestoreMaterial(Collider collider, PhysicsMaterial material, PhysGrabObject owner)
     {
