@@ -72,15 +72,15 @@ namespace ValuablesPatchpack
             // returned unmodified.
             if (sites.Count != 1 || sites[0].blocks.Count != 0) return code;
             int index = code.IndexOf(sites[0]);
-            var receiver = new CodeInstruction(OpCodes.Ldarg_0);
+            var load = new CodeInstruction(OpCodes.Ldarg_0);
             // Labels move to the inserted load so branches into the call still push the cart
             // argument first.
-            sites[0].MoveLabelsTo(receiver);
+            sites[0].MoveLabelsTo(load);
             // The screen and value already on the stack become Display's first two arguments, with
             // the cart pushed last.
             sites[0].opcode = OpCodes.Call;
             sites[0].operand = AccessTools.DeclaredMethod(typeof(CartDisplayCompat), nameof(Display));
-            code.Insert(index, receiver);
+            code.Insert(index, load);
             return code;
         }
 

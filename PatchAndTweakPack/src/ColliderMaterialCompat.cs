@@ -19,11 +19,11 @@ namespace ValuablesPatchpack
         internal static bool Apply(Harmony harmony, Action<string> log)
         {
             _log = log;
-            var m = typeof(PhysGrabObject).GetMethod("OverrideTimersTick", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            if (m == null) return false;
+            var method = typeof(PhysGrabObject).GetMethod("OverrideTimersTick", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            if (method == null) return false;
             // Transpile sets this while Patch runs, so it is only meaningful after Patch returns.
             _adapted = false;
-            harmony.Patch(m, transpiler: new HarmonyMethod(typeof(ColliderMaterialCompat), nameof(Transpile)));
+            harmony.Patch(method, transpiler: new HarmonyMethod(typeof(ColliderMaterialCompat), nameof(Transpile)));
             if (_adapted) log?.Invoke("Source-owned item collider reset: ignore only an absent Collider during material restoration; native timers, valid collider materials and physics components remain unchanged.");
             return _adapted;
         }
@@ -54,15 +54,15 @@ namespace ValuablesPatchpack
                 var policy = PolicyFor(owner);
                 // The semibotrpg owner is never silenced or reported. Only a named owner enabled
                 // in ModuleSettings is silenced.
-                bool semiBot = policy.Owner == "rpgmod.semibotrpg", source = !semiBot && !string.IsNullOrEmpty(policy.Owner) && ModuleSettings.EnabledFor(policy.Owner);
-                if (!policy.Reported && !semiBot && (source || (string.IsNullOrEmpty(policy.Owner) && ModuleSettings.ComponentDiagnostics)))
+                bool semiBot = policy.Owner == "rpgmod.semibotrpg", enabled = !semiBot && !string.IsNullOrEmpty(policy.Owner) && ModuleSettings.EnabledFor(policy.Owner);
+                if (!policy.Reported && !semiBot && (enabled || (string.IsNullOrEmpty(policy.Owner) && ModuleSettings.ComponentDiagnostics)))
                 {
                     policy.Reported = true;
-                    if (Reported.Count < 256 && Reported.Add(policy.Key)) _log?.Invoke("Collider material reset on " + policy.Name + " (source " + (policy.Owner ?? "unattributed") + "): " + (source ? "ignored the missing Collider only; no components/cache entries changed." : "missing Collider; original exception retained."));
+                    if (Reported.Count < 256 && Reported.Add(policy.Key)) _log?.Invoke("Collider material reset on " + policy.Name + " (source " + (policy.Owner ?? "unattributed") + "): " + (enabled ? "ignored the missing Collider only; no components/cache entries changed." : "missing Collider; original exception retained."));
                 }
                 // Every other owner falls through, so assigning to the missing collider fails as
                 // it did unpatched.
-                if (source) return;
+                if (enabled) return;
             }
             collider.material = material;
         }
@@ -83,7 +83,7 @@ namespace ValuablesPatchpack
             // the checks below.
             if (assignments.Length != 1 || assignments[0] < 2) return code;
             int cursor = assignments[0];
-            if (!(code[cursor - 1].operand is MethodInfo fall) || fall.DeclaringType != typeof(SemiFunc) || fall.Name != "PhysicMaterialPhysGrabObject") return code;
+            if (!(code[cursor - 1].operand is MethodInfo source) || source.DeclaringType != typeof(SemiFunc) || source.Name != "PhysicMaterialPhysGrabObject") return code;
             if (!(code[cursor - 2].operand is MethodInfo component) || component.Name != "GetComponent" || !component.IsGenericMethod || !component.GetGenericArguments().SequenceEqual(new[] { typeof(Collider) }) || code[cursor].blocks.Count != 0) return code;
             // The stack holds the collider and then the material. Loading this last matches
             // RestoreMaterial(collider, material, owner). Labels move to the load so jumps still

@@ -64,23 +64,23 @@ internal static class RegisteredPrefabRepair {
         if (!Chainloader.PluginInfos.TryGetValue("REPOLib", out var repo) || repo.Instance == null) return;
         var assembly = repo.Instance.GetType().Assembly;
         var bundleLoader = assembly.GetType("REPOLib.BundleLoader");
-        var bundle = bundleLoader?.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
+        var load = bundleLoader?.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
             .SingleOrDefault(m => m.Name == "LoadBundleContent" && m.GetParameters().Length == 2 &&
                                   m.GetParameters()[1].ParameterType == typeof(AssetBundle));
         var itemType = assembly.GetType("REPOLib.Objects.Sdk.ItemContent");
         var valuableType = assembly.GetType("REPOLib.Objects.Sdk.ValuableContent");
         var itemInit = itemType?.GetMethod("Initialize");
         var valuableInit = valuableType?.GetMethod("Initialize");
-        _operationPath = bundle?.GetParameters()[0].ParameterType.GetProperty("Path");
+        _operationPath = load?.GetParameters()[0].ParameterType.GetProperty("Path");
         // Fails as a whole rather than patching some hooks, so half-applied attribution cannot
         // occur.
-        if (bundle == null || _operationPath == null || itemInit == null || valuableInit == null)
+        if (load == null || _operationPath == null || itemInit == null || valuableInit == null)
             throw new MissingMemberException("REPOLib content registration API changed");
         // Must run before the hooks are installed so that bundles loaded right away can already
         // resolve.
         DiscoverSources();
         _log = log;
-        harmony.Patch(bundle, prefix: new HarmonyMethod(typeof(RegisteredPrefabRepair), nameof(BundlePrefix)));
+        harmony.Patch(load, prefix: new HarmonyMethod(typeof(RegisteredPrefabRepair), nameof(BundlePrefix)));
         harmony.Patch(itemInit, prefix: new HarmonyMethod(typeof(RegisteredPrefabRepair), nameof(ContentPrefix)));
         harmony.Patch(valuableInit, prefix: new HarmonyMethod(typeof(RegisteredPrefabRepair), nameof(ContentPrefix)));
         log("Automatic item prefab audit ready: SDK ownership, obsolete melee observers and invalid ItemLight setup; a master switch for each source mod. No per-frame scans.");
@@ -92,24 +92,24 @@ internal static class RegisteredPrefabRepair {
             "SteampunkItems",
             "MinecraftStrongholdLevel"
         };
-        foreach (var dll in Chainloader.PluginInfos.Values
+        foreach (var group in Chainloader.PluginInfos.Values
                      .Where(p => p.Instance != null && !string.IsNullOrEmpty(p.Location))
                      .ToList()
                      .GroupBy(p => Path.GetDirectoryName(p.Location), StringComparer.OrdinalIgnoreCase)) {
             // Loose DLLs in the shared plugin root would make ownership ambiguous.
-            if (string.Equals(Path.GetFullPath(dll.Key).TrimEnd(Path.DirectorySeparatorChar),
+            if (string.Equals(Path.GetFullPath(group.Key).TrimEnd(Path.DirectorySeparatorChar),
                     Path.GetFullPath(Paths.PluginPath).TrimEnd(Path.DirectorySeparatorChar),
                     StringComparison.OrdinalIgnoreCase)) continue;
             // When a folder contains one of these primary plugins, the whole folder belongs to it
             // alone, which keeps Resolve unambiguous despite helper DLLs.
-            var primaryPlugin = dll.FirstOrDefault(p => primary.Contains(p.Metadata.GUID));
+            var primaryPlugin = group.FirstOrDefault(p => primary.Contains(p.Metadata.GUID));
             if (primaryPlugin != null) {
-                Sources.Add(dll.Key, primaryPlugin.Metadata.GUID);
+                Sources.Add(group.Key, primaryPlugin.Metadata.GUID);
                 continue;
             }
             // Adding every GUID here makes a multi-plugin folder ambiguous, so Resolve returns
             // null for it.
-            foreach (var plugin in dll) Sources.Add(dll.Key, plugin.Metadata.GUID);
+            foreach (var plugin in group) Sources.Add(group.Key, plugin.Metadata.GUID);
         }
     }
 

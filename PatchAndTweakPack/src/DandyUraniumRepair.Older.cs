@@ -52,16 +52,16 @@ namespace ValuablesPatchpack
                 // Parented with worldPositionStays false so the new source sits at the uranium's
                 // own position and is destroyed with it.
                 holder.transform.SetParent(__instance.transform, false);
-                var source2 = holder.AddComponent<AudioSource>();
-                CopySettings(template, source2);
+                var created = holder.AddComponent<AudioSource>();
+                CopySettings(template, created);
                 // Assigned before routing so a routing failure still leaves a playable loop
                 // source.
-                loop.Source = source2;
+                loop.Source = created;
                 try
                 {
                     // REPOLib can route explicit mixer names; the copied source
                     // keeps its authored group when that helper is absent.
-                    _fixAudio?.Invoke(source2.gameObject);
+                    _fixAudio?.Invoke(created.gameObject);
                 }
                 catch (Exception ex)
                 {

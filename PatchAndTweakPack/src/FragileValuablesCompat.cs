@@ -36,10 +36,10 @@ internal static class FragileValuablesCompat
 		}
 
 		// Accept only the known shape: it reads the discovery target and calls GetComponent<ValuableObject>().
-		var calls = PatchProcessor.ReadMethodBody(method).ToArray();
+		var body = PatchProcessor.ReadMethodBody(method).ToArray();
 		if (
-			!calls.Any(i => i.Value is FieldInfo f && f.DeclaringType == typeof(ValuableDiscoverGraphic) && f.Name == "target") ||
-			!calls.Any(i => i.Value is MethodInfo m && m.Name == "GetComponent" && m.IsGenericMethod && m.GetGenericArguments().SequenceEqual(new[] { typeof(ValuableObject) })))
+			!body.Any(i => i.Value is FieldInfo f && f.DeclaringType == typeof(ValuableDiscoverGraphic) && f.Name == "target") ||
+			!body.Any(i => i.Value is MethodInfo m && m.Name == "GetComponent" && m.IsGenericMethod && m.GetGenericArguments().SequenceEqual(new[] { typeof(ValuableObject) })))
 		{
 			return false;
 		}

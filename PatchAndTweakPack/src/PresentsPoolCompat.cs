@@ -27,19 +27,19 @@ namespace ValuablesPatchpack
                 ?.GetMethod("__ModlistOriginal_GetValuablesByVolumeType",
                     BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic) == null) return;
             var presentType = assembly.GetType("REPOPresents.ValuablePresent");
-            var start = presentType?.GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            var awake = presentType?.GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             var find = presentType?.GetMethod("FindReplacement",
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            var owner = plugin.GetType().GetMethod("WasRegisteredBySelf",
+            var self = plugin.GetType().GetMethod("WasRegisteredBySelf",
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
                 null, new[] { typeof(GameObject) }, null);
             // All three members must match, including the return types, before any patch is
             // applied, so a partial API never gets half patched.
-            if (start == null || find?.ReturnType != typeof(GameObject) || owner?.ReturnType != typeof(bool)) return;
+            if (awake == null || find?.ReturnType != typeof(GameObject) || self?.ReturnType != typeof(bool)) return;
             // Binds the self-exclusion check to the live plugin instance so replacements never
             // pick a present registered by that plugin.
-            _self = (Func<GameObject, bool>)Delegate.CreateDelegate(typeof(Func<GameObject, bool>), plugin, owner);
-            harmony.Patch(start,
+            _self = (Func<GameObject, bool>)Delegate.CreateDelegate(typeof(Func<GameObject, bool>), plugin, self);
+            harmony.Patch(awake,
                 postfix: new HarmonyMethod(typeof(PresentsPoolCompat), nameof(AwakePostfix)));
             harmony.Patch(find,
                 prefix: new HarmonyMethod(typeof(PresentsPoolCompat), nameof(FindPrefix)));
