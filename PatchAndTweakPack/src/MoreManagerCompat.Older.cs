@@ -13,7 +13,7 @@ namespace ValuablesPatchpack
     internal static class MoreManagerCompat
     {
         private const int ExpectedId = 876842;
-        private static FieldInfo _instance;
+        private static FieldInfo _instanceField;
         private static Action<string> _log;
 
         internal static void Apply(HarmonyLib.Harmony harmony, object plugin, Action<string> log)
@@ -31,13 +31,13 @@ namespace ValuablesPatchpack
                 !il.Any(i => i.Key == System.Reflection.Emit.OpCodes.Ldc_I4 && Equals(i.Value, ExpectedId)) ||
                 il.Any(i => i.Value is MethodInfo m && (m.Name == "Destroy" || (m.DeclaringType == typeof(PhotonView) && m.Name == "Find"))))
                 return;
-            _instance = field; _log = log;
+            _instanceField = field; _log = log;
             harmony.Patch(awake, new HarmonyLib.HarmonyMethod(typeof(MoreManagerCompat), nameof(Prefix)));
         }
 
         private static void Prefix(Component __instance)
         {
-            var previous = _instance.GetValue(null) as MonoBehaviour;
+            var previous = _instanceField.GetValue(null) as MonoBehaviour;
             // Skips the first instance and any second component on the same GameObject.
             if (previous == null || previous == __instance || previous.gameObject == __instance.gameObject) return;
             var view = previous.GetComponent<PhotonView>();

@@ -11,7 +11,7 @@ namespace ValuablesPatchpack;
 internal static class MoreManagerCompat
 {
     private const int ExpectedId = 876842;
-    private static FieldInfo? _instance;
+    private static FieldInfo? _instanceField;
     private static Action<string>? _log;
 
     internal static void Apply(Harmony harmony, object? plugin, Action<string> log)
@@ -33,14 +33,14 @@ internal static class MoreManagerCompat
             instructions.Any(i => i.Value is MethodInfo method && (method.Name == "Destroy" || (method.DeclaringType == typeof(PhotonView) && method.Name == "Find"))))
             return;
 
-        _instance = field;
+        _instanceField = field;
         _log = log;
         harmony.Patch(awake, prefix: new HarmonyMethod(typeof(MoreManagerCompat), nameof(Prefix)));
     }
 
     private static void Prefix(Component __instance)
     {
-        var previous = _instance?.GetValue(null) as MonoBehaviour;
+        var previous = _instanceField?.GetValue(null) as MonoBehaviour;
         // Acts only on an earlier manager on a different GameObject whose view still owns the
         // fixed ID in Photon's registry.
         if (previous == null || previous == __instance || previous.gameObject == __instance.gameObject) return;

@@ -35,7 +35,7 @@ namespace ValuablesPatchpack
         {
             var code = instructions.ToList();
             _applied = false;
-            bool IsLocal(OpCode op) => op == OpCodes.Stloc || op == OpCodes.Stloc_S || op == OpCodes.Stloc_0 || op == OpCodes.Stloc_1 || op == OpCodes.Stloc_2 || op == OpCodes.Stloc_3;
+            bool IsStore(OpCode op) => op == OpCodes.Stloc || op == OpCodes.Stloc_S || op == OpCodes.Stloc_0 || op == OpCodes.Stloc_1 || op == OpCodes.Stloc_2 || op == OpCodes.Stloc_3;
             bool IsLoad(OpCode op) => op == OpCodes.Ldloc || op == OpCodes.Ldloc_S || op == OpCodes.Ldloc_0 || op == OpCodes.Ldloc_1 || op == OpCodes.Ldloc_2 || op == OpCodes.Ldloc_3;
             // The range starts at 1 and stops at Count - 4, so code[i - 1] and code[i + 3] exist.
             // The pattern is ldstr "feetTransform", the call, a store, a load and ldnull, so the
@@ -45,7 +45,7 @@ namespace ValuablesPatchpack
                 method.DeclaringType == typeof(AccessTools) && method.Name == nameof(AccessTools.Field) &&
                 method.ReturnType == typeof(FieldInfo) && method.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(Type), typeof(string) }) &&
                 code[i - 1].opcode == OpCodes.Ldstr && Equals(code[i - 1].operand, "feetTransform") &&
-                IsLocal(code[i + 1].opcode) && IsLoad(code[i + 2].opcode) && code[i + 3].opcode == OpCodes.Ldnull).ToArray();
+                IsStore(code[i + 1].opcode) && IsLoad(code[i + 2].opcode) && code[i + 3].opcode == OpCodes.Ldnull).ToArray();
             // Zero or several matches leave the method unchanged.
             if (lookups.Length != 1) return code;
             // Only the operand changes, so the replacement must take (Type, string) and return

@@ -169,7 +169,7 @@ internal static class ScalerProbeCompat
             code[i].opcode == OpCodes.Call && code[i].operand is MethodInfo m && m.DeclaringType == typeof(AccessTools) &&
             m.Name == "Field" && m.ReturnType == typeof(FieldInfo) &&
             m.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(Type), typeof(string) }) &&
-            code[i - 1].opcode == OpCodes.Ldstr && Equals(code[i - 1].operand, "feetTransform") && IsLocal(code[i + 1].opcode) &&
+            code[i - 1].opcode == OpCodes.Ldstr && Equals(code[i - 1].operand, "feetTransform") && IsStore(code[i + 1].opcode) &&
             IsLoad(code[i + 2].opcode) && code[i + 3].opcode == OpCodes.Ldnull).ToArray();
         if (calls.Length != 1) return code;
         // Swaps only the call target. FindField must therefore keep the (Type, string) ->
@@ -179,6 +179,6 @@ internal static class ScalerProbeCompat
         _applied = true;
         return code;
     }
-    private static bool IsLocal(OpCode op) => op == OpCodes.Stloc || op == OpCodes.Stloc_S || op == OpCodes.Stloc_0 || op == OpCodes.Stloc_1 || op == OpCodes.Stloc_2 || op == OpCodes.Stloc_3;
+    private static bool IsStore(OpCode op) => op == OpCodes.Stloc || op == OpCodes.Stloc_S || op == OpCodes.Stloc_0 || op == OpCodes.Stloc_1 || op == OpCodes.Stloc_2 || op == OpCodes.Stloc_3;
     private static bool IsLoad(OpCode op) => op == OpCodes.Ldloc || op == OpCodes.Ldloc_S || op == OpCodes.Ldloc_0 || op == OpCodes.Ldloc_1 || op == OpCodes.Ldloc_2 || op == OpCodes.Ldloc_3;
 }
