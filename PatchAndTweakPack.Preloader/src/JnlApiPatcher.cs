@@ -75,8 +75,8 @@ internal static class JnlApiPatcher
         foreach (var name in new[] { "PossessChat", "OverridePitch" })
         {
             string owner = name == "PossessChat" ? "ChatManager" : "PlayerVoiceChat";
-            string helperName = name == "PossessChat" ? "Yappuccino_Plugin" : "Yappuccino_Plugin2";
-            var candidates = mod.GetType(helperName)?.Methods.Where(m => m.HasBody).ToArray();
+            string callerType = name == "PossessChat" ? "Yappuccino_Plugin" : "Yappuccino_Plugin2";
+            var candidates = mod.GetType(callerType)?.Methods.Where(m => m.HasBody).ToArray();
             if (candidates is null) continue;
             var sites = candidates.SelectMany(m => m.Body.Instructions).Where(i => i.OpCode == OpCodes.Callvirt
                 && i.Operand is MethodReference { HasThis: true } r && r.DeclaringType.FullName == owner
@@ -85,17 +85,17 @@ internal static class JnlApiPatcher
                     ? r.Parameters.Select(p => p.ParameterType.FullName).SequenceEqual(new[] { "ChatManager/PossessChatID", "System.String", "System.Single", "UnityEngine.Color", "System.Single", "System.Boolean", "System.Int32", "UnityEngine.Events.UnityEvent" })
                     : r.Parameters.Select(p => p.ParameterType.FullName).SequenceEqual(new[] { "System.Single", "System.Single", "System.Single", "System.Single", "System.Boolean" }))).ToArray();
             if (sites.Length == 0) continue;
-            var correct = (MethodReference)sites[0].Operand;
+            var old = (MethodReference)sites[0].Operand;
             var gameType = game.GetType(owner); if (gameType is null) continue;
             // If the game still has the exact signature the plugin calls, the call already binds
             // and this method is left untouched.
-            if (gameType.Methods.Any(m => m.Name == name && m.HasThis && m.ReturnType.MetadataType == MetadataType.Void && m.Parameters.Select(p => p.ParameterType.FullName).SequenceEqual(correct.Parameters.Select(p => p.ParameterType.FullName)))) continue;
+            if (gameType.Methods.Any(m => m.Name == name && m.HasThis && m.ReturnType.MetadataType == MetadataType.Void && m.Parameters.Select(p => p.ParameterType.FullName).SequenceEqual(old.Parameters.Select(p => p.ParameterType.FullName)))) continue;
             // Only a single unambiguous overload whose leading parameters match the old call and
             // whose extra ones are optional with a null or 0f constant is used; anything else
             // skips this method.
             var gameMethod = gameType.Methods.SingleOrDefault(m => m.Name == name && m.HasThis && m.ReturnType.MetadataType == MetadataType.Void
                 && m.Parameters.Count == (name == "PossessChat" ? 9 : 6)
-                && m.Parameters.Take(name == "PossessChat" ? 8 : 4).Select(p => p.ParameterType.FullName).SequenceEqual(correct.Parameters.Take(name == "PossessChat" ? 8 : 4).Select(p => p.ParameterType.FullName))
+                && m.Parameters.Take(name == "PossessChat" ? 8 : 4).Select(p => p.ParameterType.FullName).SequenceEqual(old.Parameters.Take(name == "PossessChat" ? 8 : 4).Select(p => p.ParameterType.FullName))
                 && (name == "PossessChat"
                     ? m.Parameters[8].ParameterType.MetadataType == MetadataType.String && m.Parameters[8].IsOptional && m.Parameters[8].HasConstant && m.Parameters[8].Constant is null
                     : m.Parameters.Skip(4).All(p => p.ParameterType.MetadataType == MetadataType.Single && p.IsOptional && p.HasConstant && Equals(p.Constant, 0.0f))));
@@ -106,8 +106,8 @@ internal static class JnlApiPatcher
             // state, so the rewrite stops rather than add a second helper.
             if (helpers.Methods.Any(m => m.Name == name)) throw new InvalidOperationException("Unexpected JNL helper collision");
             var helper = new MethodDefinition(name, MethodAttributes.Static | MethodAttributes.HideBySig | MethodAttributes.Public, mod.TypeSystem.Void);
-            helper.Parameters.Add(new ParameterDefinition("instance", ParameterAttributes.None, mod.ImportReference(correct.DeclaringType)));
-            foreach (var p in correct.Parameters) helper.Parameters.Add(new ParameterDefinition(mod.ImportReference(p.ParameterType)));
+            helper.Parameters.Add(new ParameterDefinition("instance", ParameterAttributes.None, mod.ImportReference(old.DeclaringType)));
+            foreach (var p in old.Parameters) helper.Parameters.Add(new ParameterDefinition(mod.ImportReference(p.ParameterType)));
             helpers.Methods.Add(helper);
             var il = helper.Body.GetILProcessor();
             // Copy exactly the caller-provided settings. Missing equivalence

@@ -75,9 +75,9 @@ internal static class LegacyGameApiPatcher {
             if(!(name=="PossessChat"?(Identified(mod,"REPOPresents")||Identified(mod,"DirtyGames.REPOGambling")):name=="HurtOther"?Identified(mod,"REPOPresents"):Identified(mod,"SteampunkItems"))) continue;
             string owner=name=="PossessChat"?"ChatManager":name=="HurtOther"?"PlayerHealth":"InputManager";
             string result=name=="InputDisplayReplaceTags"?"System.String":"System.Void"; string[] args=name=="PossessChat"?ChatArgs:name=="HurtOther"?HurtArgs:InputArgs;
-            Instruction[] shared=Types(mod.Types).SelectMany(t=>t.Methods).Where(m=>m.HasBody).SelectMany(m=>m.Body.Instructions)
+            Instruction[] sites=Types(mod.Types).SelectMany(t=>t.Methods).Where(m=>m.HasBody).SelectMany(m=>m.Body.Instructions)
                 .Where(i=>i.OpCode==OpCodes.Callvirt&&i.Operand is MethodReference method&&Shape(method,owner,name,result,args)).ToArray();
-            if(shared.Length==0) continue;
+            if(sites.Length==0) continue;
             // If the game still declares the exact legacy signature, the old calls bind as they
             // are and nothing is adapted.
             TypeDefinition? callableType=game.GetType(owner); if(callableType==null||callableType.Methods.Any(m=>m.Name==name&&m.HasThis&&m.ReturnType.FullName==result&&m.Parameters.Select(p=>p.ParameterType.FullName).SequenceEqual(args))) continue;
@@ -86,18 +86,18 @@ internal static class LegacyGameApiPatcher {
                 MethodDefinition? native=callableType.Methods.SingleOrDefault(m=>m.Name==name&&m.HasThis&&m.ReturnType.MetadataType==MetadataType.Void
                     &&m.Parameters.Select(p=>p.ParameterType.FullName).SequenceEqual(args));
                 TypeDefinition? semi=game.GetType("SemiFunc");
-                MethodDefinition? empty=semi?.Methods.SingleOrDefault(m=>m.Name==name&&m.IsStatic
+                MethodDefinition? staticOverload=semi?.Methods.SingleOrDefault(m=>m.Name==name&&m.IsStatic
                     &&m.ReturnType.MetadataType==MetadataType.String&&m.Parameters.Select(p=>p.ParameterType.FullName)
                     .SequenceEqual(args));
                 Instruction[]? body=native?.Body?.Instructions.Where(i=>i.OpCode!=OpCodes.Nop).ToArray();
-                if(empty==null||body==null) continue;
+                if(staticOverload==null||body==null) continue;
                 // Native InputDisplayReplaceTags must be a bare wrapper: load the three arguments,
                 // call SemiFunc's static overload, drop its result and return. Only then does
                 // calling the static overload directly keep the native behaviour while giving back
                 // the string that legacy callers expect.
                 if(!body.Select(i=>i.OpCode).SequenceEqual([OpCodes.Ldarg_1,OpCodes.Ldarg_2,OpCodes.Ldarg_3,OpCodes.Call,OpCodes.Pop,OpCodes.Ret])) continue;
-                if(!(body[3].Operand is MethodReference helperFallback)||helperFallback.FullName!=empty.FullName) continue;
-                callable=empty;
+                if(!(body[3].Operand is MethodReference forwarded)||forwarded.FullName!=staticOverload.FullName) continue;
+                callable=staticOverload;
             } else {
                 // The new overload must add exactly one trailing optional parameter. For
                 // PossessChat it is a string whose default is null; for HurtOther it is a bool
@@ -109,14 +109,14 @@ internal static class LegacyGameApiPatcher {
             }
             // Every matched call has an identical signature, so the first one supplies the
             // adapter's parameter types.
-            MethodReference helper=(MethodReference)shared[0].Operand; TypeDefinition? type=mod.GetType(HelperName);
+            MethodReference old=(MethodReference)sites[0].Operand; TypeDefinition? type=mod.GetType(HelperName);
             if(type==null){type=new TypeDefinition("ModlistPatchpackCompat","LegacyGameApi",TypeAttributes.Abstract|TypeAttributes.Sealed,mod.TypeSystem.Object);mod.Types.Add(type);}
             // Each API gets one adapter; an existing method with that name means the helper type
             // was not produced by this code.
             if(type.Methods.Any(m=>m.Name==name)) throw new InvalidOperationException("Unexpected game API helper collision");
-            MethodDefinition adapter=new MethodDefinition(name,MethodAttributes.Static|MethodAttributes.Assembly|MethodAttributes.HideBySig,mod.ImportReference(helper.ReturnType));
-            adapter.Parameters.Add(new ParameterDefinition("instance",ParameterAttributes.None,mod.ImportReference(helper.DeclaringType)));
-            foreach(ParameterDefinition p in helper.Parameters) adapter.Parameters.Add(new ParameterDefinition(p.Name,p.Attributes,mod.ImportReference(p.ParameterType)));
+            MethodDefinition adapter=new MethodDefinition(name,MethodAttributes.Static|MethodAttributes.Assembly|MethodAttributes.HideBySig,mod.ImportReference(old.ReturnType));
+            adapter.Parameters.Add(new ParameterDefinition("instance",ParameterAttributes.None,mod.ImportReference(old.DeclaringType)));
+            foreach(ParameterDefinition p in old.Parameters) adapter.Parameters.Add(new ParameterDefinition(p.Name,p.Attributes,mod.ImportReference(p.ParameterType)));
             type.Methods.Add(adapter); ILProcessor il=adapter.Body.GetILProcessor();
             // The static call skips the null check that callvirt made on the instance, so a null
             // instance is checked here and throwing null raises NullReferenceException as before.
@@ -129,7 +129,7 @@ internal static class LegacyGameApiPatcher {
             } il.Emit(OpCodes.Ret);
             // Each callvirt becomes a static call to the adapter. The instance already on the
             // stack becomes the adapter's first argument, so no stack layout changes.
-            foreach(Instruction x in shared){x.OpCode=OpCodes.Call;x.Operand=adapter;total++;}
+            foreach(Instruction x in sites){x.OpCode=OpCodes.Call;x.Operand=adapter;total++;}
         }
         return total;
     }
@@ -142,8 +142,8 @@ internal static class LegacyGameApiPatcher {
             foreach(ParameterDefinition p in m.Parameters.Skip(1)) reference.Parameters.Add(new ParameterDefinition(p.ParameterType));
             return reference; });
         int count=0;
-        foreach(MethodDefinition owner in Types(mod.Types).Where(t=>t!=helper).SelectMany(t=>t.Methods).Where(m=>m.HasBody))
-            foreach(Instruction i in owner.Body.Instructions)
+        foreach(MethodDefinition method in Types(mod.Types).Where(t=>t!=helper).SelectMany(t=>t.Methods).Where(m=>m.HasBody))
+            foreach(Instruction i in method.Body.Instructions)
                 if(i.OpCode==OpCodes.Call && i.Operand is MethodReference r && r.DeclaringType.FullName==HelperName){i.OpCode=OpCodes.Callvirt;i.Operand=virt[r.Name];count++;}
         // The helper is removed once it has no callers, so Rewrite can add it again later without
         // a collision.

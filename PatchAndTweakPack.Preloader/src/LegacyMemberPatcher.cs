@@ -243,7 +243,7 @@ internal static class LegacyMemberPatcher
     {
         switch (parameter.Constant)
         {
-            case bool use: il.Emit(OpCodes.Ldc_I4, use ? 1 : 0); break;
+            case bool value: il.Emit(OpCodes.Ldc_I4, value ? 1 : 0); break;
             case int number: il.Emit(OpCodes.Ldc_I4, number); break;
             case float number: il.Emit(OpCodes.Ldc_R4, number); break;
             default: il.Emit(OpCodes.Ldnull); break;

@@ -58,11 +58,11 @@ internal static class LegacySpeedPatcher {
                         mod.Write(stream);
                         rewritten = stream.ToArray();
                     }
-                    string rootHash;
+                    string hash;
                     // The backup folder is keyed by the hash of the bytes before this pass, so
                     // each distinct input keeps its own copy.
-                    using (var sha = System.Security.Cryptography.SHA256.Create()) rootHash = BitConverter.ToString(sha.ComputeHash(original)).Replace("-", "").ToLowerInvariant();
-                    var dir = BackupPaths.DirectoryFor("speed-api", rootHash);
+                    using (var sha = System.Security.Cryptography.SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(original)).Replace("-", "").ToLowerInvariant();
+                    var dir = BackupPaths.DirectoryFor("speed-api", hash);
                     Directory.CreateDirectory(dir);
                     var backup = Path.Combine(dir, Path.GetFileName(path) + (enable ? ".original" : ".before-disable"));
                     // An existing backup is never overwritten, so the first saved copy survives

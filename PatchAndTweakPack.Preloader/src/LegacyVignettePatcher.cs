@@ -49,8 +49,8 @@ internal static class LegacyVignettePatcher
                     // An unchanged module is neither backed up nor written.
                     if (changed == 0) continue;
                     byte[] result; using (MemoryStream ms = new()) { module.Write(ms); result = ms.ToArray(); }
-                    string original; using (SHA256 hash = SHA256.Create()) original = BitConverter.ToString(hash.ComputeHash(before)).Replace("-", "").ToLowerInvariant();
-                    string backup = Path.Combine(BackupPaths.DirectoryFor("vignette-api", original), Path.GetFileName(path) + (enabled ? ".original" : ".before-disable"));
+                    string hash; using (SHA256 sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(before)).Replace("-", "").ToLowerInvariant();
+                    string backup = Path.Combine(BackupPaths.DirectoryFor("vignette-api", hash), Path.GetFileName(path) + (enabled ? ".original" : ".before-disable"));
                     // The backup folder is keyed by the hash of the original bytes, so an existing
                     // backup is kept rather than overwritten.
                     if (!File.Exists(backup)) File.WriteAllBytes(backup, before);
@@ -91,13 +91,13 @@ internal static class LegacyVignettePatcher
         method.Parameters.Add(new ParameterDefinition("instance", ParameterAttributes.None, mod.ImportReference(old.DeclaringType)));
         foreach (ParameterDefinition p in old.Parameters) method.Parameters.Add(new ParameterDefinition(p.Name, p.Attributes, mod.ImportReference(p.ParameterType)));
         owner.Methods.Add(method);
-        ILProcessor w = method.Body.GetILProcessor();
+        ILProcessor il = method.Body.GetILProcessor();
         // The stack gets the instance first, then the seven legacy arguments, then 999, matching
         // an instance call of the eight-parameter target.
-        foreach (ParameterDefinition p in method.Parameters) w.Emit(OpCodes.Ldarg, p);
-        w.Emit(OpCodes.Ldc_I4, 999);
-        w.Emit(OpCodes.Callvirt, mod.ImportReference(target));
-        w.Emit(OpCodes.Ret);
+        foreach (ParameterDefinition p in method.Parameters) il.Emit(OpCodes.Ldarg, p);
+        il.Emit(OpCodes.Ldc_I4, 999);
+        il.Emit(OpCodes.Callvirt, mod.ImportReference(target));
+        il.Emit(OpCodes.Ret);
         // Each virtual instance call becomes a static call to the helper, and the former receiver
         // becomes its first argument.
         foreach (var call in calls) { call.OpCode = OpCodes.Call; call.Operand = method; }

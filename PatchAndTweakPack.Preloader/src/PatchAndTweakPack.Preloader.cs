@@ -137,14 +137,14 @@ public static class SillyApiCompatPatcher {
                     TypeReference declaring = m.DeclaringType;
                     if (declaring == null || declaring.IsGenericInstance) continue;
                     if (declaring.Scope?.Name != "Assembly-CSharp" || m.HasGenericParameters || m.Name == ".ctor" || m.Name == ".cctor") continue;
-                    string[] psArr = m.Parameters.Select(p => p.ParameterType.FullName).ToArray();
+                    string[] paramTypes = m.Parameters.Select(p => p.ParameterType.FullName).ToArray();
                     string originalName = OriginalName(m.Name);
-                    string k = Key(declaring.FullName, originalName, m.HasThis, m.ReturnType.FullName, psArr);
+                    string k = Key(declaring.FullName, originalName, m.HasThis, m.ReturnType.FullName, paramTypes);
                     // A call already renamed to a bridge is kept in the list even though the plain
                     // method exists, so its bridge is rebuilt on every launch.
                     if (m.Name == originalName && existing.Contains(k)) continue;
                     if (!result.TryGetValue(k, out Wanted w)) result[k] = w = new Wanted {
-                        Type = declaring.FullName, Name = originalName, HasThis = m.HasThis, Return = m.ReturnType.FullName, Params = psArr
+                        Type = declaring.FullName, Name = originalName, HasThis = m.HasThis, Return = m.ReturnType.FullName, Params = paramTypes
                     };
                     w.Mods.Add(modName);
                 }
