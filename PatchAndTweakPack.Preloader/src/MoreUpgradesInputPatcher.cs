@@ -73,12 +73,12 @@ internal static class MoreUpgradesInputPatcher
         var helper = mod.GetType(HelperName); int changed = 0;
         // The helper type is excluded so its own callvirt to the two-argument method is never
         // treated as a call site.
-        foreach (var type in AllTypes(mod.Types).ToArray()) if (type != helper) foreach (var target in type.Methods.Where(m => m.HasBody))
-            foreach (var original in target.Body!.Instructions.Where(i => i.OpCode == OpCodes.Callvirt && i.Operand is MethodReference).ToArray())
+        foreach (var type in AllTypes(mod.Types).ToArray()) if (type != helper) foreach (var method in type.Methods.Where(m => m.HasBody))
+            foreach (var site in method.Body!.Instructions.Where(i => i.OpCode == OpCodes.Callvirt && i.Operand is MethodReference).ToArray())
             {
                 // A call is rewritten only when the game no longer has the one-argument method it
                 // names; if it still exists the call is left as is.
-                if (original.Operand is not MethodReference legacy || !Legacy(legacy) || inputManager.Methods.Any(m => m.Name == legacy.Name && m.HasThis && m.Parameters.Count == 1 && m.Parameters[0].ParameterType.FullName == "InputKey" && m.ReturnType.MetadataType == MetadataType.Boolean)) continue;
+                if (site.Operand is not MethodReference legacy || !Legacy(legacy) || inputManager.Methods.Any(m => m.Name == legacy.Name && m.HasThis && m.Parameters.Count == 1 && m.Parameters[0].ParameterType.FullName == "InputKey" && m.ReturnType.MetadataType == MetadataType.Boolean)) continue;
                 // The target must take a bool second parameter that is optional with a default of
                 // false; the wrapper passes false explicitly, matching that default.
                 var intended = inputManager.Methods.SingleOrDefault(m => m.Name == legacy.Name && m.HasThis && !m.HasGenericParameters
@@ -100,7 +100,7 @@ internal static class MoreUpgradesInputPatcher
                 }
                 // The wrapper is static and takes the manager as its first argument, so callvirt
                 // becomes call with the same stack layout.
-                original.OpCode = OpCodes.Call; original.Operand = wrapper; changed++;
+                site.OpCode = OpCodes.Call; site.Operand = wrapper; changed++;
             }
         return changed;
     }

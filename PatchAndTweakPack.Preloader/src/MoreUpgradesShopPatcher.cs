@@ -21,21 +21,20 @@ internal static class MoreUpgradesShopPatcher
     }
 
     private static int RewriteOne(ModuleDefinition mod, ModuleDefinition game, string typeName, string methodName,
-        string backupName, string nativeType, string nativeMethod, int parameters)
+        string backupName, string nativeType, string nativeMethod, int parameterCount)
     {
         var type = mod.GetType(typeName);
         var legacy = type?.Methods.SingleOrDefault(m => m.Name == methodName && m.IsStatic && m.Parameters.Count == 1);
-        var nativeDeclaringType = game.GetType(nativeType);
-        var native = nativeDeclaringType?.Methods.SingleOrDefault(m => m.Name == nativeMethod && m.Parameters.Count == parameters);
+        var native = game.GetType(nativeType)?.Methods.SingleOrDefault(m => m.Name == nativeMethod && m.Parameters.Count == parameterCount);
         // An existing backup method means this transpiler was already disabled, so it is not
         // disabled twice.
         if (legacy == null || native == null || !native.HasBody || type!.Methods.Any(m => m.Name == backupName)) return 0;
         // Both checks must hold: the transpiler walks a dictionary value enumerator, and the game
         // method enumerates through IEnumerator`1.get_Current.
-        bool iterator = legacy.HasBody && legacy.Body.Instructions.Any(i => i.Operand is TypeReference typeReference && typeReference.FullName.Contains("/ValueCollection/Enumerator"));
-        bool enumeratesByFieldIndex = native.Body.Instructions.Any(i => i.Operand is MethodReference method && method.Name == "get_Current"
+        bool walksValueEnumerator = legacy.HasBody && legacy.Body.Instructions.Any(i => i.Operand is TypeReference typeReference && typeReference.FullName.Contains("/ValueCollection/Enumerator"));
+        bool usesGenericEnumerator = native.Body.Instructions.Any(i => i.Operand is MethodReference method && method.Name == "get_Current"
             && method.DeclaringType.FullName.StartsWith("System.Collections.Generic.IEnumerator`1", StringComparison.Ordinal));
-        if (!iterator || !enumeratesByFieldIndex) return 0;
+        if (!walksValueEnumerator || !usesGenericEnumerator) return 0;
         var backup = new MethodDefinition(backupName,
             MethodAttributes.Private | MethodAttributes.Static | MethodAttributes.HideBySig, legacy.ReturnType);
         foreach (var p in legacy.Parameters) backup.Parameters.Add(new ParameterDefinition(p.Name, p.Attributes, p.ParameterType));
@@ -75,7 +74,7 @@ internal static class MoreUpgradesShopPatcher
             var copied = instructions[old]; copied.OpCode = old.OpCode;
             copied.Operand = old.Operand switch
             {
-                Instruction target2 => instructions[target2],
+                Instruction branchTarget => instructions[branchTarget],
                 Instruction[] all => all.Select(i => instructions[i]).ToArray(),
                 VariableDefinition variable => variables[variable],
                 ParameterDefinition parameter => target.Parameters[parameter.Index],
