@@ -23,19 +23,19 @@ internal static class PresentsApiPatcher {
                     // that name is skipped.
                     if(mod.Assembly.Name.Name!="REPOPresents"||!Types(mod.Types).Any(t=>t.CustomAttributes.Any(a=>a.AttributeType.FullName=="BepInEx.BepInPlugin"&&a.ConstructorArguments.Count==3&&Equals(a.ConstructorArguments[0].Value,"REPOPresents")))||mod.Assembly.Name.HasPublicKey)continue;
                     bool enabled=ModuleSettings.PresentsEnabled;
-                    int v=0;
-                    if(!enabled) v=Restore(mod);
+                    int changed=0;
+                    if(!enabled) changed=Restore(mod);
                     else {
                         string repoPath=Directory.EnumerateFiles(Paths.PluginPath,"REPOLib.dll",SearchOption.AllDirectories).FirstOrDefault();
                         if(repoPath==null)continue;
                         using var repo=ModuleDefinition.ReadModule(repoPath);using var game=ModuleDefinition.ReadModule(Path.Combine(Paths.ManagedPath,"Assembly-CSharp.dll"));
                         // Each patcher returns how many sites it changed. The sum decides whether
                         // the module is written.
-                        v=Rewrite(mod,repo)+PresentsPoolPatcher.Rewrite(mod,game)+PresentsSpawnPatcher.Rewrite(mod,repo,game)+PresentsRegistrationDefaults.Rewrite(mod,repo)+PresentsLookupPatcher.Rewrite(mod,repo);
+                        changed=Rewrite(mod,repo)+PresentsPoolPatcher.Rewrite(mod,game)+PresentsSpawnPatcher.Rewrite(mod,repo,game)+PresentsRegistrationDefaults.Rewrite(mod,repo)+PresentsLookupPatcher.Rewrite(mod,repo);
                     }
                     // A zero count means no sub-patcher changed anything, so the file stays as it
                     // is.
-                    if(v==0)continue;
+                    if(changed==0)continue;
                     byte[] outBytes;using(var ms=new MemoryStream()){mod.Write(ms);outBytes=ms.ToArray();}
                     // The backup folder is keyed by the SHA-256 of the input bytes, so each
                     // distinct input build gets its own backup and an existing one is never
@@ -52,8 +52,8 @@ internal static class PresentsApiPatcher {
                     // The output goes to a pending file first and File.Replace then swaps it in,
                     // so a failed write leaves the original DLL in place.
                     string pending=path+".modlist-presents.pending";File.WriteAllBytes(pending,outBytes);File.Replace(pending,path,null);
-                    Log.LogInfo((enabled?"Adapted ":"Restored ")+v+" REPOPresents registration/pool/spawn/lookup part(s). Verified backup: "+backup);
-                } finally {(mod as IDisposable)?.Dispose();}
+                    Log.LogInfo((enabled?"Adapted ":"Restored ")+changed+" REPOPresents registration/pool/spawn/lookup part(s). Verified backup: "+backup);
+                } finally {mod?.Dispose();}
             } catch(Exception e){Log.LogError("REPOPresents preparation failed; other modules continue: "+e);}
         }
     }
@@ -75,15 +75,15 @@ internal static class PresentsApiPatcher {
         foreach(var call in calls)call.Operand=helper;return calls.Count;
     }
     internal static int Restore(ModuleDefinition mod){
-        int v=PresentsPoolPatcher.Restore(mod)+PresentsSpawnPatcher.Restore(mod)+PresentsLookupPatcher.Restore(mod);
-        var helper=mod.GetType(HelperName);if(helper==null)return v;
+        int restored=PresentsPoolPatcher.Restore(mod)+PresentsSpawnPatcher.Restore(mod)+PresentsLookupPatcher.Restore(mod);
+        var helper=mod.GetType(HelperName);if(helper==null)return restored;
         // The API reference is taken from the helper's own body, so restoring needs no REPOLib on
         // disk.
-        var apiRef=mod.GetType(HelperName).Methods.SelectMany(m=>m.Body.Instructions).Select(i=>i.Operand).OfType<MethodReference>().SingleOrDefault(m=>m.DeclaringType.FullName=="REPOLib.Modules.Valuables"&&m.Name=="RegisterValuable");if(apiRef==null)return v;
+        var apiRef=mod.GetType(HelperName).Methods.SelectMany(m=>m.Body.Instructions).Select(i=>i.Operand).OfType<MethodReference>().SingleOrDefault(m=>m.DeclaringType.FullName=="REPOLib.Modules.Valuables"&&m.Name=="RegisterValuable");if(apiRef==null)return restored;
         // This rebuilds a reference to the void overload that the original calls targeted.
-        var value=new MethodReference("RegisterValuable",mod.TypeSystem.Void,apiRef.DeclaringType){HasThis=false};value.Parameters.Add(new ParameterDefinition(apiRef.Parameters[0].ParameterType));
-        int i=0;foreach(var m in Types(mod.Types).Where(t=>t!=helper).SelectMany(t=>t.Methods).Where(m=>m.HasBody))foreach(var ins in m.Body.Instructions)if(ins.OpCode==OpCodes.Call&&ins.Operand is MethodReference x&&x.DeclaringType.FullName==HelperName){ins.Operand=value;i++;}
-        mod.Types.Remove(helper);return i+v;
+        var original=new MethodReference("RegisterValuable",mod.TypeSystem.Void,apiRef.DeclaringType){HasThis=false};original.Parameters.Add(new ParameterDefinition(apiRef.Parameters[0].ParameterType));
+        int count=0;foreach(var m in Types(mod.Types).Where(t=>t!=helper).SelectMany(t=>t.Methods).Where(m=>m.HasBody))foreach(var ins in m.Body.Instructions)if(ins.OpCode==OpCodes.Call&&ins.Operand is MethodReference x&&x.DeclaringType.FullName==HelperName){ins.Operand=original;count++;}
+        mod.Types.Remove(helper);return count+restored;
     }
 }
 internal static class PresentsPoolPatcher {

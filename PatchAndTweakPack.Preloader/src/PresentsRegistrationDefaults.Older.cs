@@ -13,14 +13,14 @@ namespace ValuablesPatchpack;
 /// </summary>
 internal static class PresentsRegistrationDefaults {
     internal static int Rewrite(ModuleDefinition mod, ModuleDefinition repo) {
-        var method = mod.GetType("ModlistPatchpackCompat.REPOPresentsValuableApi")
+        var shim = mod.GetType(PresentsApiPatcher.HelperName)
             ?.Methods.SingleOrDefault(m => m.Name == "RegisterValuable" && m.Parameters.Count == 1);
-        if (method == null || !method.HasBody) return 0;
-        var b = method.Body.Instructions;
+        if (shim == null || !shim.HasBody) return 0;
+        var ins = shim.Body.Instructions;
         // Only the exact body "ldarg.0; call RegisterValuable; pop; ret" is accepted, so an
         // already rewritten or differently built wrapper is left alone.
-        if (b.Count != 4 || b[0].OpCode != OpCodes.Ldarg_0 || b[1].OpCode != OpCodes.Call || b[2].OpCode != OpCodes.Pop || b[3].OpCode != OpCodes.Ret ||
-            !(b[1].Operand is MethodReference call) || call.Name != "RegisterValuable" || call.DeclaringType.FullName != "REPOLib.Modules.Valuables" || call.Parameters.Count != 1 || call.ReturnType.FullName != "PrefabRef") return 0;
+        if (ins.Count != 4 || ins[0].OpCode != OpCodes.Ldarg_0 || ins[1].OpCode != OpCodes.Call || ins[2].OpCode != OpCodes.Pop || ins[3].OpCode != OpCodes.Ret ||
+            !(ins[1].Operand is MethodReference call) || call.Name != "RegisterValuable" || call.DeclaringType.FullName != "REPOLib.Modules.Valuables" || call.Parameters.Count != 1 || call.ReturnType.FullName != "PrefabRef") return 0;
         var overload = repo.GetType("REPOLib.Modules.Valuables")?.Methods.SingleOrDefault(m => m.Name == "RegisterValuable" && m.IsStatic && m.ReturnType.FullName == "PrefabRef" && m.Parameters.Count == 2 && m.Parameters[0].ParameterType.FullName == "UnityEngine.GameObject" && m.Parameters[1].ParameterType.FullName == "System.Collections.Generic.List`1<System.String>");
         if (overload == null || !overload.HasBody) return 0;
         var fallback = repo.GetType("REPOLib.Modules.Valuables").Methods.SingleOrDefault(m => m.Name == "RegisterValuable" && m.IsStatic && m.HasBody && m.Parameters.Count == 2 && m.Parameters[0].ParameterType.FullName == "ValuableObject" && m.Parameters[1].ParameterType.FullName == "System.Collections.Generic.List`1<System.String>" && m.ReturnType.FullName == "PrefabRef");
@@ -35,8 +35,8 @@ internal static class PresentsRegistrationDefaults {
         var add = new MethodReference("Add", mod.TypeSystem.Void, list) { HasThis = true };
         add.Parameters.Add(new ParameterDefinition(list.ElementType.GenericParameters[0]));
         // A fresh body discards the old instructions and any locals or handlers together.
-        method.Body = new MethodBody(method);
-        var il = method.Body.GetILProcessor();
+        shim.Body = new MethodBody(shim);
+        var il = shim.Body.GetILProcessor();
         il.Emit(OpCodes.Ldarg_0);
         il.Emit(OpCodes.Newobj, ctor);
         il.Emit(OpCodes.Dup);

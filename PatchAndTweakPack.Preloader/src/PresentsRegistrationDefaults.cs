@@ -14,11 +14,11 @@ internal static class PresentsRegistrationDefaults
 {
     internal static int Rewrite(ModuleDefinition mod, ModuleDefinition repo)
     {
-        var loader = mod.GetType("ModlistPatchpackCompat.REPOPresentsValuableApi")
+        var shim = mod.GetType(PresentsApiPatcher.HelperName)
             ?.Methods.SingleOrDefault(m => m.Name == "RegisterValuable" &&
                                            m.Parameters.Count == 1);
-        if (loader == null || !loader.HasBody) return 0;
-        var ins = loader.Body.Instructions;
+        if (shim == null || !shim.HasBody) return 0;
+        var ins = shim.Body.Instructions;
         // Only the exact four-instruction forwarder is rewritten. Any other body is left alone,
         // including one already rewritten here (eight instructions), so a second run changes
         // nothing.
@@ -70,8 +70,8 @@ internal static class PresentsRegistrationDefaults
             genericList.ElementType.GenericParameters[0]));
 
         // A fresh body drops the old instructions and locals.
-        loader.Body = new MethodBody(loader);
-        var il = loader.Body.GetILProcessor();
+        shim.Body = new MethodBody(shim);
+        var il = shim.Body.GetILProcessor();
         il.Emit(OpCodes.Ldarg_0);
         il.Emit(OpCodes.Newobj, listCtor);
         // Add returns void and consumes one copy of the list. The duplicate stays on the stack as

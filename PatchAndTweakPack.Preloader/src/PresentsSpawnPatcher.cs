@@ -18,12 +18,12 @@ namespace ValuablesPatchpack
                 .SingleOrDefault(m => m.Name == "SpawnValuable" && m.IsStatic &&
                     m.ReturnType.FullName == "UnityEngine.GameObject" && m.Parameters.Count == 3 &&
                     m.Parameters[0].ParameterType.FullName == "PrefabRef" && m.Parameters[1].ParameterType.FullName == "UnityEngine.Vector3" && m.Parameters[2].ParameterType.FullName == "UnityEngine.Quaternion");
-            var all = repo.GetType("REPOLib.Modules.Valuables")?.Methods
+            var getAllValuables = repo.GetType("REPOLib.Modules.Valuables")?.Methods
                 .SingleOrDefault(m => m.Name == "get_AllValuables" && m.IsStatic && m.Parameters.Count == 0 && m.ReturnType.FullName == "System.Collections.Generic.IReadOnlyList`1<PrefabRef>");
             var refType = game.GetType("PrefabRef");
             // Patching is skipped (returns 0) when the current spawn API, the list getter or a
             // generic PrefabRef base is missing, because the adapter needs all three.
-            if (spawn == null || all == null || !(refType?.BaseType is GenericInstanceType prefabBase)) return 0;
+            if (spawn == null || getAllValuables == null || !(refType?.BaseType is GenericInstanceType prefabBase)) return 0;
 
             var methods = Types(mod.Types).SelectMany(t => t.Methods).Where(m => m.HasBody).ToList();
             var calls = methods.SelectMany(m => m.Body.Instructions).Where(i =>
@@ -37,9 +37,9 @@ namespace ValuablesPatchpack
             if (mod.GetType(HelperName) != null) throw new InvalidOperationException("Unexpected existing Presents spawn adapter");
             // Reuses the module's own reference to Object.get_name, so no UnityEngine reference is
             // built by hand. If the module never reads a name, nothing is patched.
-            var name = methods.SelectMany(m => m.Body.Instructions).Select(i => i.Operand).OfType<MethodReference>()
+            var getName = methods.SelectMany(m => m.Body.Instructions).Select(i => i.Operand).OfType<MethodReference>()
                 .FirstOrDefault(m => m.DeclaringType.FullName == "UnityEngine.Object" && m.Name == "get_name");
-            if (name == null) return 0;
+            if (getName == null) return 0;
 
             var original = (MethodReference)calls[0].Operand;
             var helper = new TypeDefinition("ModlistPatchpackCompat", "REPOPresentsSpawnApi", TypeAttributes.AutoClass | TypeAttributes.AnsiClass | TypeAttributes.Abstract | TypeAttributes.Sealed, mod.TypeSystem.Object);
@@ -48,7 +48,7 @@ namespace ValuablesPatchpack
             foreach (var parameter in original.Parameters) adapter.Parameters.Add(new ParameterDefinition(parameter.Name, parameter.Attributes, mod.ImportReference(parameter.ParameterType)));
             helper.Methods.Add(adapter);
             adapter.Body.InitLocals = true;
-            var presets = (GenericInstanceType)mod.ImportReference(all.ReturnType);
+            var presets = (GenericInstanceType)mod.ImportReference(getAllValuables.ReturnType);
             // Adds the T parameter when the imported open IReadOnlyList`1 has none, so get_Item
             // can return !0 and resolve to PrefabRef.
             if (presets.ElementType.GenericParameters.Count == 0) presets.ElementType.GenericParameters.Add(new GenericParameter("T", presets.ElementType));
@@ -68,20 +68,20 @@ namespace ValuablesPatchpack
             var il = adapter.Body.GetILProcessor();
             // These branch targets are created before emitting so the loop can jump forward to the
             // check and the increment.
-            var check = Instruction.Create(OpCodes.Ldloc, i); var body = Instruction.Create(OpCodes.Ldloc, list); var ret = Instruction.Create(OpCodes.Ldloc, i);
+            var check = Instruction.Create(OpCodes.Ldloc, i); var body = Instruction.Create(OpCodes.Ldloc, list); var next = Instruction.Create(OpCodes.Ldloc, i);
             // The loop starts at the bottom check, so an empty list goes straight to returning
             // null.
-            il.Emit(OpCodes.Call, mod.ImportReference(all)); il.Emit(OpCodes.Stloc, list); il.Emit(OpCodes.Ldc_I4_0); il.Emit(OpCodes.Stloc, i); il.Emit(OpCodes.Br, check);
+            il.Emit(OpCodes.Call, mod.ImportReference(getAllValuables)); il.Emit(OpCodes.Stloc, list); il.Emit(OpCodes.Ldc_I4_0); il.Emit(OpCodes.Stloc, i); il.Emit(OpCodes.Br, check);
             il.Append(body); il.Emit(OpCodes.Ldloc, i); il.Emit(OpCodes.Callvirt, getItem); il.Emit(OpCodes.Stloc, prefab);
             // Null entries skip to the increment. A prefab matches when its PrefabName equals arg
             // 0's name.
-            il.Emit(OpCodes.Ldloc, prefab); il.Emit(OpCodes.Brfalse, ret); il.Emit(OpCodes.Ldloc, prefab); il.Emit(OpCodes.Callvirt, getPrefabName); il.Emit(OpCodes.Ldarg_0); il.Emit(OpCodes.Callvirt, mod.ImportReference(name));
+            il.Emit(OpCodes.Ldloc, prefab); il.Emit(OpCodes.Brfalse, next); il.Emit(OpCodes.Ldloc, prefab); il.Emit(OpCodes.Callvirt, getPrefabName); il.Emit(OpCodes.Ldarg_0); il.Emit(OpCodes.Callvirt, mod.ImportReference(getName));
             il.Emit(OpCodes.Call, mod.ImportReference(typeof(string).GetMethod("op_Equality", new[] { typeof(string), typeof(string) })));
-            il.Emit(OpCodes.Brfalse, ret);
+            il.Emit(OpCodes.Brfalse, next);
             // First match spawns through the current API with (prefab, position, rotation) and
             // returns its GameObject.
             il.Emit(OpCodes.Ldloc, prefab); il.Emit(OpCodes.Ldarg_1); il.Emit(OpCodes.Ldarg_2); il.Emit(OpCodes.Call, mod.ImportReference(spawn)); il.Emit(OpCodes.Ret);
-            il.Append(ret); il.Emit(OpCodes.Ldc_I4_1); il.Emit(OpCodes.Add); il.Emit(OpCodes.Stloc, i);
+            il.Append(next); il.Emit(OpCodes.Ldc_I4_1); il.Emit(OpCodes.Add); il.Emit(OpCodes.Stloc, i);
             il.Append(check); il.Emit(OpCodes.Ldloc, list); il.Emit(OpCodes.Callvirt, getCount); il.Emit(OpCodes.Blt, body);
             // Reached only when no prefab has the name, so the old call's result becomes null.
             il.Emit(OpCodes.Ldnull); il.Emit(OpCodes.Ret);
