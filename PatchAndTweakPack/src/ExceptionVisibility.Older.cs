@@ -31,10 +31,10 @@ namespace ValuablesPatchpack
         {
             if (silly == null || !ModuleSettings.SillyEnabled) return;
             Type custom = silly.GetType("SuprimirLogsUnity+CustomLogHandler");
-            MethodInfo method = AccessTools.DeclaredMethod(custom, "LogException");
+            MethodInfo logException = AccessTools.DeclaredMethod(custom, "LogException");
             _original = AccessTools.Field(custom, "originalHandler");
-            if (method == null || _original == null) return;
-            harmony.Patch(method, new HarmonyMethod(typeof(ExceptionVisibility), nameof(Prefix)));
+            if (logException == null || _original == null) return;
+            harmony.Patch(logException, new HarmonyMethod(typeof(ExceptionVisibility), nameof(Prefix)));
         }
 
         private static bool Prefix(object __instance, Exception __0, UnityEngine.Object __1)

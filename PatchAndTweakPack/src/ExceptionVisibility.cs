@@ -29,15 +29,15 @@ internal static class ExceptionVisibility
 			return;
 		}
 		Type type = silly.GetType( "SuprimirLogsUnity+CustomLogHandler" );
-		MethodInfo patch = AccessTools.DeclaredMethod( type, "LogException" );
+		MethodInfo logException = AccessTools.DeclaredMethod( type, "LogException" );
 		_original = AccessTools.Field( type, "originalHandler" );
 		// If either member is missing, SillyValuables' handler is left as it is and no message is
 		// logged.
-		if ( patch == null || _original == null )
+		if ( logException == null || _original == null )
 		{
 			return;
 		}
-		harmony.Patch( patch, prefix: new HarmonyMethod( typeof( ExceptionVisibility ), nameof( Prefix ) ) );
+		harmony.Patch( logException, prefix: new HarmonyMethod( typeof( ExceptionVisibility ), nameof( Prefix ) ) );
 	}
 
 	private static bool Prefix( object __instance, Exception __0, UnityEngine.Object __1 )

@@ -20,12 +20,12 @@ internal static class GrabFailureDiagnostics
     {
         if (!ModuleSettings.ComponentDiagnostics) return;
         _log = log;
-        var failed = AccessTools.DeclaredMethod(
+        var startGrabbing = AccessTools.DeclaredMethod(
             typeof(PhysGrabber), "StartGrabbingPhysObject",
             new[] { typeof(RaycastHit), typeof(PhysGrabObject) });
         // A missing target throws rather than silently leaving diagnostics off.
-        if (failed == null) throw new MissingMethodException("PhysGrabber.StartGrabbingPhysObject");
-        harmony.Patch(failed,
+        if (startGrabbing == null) throw new MissingMethodException("PhysGrabber.StartGrabbingPhysObject");
+        harmony.Patch(startGrabbing,
             finalizer: new HarmonyMethod(
                 typeof(GrabFailureDiagnostics), nameof(Describe)));
     }
@@ -43,10 +43,10 @@ internal static class GrabFailureDiagnostics
         {
             var collider = __0.collider;
             var grabbed = __1 != null ? __1.name : "no object";
-            var hit2 = collider != null ? collider.name : "no collider";
+            var colliderName = collider != null ? collider.name : "no collider";
             // A repeated pair is logged only once.
-            if (Reported.Add(grabbed + "|" + hit2))
-                _log?.Invoke("Grab failed on " + grabbed + ", collider " + hit2 +
+            if (Reported.Add(grabbed + "|" + colliderName))
+                _log?.Invoke("Grab failed on " + grabbed + ", collider " + colliderName +
                               ". Grab collider script: " +
                               ((collider != null &&
                                 collider.GetComponent<PhysGrabObjectCollider>() != null)

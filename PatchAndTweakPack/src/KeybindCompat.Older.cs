@@ -26,10 +26,10 @@ namespace ValuablesPatchpack
         internal static bool Apply(Harmony harmony, object plugin, Action<string> log)
         {
             if (plugin == null || !ModuleSettings.KeybindEnabled) return false;
-            Assembly a = plugin.GetType().Assembly;
-            Type patch = a.GetType("KeybindLib.Patches.InputManagerPatch");
-            MethodInfo initTranspiler = AccessTools.DeclaredMethod(patch, "InitializeInputsTranspiler");
-            MethodInfo startTranspiler = AccessTools.DeclaredMethod(patch, "StartTranspiler");
+            Assembly keybindLib = plugin.GetType().Assembly;
+            Type injector = keybindLib.GetType("KeybindLib.Patches.InputManagerPatch");
+            MethodInfo initTranspiler = AccessTools.DeclaredMethod(injector, "InitializeInputsTranspiler");
+            MethodInfo startTranspiler = AccessTools.DeclaredMethod(injector, "StartTranspiler");
             // Activates only when the game lacks inputToggle and the plugin's init transpiler
             // still loads that field name. Any other combination returns false and leaves both
             // untouched.
@@ -43,9 +43,9 @@ namespace ValuablesPatchpack
             _gamepad = AccessTools.Field(typeof(InputManager), "inputToggleGamepad");
             _tags = AccessTools.Field(typeof(InputManager), "tagDictionary");
             _registered = AccessTools.Field(plugin.GetType(), "registeredKeybinds");
-            Type kb = a.GetType("KeybindLib.Classes.Keybind");
-            _key = kb?.GetProperty("inputKey"); _action = kb?.GetProperty("inputAction"); _tag = kb?.GetProperty("tag");
-            _toggle = kb?.GetProperty("toggle"); _defaultToggle = _toggle?.PropertyType.GetField("defaultValue");
+            Type keybind = keybindLib.GetType("KeybindLib.Classes.Keybind");
+            _key = keybind?.GetProperty("inputKey"); _action = keybind?.GetProperty("inputAction"); _tag = keybind?.GetProperty("tag");
+            _toggle = keybind?.GetProperty("toggle"); _defaultToggle = _toggle?.PropertyType.GetField("defaultValue");
             // Once the layout check has passed, a missing member is a real break, so it throws
             // instead of quietly skipping.
             if (_actions == null || _keyboard == null || _gamepad == null || _tags == null || _registered == null ||
@@ -94,24 +94,24 @@ namespace ValuablesPatchpack
             try
             {
                 // When the plugin has no registered list yet, the method does nothing.
-                if (!(_registered.GetValue(_plugin) is IEnumerable list)) return;
+                if (!(_registered.GetValue(_plugin) is IEnumerable queued)) return;
                 var actions = (Dictionary<InputKey, InputAction>)_actions.GetValue(manager);
-                var kb = (Dictionary<InputKey, bool>)_keyboard.GetValue(manager);
-                var gp = (Dictionary<InputKey, bool>)_gamepad.GetValue(manager);
+                var keyboard = (Dictionary<InputKey, bool>)_keyboard.GetValue(manager);
+                var gamepad = (Dictionary<InputKey, bool>)_gamepad.GetValue(manager);
                 object tagsValue = _tags.GetValue(manager);
                 var tags = tagsValue as Dictionary<string, InputKey>;
 
-                foreach (object item in list)
+                foreach (object queuedKeybind in queued)
                 {
-                    object modifier = _toggle.GetValue(item);
-                    InputKey key = (InputKey)_key.GetValue(item);
-                    InputAction action = _action.GetValue(item) as InputAction;
-                    string tag = _tag.GetValue(item) as string;
+                    object toggle = _toggle.GetValue(queuedKeybind);
+                    InputKey key = (InputKey)_key.GetValue(queuedKeybind);
+                    InputAction action = _action.GetValue(queuedKeybind) as InputAction;
+                    string tag = _tag.GetValue(queuedKeybind) as string;
                     // A keybind with no toggle gets a null default rather than false, which keeps
                     // "no toggle" apart from "toggle off".
-                    bool? defaultToggle = modifier == null ? (bool?)null : (bool)_defaultToggle.GetValue(modifier);
+                    bool? defaultToggle = toggle == null ? (bool?)null : (bool)_defaultToggle.GetValue(toggle);
                     InputRegistration.Add(key, action, tag, defaultToggle,
-                        actions, kb, gp, tags);
+                        actions, keyboard, gamepad, tags);
                 }
             }
             catch (Exception ex)
@@ -129,11 +129,11 @@ namespace ValuablesPatchpack
         private static void LoadedPostfix(InputManager __instance)
         {
             var actions = _actions.GetValue(__instance) as Dictionary<InputKey, InputAction>;
-            var kb = _keyboard.GetValue(__instance) as Dictionary<InputKey, bool>;
+            var keyboard = _keyboard.GetValue(__instance) as Dictionary<InputKey, bool>;
             string bindings = "unavailable";
             if (actions != null && actions.TryGetValue(InputKey.Sprint, out InputAction sprint))
                 bindings = string.Join(", ", sprint.bindings.Select(b => b.effectivePath));
-            bool? toggle = kb != null && kb.TryGetValue(InputKey.ToggleCrouchKeyboardMouse, out bool v) ? v : (bool?)null;
+            bool? toggle = keyboard != null && keyboard.TryGetValue(InputKey.ToggleCrouchKeyboardMouse, out bool v) ? v : (bool?)null;
             _log("Input startup checkpoint: Sprint=" + bindings + "; keyboard crouch toggle=" + toggle + ".");
         }
 

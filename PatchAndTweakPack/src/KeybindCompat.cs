@@ -32,8 +32,8 @@ internal static class KeybindCompat
 		{
 			return false;
 		}
-		Assembly kb = plugin.GetType().Assembly;
-		Type injector = kb.GetType( "KeybindLib.Patches.InputManagerPatch" );
+		Assembly keybindLib = plugin.GetType().Assembly;
+		Type injector = keybindLib.GetType( "KeybindLib.Patches.InputManagerPatch" );
 		MethodInfo init = AccessTools.DeclaredMethod( injector, "InitializeInputsTranspiler" );
 		MethodInfo start = AccessTools.DeclaredMethod( injector, "StartTranspiler" );
 		// modern means the field no longer exists on InputManager.
@@ -52,7 +52,7 @@ internal static class KeybindCompat
 		_gamepad = AccessTools.Field( typeof( InputManager ), "inputToggleGamepad" );
 		_tags = AccessTools.Field( typeof( InputManager ), "tagDictionary" );
 		_registered = AccessTools.Field( plugin.GetType(), "registeredKeybinds" );
-		Type keybind = kb.GetType( "KeybindLib.Classes.Keybind" );
+		Type keybind = keybindLib.GetType( "KeybindLib.Classes.Keybind" );
 		_key = keybind?.GetProperty( "inputKey" );
 		_action = keybind?.GetProperty( "inputAction" );
 		_tag = keybind?.GetProperty( "tag" );

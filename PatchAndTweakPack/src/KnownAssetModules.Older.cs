@@ -21,10 +21,10 @@ namespace ValuablesPatchpack
             if (string.IsNullOrEmpty(bundlePath)) return null;
             try
             {
-                if (ModuleSettings.ValorantEnabled && Mod(bundlePath, "Neofeng-valorant_weapons_mod", "valorant_weapons_mod")) return ValorantOwner;
-                if (ModuleSettings.DandyEnabled && Mod(bundlePath, "SushiWolf-Dandys_World_Items", "Dandys_World_Items")) return DandyOwner;
-                if (ModuleSettings.MelanieEnabled && Mod(bundlePath, "MelanieMelicious-Melanie_REPO_Levels_MelanieMelicious", "Melanie_REPO_Levels_MelanieMelicious", "melanierepointeriors")) return MelanieOwner;
-                if (ModuleSettings.WardrobeEnabled && Mod(bundlePath, "Sangrento-SillyWardrobe", "SillyWardrobe", "SillyValuables2")) return WardrobeOwner;
+                if (ModuleSettings.ValorantEnabled && Package(bundlePath, "Neofeng-valorant_weapons_mod", "valorant_weapons_mod")) return ValorantOwner;
+                if (ModuleSettings.DandyEnabled && Package(bundlePath, "SushiWolf-Dandys_World_Items", "Dandys_World_Items")) return DandyOwner;
+                if (ModuleSettings.MelanieEnabled && Package(bundlePath, "MelanieMelicious-Melanie_REPO_Levels_MelanieMelicious", "Melanie_REPO_Levels_MelanieMelicious", "melanierepointeriors")) return MelanieOwner;
+                if (ModuleSettings.WardrobeEnabled && Package(bundlePath, "Sangrento-SillyWardrobe", "SillyWardrobe", "SillyValuables2")) return WardrobeOwner;
                 return null;
             }
             catch (IOException) { return null; }
@@ -32,7 +32,7 @@ namespace ValuablesPatchpack
             catch (ArgumentException) { return null; }
         }
 
-        private static bool Mod(string path, string directory, string name, string bundleName = null)
+        private static bool Package(string path, string directory, string name, string bundleName = null)
         {
             var plugins = Path.Combine(Paths.PluginPath, directory);
             // Builds the expected bundle path, for example

@@ -50,8 +50,8 @@ namespace ValuablesPatchpack
             // but failed plugin does not count.
             bool sillyDependency = Chainloader.PluginInfos.TryGetValue(
                 "Sangrento.SillyValuables",
-                out PluginInfo dependency
-            ) && dependency.Instance != null;
+                out PluginInfo sillyDependencyInfo
+            ) && sillyDependencyInfo.Instance != null;
 
             bool steampunkDependency = Chainloader.PluginInfos.TryGetValue(
                 "SteampunkItems",
@@ -400,9 +400,9 @@ namespace ValuablesPatchpack
             {
                 if (sillyDependency && sillyEnabled)
                 {
-                    // Only reached when sillyDependency is true, so dependency.Instance is
+                    // Only reached when sillyDependency is true, so sillyDependencyInfo.Instance is
                     // non-null here.
-                    ExceptionVisibility.Apply(_harmony, dependency.Instance.GetType().Assembly);
+                    ExceptionVisibility.Apply(_harmony, sillyDependencyInfo.Instance.GetType().Assembly);
                 }
             }
             catch (Exception error)

@@ -275,12 +275,12 @@ internal sealed class LoadingVoicePriority : MonoBehaviour
 
     static void Patch(Harmony harmony, Type type, string method, string hook, bool before)
     {
-        var m = AccessTools.DeclaredMethod(type, method, Type.EmptyTypes);
+        var target = AccessTools.DeclaredMethod(type, method, Type.EmptyTypes);
         // Only parameterless void instance methods are accepted; otherwise Apply throws rather
         // than hook an unexpected signature.
-        if (m == null || m.ReturnType != typeof(void) || m.IsStatic) throw new MissingMethodException(type.FullName, method);
-        var h = new HarmonyMethod(typeof(LoadingVoicePriority), hook);
-        harmony.Patch(m, prefix: before ? h : null, postfix: before ? null : h);
+        if (target == null || target.ReturnType != typeof(void) || target.IsStatic) throw new MissingMethodException(type.FullName, method);
+        var patch = new HarmonyMethod(typeof(LoadingVoicePriority), hook);
+        harmony.Patch(target, prefix: before ? patch : null, postfix: before ? null : patch);
     }
 
     static void Begin(LoadingUI __instance)

@@ -208,16 +208,16 @@ namespace ValuablesPatchpack
         /// </summary>
         static void GuardLowChargeBlock(List<CodeInstruction> code)
         {
-            var deficit = typeof(BatteryVisualLogic).GetField("currentBars", Instance);
+            var currentBars = typeof(BatteryVisualLogic).GetField("currentBars", Instance);
             var batteryField = typeof(ItemBattery).GetField("batteryVisualLogic", Instance);
             var arena = typeof(SemiFunc).GetMethod(nameof(SemiFunc.RunIsArena), Static | BindingFlags.Public | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
             var reminder = typeof(BatteryVisualLogic).GetMethod("OverrideChargeNeeded", Instance, null, new[] { typeof(float), typeof(bool) }, null);
-            if (deficit == null || batteryField == null || arena == null || reminder == null) return;
+            if (currentBars == null || batteryField == null || arena == null || reminder == null) return;
             int start = -1;
             // i starts at 2 and stops two short of the end, so code[i - 2] and code[i + 2] exist.
             for (int i = 2; i + 2 < code.Count; i++)
             {
-                if (code[i].opcode != OpCodes.Ldarg_0 || !Equals(code[i + 1].operand, batteryField) || !Equals(code[i + 2].operand, deficit) ||
+                if (code[i].opcode != OpCodes.Ldarg_0 || !Equals(code[i + 1].operand, batteryField) || !Equals(code[i + 2].operand, currentBars) ||
                     !Matches(code[i - 2], arena) || (code[i - 1].opcode != OpCodes.Brtrue && code[i - 1].opcode != OpCodes.Brtrue_S)) continue;
                 if (start >= 0) return; // If a mod makes this algorithm ambiguous, keep its exact code.
                 start = i;

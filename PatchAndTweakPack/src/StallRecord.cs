@@ -238,7 +238,7 @@ namespace ValuablesPatchpack
             // The newest line to finish logging. It is found at the end of LogOutput.log only if
             // that write completed.
             string lastFinished = newest.Count > 0 ? newest[newest.Count - 1] : "";
-            string unityTail = Tail(InBepInEx("LogOutput.log"));
+            string logTail = Tail(InBepInEx("LogOutput.log"));
             bool selecting = Selecting();
 
             var report = new StringBuilder();
@@ -248,14 +248,14 @@ namespace ValuablesPatchpack
 
             // The reading first, then the lines as logged and as the files hold them,
             // so it does not have to be taken on its word.
-            report.AppendLine(StallRecordPolicy.Reading(lastFinished, unityTail, selecting));
+            report.AppendLine(StallRecordPolicy.Reading(lastFinished, logTail, selecting));
 
             report.AppendLine().AppendLine("=== Last lines to finish logging");
             foreach (string line in newest)
             {
                 report.AppendLine(line);
             }
-            report.AppendLine().AppendLine("=== End of LogOutput.log").AppendLine(unityTail);
+            report.AppendLine().AppendLine("=== End of LogOutput.log").AppendLine(logTail);
             report.AppendLine().AppendLine("=== End of Unity's log").AppendLine(Tail(_unityLog)).AppendLine();
 
             // Replaces any earlier report, so only the latest freeze is kept, with later lines

@@ -52,19 +52,19 @@ internal static class StartupSettings
     {
         // Keys are ordered ordinally so the payload and its signature are identical on every
         // machine for equal settings.
-        var values = Snapshot().OrderBy(kv => kv.Key, StringComparer.Ordinal).ToArray();
+        var pairs = Snapshot().OrderBy(kv => kv.Key, StringComparer.Ordinal).ToArray();
         // The layout is [schema 1, version, keys[], values[]], and Compare checks exactly this
         // layout.
-        return new object[] { 1, Version, values.Select(kv => kv.Key).ToArray(), values.Select(kv => kv.Value).ToArray() };
+        return new object[] { 1, Version, pairs.Select(kv => kv.Key).ToArray(), pairs.Select(kv => kv.Value).ToArray() };
     }
     internal static bool Compare(object raw, out string differences, bool remoteIsHost = true)
     {
         differences = null;
         // Remote data comes from other players, so shape, sizes (256 entries, 32-char version) and
         // types are checked before use.
-        if (!(raw is object[] item && item.Length == 4 && item[0] is int schema && schema == 1 &&
-              item[1] is string remoteVersion && remoteVersion.Length <= 32 &&
-              item[2] is string[] keys && item[3] is string[] values && keys.Length == values.Length && keys.Length <= 256)) return false;
+        if (!(raw is object[] payload && payload.Length == 4 && payload[0] is int schema && schema == 1 &&
+              payload[1] is string remoteVersion && remoteVersion.Length <= 32 &&
+              payload[2] is string[] keys && payload[3] is string[] values && keys.Length == values.Length && keys.Length <= 256)) return false;
         var remote = new Dictionary<string, string>(StringComparer.Ordinal);
         for (int i = 0; i < keys.Length; i++)
         {

@@ -58,7 +58,7 @@ namespace ValuablesPatchpack
         private static bool HasVersion(object raw, System.Version needed)
         {
             // A missing or malformed payload counts as lacking the feature.
-            return raw is object[] p && p.Length == 4 && p[1] is string v && System.Version.TryParse(v, out var version) && version >= needed;
+            return raw is object[] payload && payload.Length == 4 && payload[1] is string v && System.Version.TryParse(v, out var version) && version >= needed;
         }
 
         /// <summary>
@@ -74,9 +74,9 @@ namespace ValuablesPatchpack
             differences = null;
             // False means the payload cannot be checked. The size caps bound the work done on peer
             // data.
-            if (raw is not object[] p || p.Length != 4 || p[0] is not int || (int)p[0] != 1 ||
-                p[1] is not string peerVersion || peerVersion.Length > 32 ||
-                p[2] is not string[] keys || p[3] is not string[] values || keys.Length != values.Length || keys.Length > 256) return false;
+            if (raw is not object[] payload || payload.Length != 4 || payload[0] is not int || (int)payload[0] != 1 ||
+                payload[1] is not string peerVersion || peerVersion.Length > 32 ||
+                payload[2] is not string[] keys || payload[3] is not string[] values || keys.Length != values.Length || keys.Length > 256) return false;
 
             var remote = new Dictionary<string, string>(StringComparer.Ordinal);
             for (int i = 0; i < keys.Length; i++)
