@@ -139,7 +139,7 @@ internal sealed class LoggingPerformance : MonoBehaviour
         if (_bypass || _unityDepth > 0 || _coalesce?.Value != true) return true;
 
         // Bounded fallback for native messages that bypass the managed hooks.
-        if (message == null || message.Length + (stackTrace?.Length ?? 0) > 16384) return true;
+        if (message == null || message.Length + (stackTrace?.Length ?? 0) > RepeatLogPolicy.MaxText) return true;
         string text = string.IsNullOrEmpty(stackTrace) ? message : message + "\nStack trace:\n" + stackTrace;
         return Allow("Unity native forwarding", type.ToString(), text);
     }

@@ -137,7 +137,7 @@ namespace ValuablesPatchpack
             // level lookup.
             if (__instance == null || __instance.gameObject.name != "Door Model" || __instance.ObservedComponents == null) return;
             var level = RunManager.instance != null ? RunManager.instance.levelCurrent : null;
-            if (level == null || level.name != "Level - Backrooms") return;
+            if (level == null || level.name != BackroomsTruckRepair.LevelName) return;
             // Only the view itself is removed. Other observed components stay.
             __instance.ObservedComponents.RemoveAll(component => ReferenceEquals(component, __instance));
         }
@@ -245,7 +245,7 @@ namespace ValuablesPatchpack
             code.InsertRange(start, new[]
             {
                 new CodeInstruction(OpCodes.Ldarg_0),
-                new CodeInstruction(OpCodes.Call, typeof(BatteryDisplayRepair).GetMethod(nameof(HasDisplay), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.DeclaredOnly)),
+                new CodeInstruction(OpCodes.Call, typeof(BatteryDisplayRepair).GetMethod(nameof(HasDisplay), Static)),
                 new CodeInstruction(OpCodes.Brfalse, destination)
             });
             _guarded++;

@@ -189,7 +189,7 @@ namespace ValuablesPatchpack
                     // A sleep that takes longer than that was not one: the game was
                     // paused in a debugger or suspended outright. This loop has to move
                     // again before a miss is believed.
-                    if (now - last > 5000) Volatile.Write(ref _frame, now);
+                    if (now - last > StallRecordPolicy.LongestNapMs) Volatile.Write(ref _frame, now);
                     last = now;
 
                     int quiet = now - Volatile.Read(ref _frame);
@@ -284,7 +284,7 @@ namespace ValuablesPatchpack
                     Append(MiniDumpWriteDump(GetCurrentProcess(), GetCurrentProcessId(),
                             file.SafeFileHandle.DangerousGetHandle(), ThreadInfoDump,
                             IntPtr.Zero, IntPtr.Zero, IntPtr.Zero)
-                        ? "Thread stacks saved to " + "patchandtweakpack-stall.dmp" + "."
+                        ? "Thread stacks saved to " + DumpName + "."
                         : "Thread stacks unavailable: Windows error " + Marshal.GetLastWin32Error() + ".");
                 }
             }
