@@ -98,8 +98,7 @@ namespace ValuablesPatchpack
                 var actions = (Dictionary<InputKey, InputAction>)_actions.GetValue(manager);
                 var keyboard = (Dictionary<InputKey, bool>)_keyboard.GetValue(manager);
                 var gamepad = (Dictionary<InputKey, bool>)_gamepad.GetValue(manager);
-                object tagsValue = _tags.GetValue(manager);
-                var tags = tagsValue as Dictionary<string, InputKey>;
+                var tags = _tags.GetValue(manager) as Dictionary<string, InputKey>;
 
                 foreach (object queuedKeybind in queued)
                 {
