@@ -85,7 +85,7 @@ internal sealed class CosmeticCoinSkip : MonoBehaviour
         try
         {
             if (!plugin.SpendOne()) return true;
-            Timer(__instance) = 0.15f;
+            Timer(__instance) = CosmeticCoinSkipPolicy.Cooldown;
             return false;
         }
         catch (Exception error)

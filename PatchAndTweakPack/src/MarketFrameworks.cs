@@ -200,7 +200,7 @@ internal sealed class ShopWalkMap
         foreach (var to in column)
         {
             var other = _cells[to];
-            if (Mathf.Abs(cell.Y - other.Y) > 0.34f) continue;
+            if (Mathf.Abs(cell.Y - other.Y) > ShopReachability.SameFloor) continue;
             var arc = new Vector3((cell.X + other.X) * 0.5f,
                 Mathf.Max(cell.Y, other.Y), (cell.Z + other.Z) * 0.5f);
             // The step needs a walkable surface at its midpoint, found from 0.18 above down to
@@ -217,7 +217,7 @@ internal sealed class ShopWalkMap
     private bool WalkClear(Vector3 point)
     {
         var count = Physics.OverlapCapsuleNonAlloc(
-            point + Vector3.up * 0.38f, point + Vector3.up * 1.33f, 0.32f,
+            point + Vector3.up * 0.38f, point + Vector3.up * 1.33f, ShopReachability.Radius,
             _hits, ~0, QueryTriggerInteraction.Ignore);
         // A full hit buffer is treated as blocked.
         if (count >= _hits.Length) return false;

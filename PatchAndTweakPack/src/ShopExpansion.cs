@@ -111,25 +111,25 @@ namespace ValuablesPatchpack
             _minimum = ModuleSettings.File.Bind(
                 Section,
                 "Minimum extra shelves",
-                1,
+                ShopExpansionPolicy.DefaultMinimum,
                 new ConfigDescription(
                     "Extra shelves every shop tries to reach." + hostNote,
-                    new AcceptableValueRange<int>(0, 12)));
+                    new AcceptableValueRange<int>(0, ShopExpansionPolicy.MostShelves)));
             _maximum = ModuleSettings.File.Bind(
                 Section,
                 "Maximum extra shelves",
-                4,
+                ShopExpansionPolicy.DefaultMaximum,
                 new ConfigDescription(
                     "The most extra shelves a shop can roll. A shop stops early if it runs out of room." + hostNote,
-                    new AcceptableValueRange<int>(0, 12)));
+                    new AcceptableValueRange<int>(0, ShopExpansionPolicy.MostShelves)));
             _chance = ModuleSettings.File.Bind(
                 Section,
                 "Chance of each shelf above the minimum percent",
-                50,
+                ShopExpansionPolicy.DefaultChance,
                 new ConfigDescription(
                     "Each shelf between the minimum and maximum is rolled separately." + hostNote,
                     new AcceptableValueRange<int>(0, 100)));
-            var limitRange = new AcceptableValueRange<int>(0, 20);
+            var limitRange = new AcceptableValueRange<int>(0, ShopExpansionPolicy.MostOfOneItem);
             foreach (ShopExpansionPolicy.Category category in ShopExpansionPolicy.Categories)
             {
                 ConfigEntry<int> cap = ModuleSettings.File.Bind(
@@ -459,7 +459,7 @@ namespace ValuablesPatchpack
                 2.2f)).ToList();
             keep.AddRange(UnityEngine.Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None).Select(point => new Keep(
                 point.transform.position,
-                3.5f,
+                ShopExpansionPolicy.ExtractGap,
                 "extraction",
                 2.2f)));
             // A stable order, not a random one: rooms holding both a shelf and an extraction point
@@ -476,7 +476,7 @@ namespace ValuablesPatchpack
             }
             foreach (Module room in shuffled)
             {
-                keep.AddRange(Doors(room).Select(point => new Keep(point, 2f, "door", 0.8f)));
+                keep.AddRange(Doors(room).Select(point => new Keep(point, ShopExpansionPolicy.DoorGap, "door", 0.8f)));
                 foreach (Transform child in room.GetComponentsInChildren<Transform>())
                 {
                     if (ShopWalkMap.OrdinaryDoorName(child.name))
@@ -670,13 +670,13 @@ namespace ValuablesPatchpack
         private static bool Snug(ref Vector3 back, float yaw, float roomY)
         {
             Vector3 forward = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
-            if (!Physics.Raycast(new Vector3(back.x, roomY + 1f, back.z) + forward * 0.5f,
+            if (!Physics.Raycast(new Vector3(back.x, roomY + ShopExpansionPolicy.WallRayHeight, back.z) + forward * 0.5f,
                 -forward, out RaycastHit hit, 1.2f, ~0, QueryTriggerInteraction.Ignore)
                 || Vector3.Dot(hit.normal, forward) < 0.9f)
             {
                 return false;
             }
-            Vector3 resting = hit.point + forward * 0.06f;
+            Vector3 resting = hit.point + forward * ShopExpansionPolicy.WallSkin;
             back = new Vector3(resting.x, back.y, resting.z);
             return true;
         }

@@ -51,8 +51,8 @@ namespace ValuablesPatchpack
             _log = log;
             _enabled = ModuleSettings.File.Bind("Shop price browsing", "Enabled", false, "Show nearby shop prices without pointing at each item. The host controls this for the lobby; everyone needs this pack. Save changes in the menu to apply them while playing.");
             _colored = ModuleSettings.File.Bind("Shop price browsing", "Colored Discounts and Markups", false, "Host-controlled price colors: red/orange/yellow for increasing discounts, green for free items, and stronger/bolder red for markups. Supports vanilla Shopkeeper discounts, AdvanceMyShop and its MoreUpgrades pricing integration; other mods must use compatible native prices. Works with pointed prices and nearby labels, even when nearby browsing is off. Base is the exact generated price before discounts/markups; AdvanceMyShop's configured base/type scaling is part of the normal price. No prices or random rolls are changed. Requires this pack on each viewer.");
-            _radius = ModuleSettings.File.Bind("Shop price browsing", "RadiusMeters", 2f, new ConfigDescription("How far around you to show shop prices, in metres (0.5-4). Host setting; can be changed while playing.", new AcceptableValueRange<float>(0.5f, 4f)));
-            _height = ModuleSettings.File.Bind("Shop price browsing", "HeightAboveBelowMeters", 1.5f, new ConfigDescription("How far above and below your camera to show shop prices, in metres per side (0.25-2). Host setting; can be changed while playing.", new AcceptableValueRange<float>(0.25f, 2f)));
+            _radius = ModuleSettings.File.Bind("Shop price browsing", "RadiusMeters", ShopPricePolicy.RadiusDefault, new ConfigDescription("How far around you to show shop prices, in metres (0.5-4). Host setting; can be changed while playing.", new AcceptableValueRange<float>(0.5f, ShopPricePolicy.RadiusMax)));
+            _height = ModuleSettings.File.Bind("Shop price browsing", "HeightAboveBelowMeters", ShopPricePolicy.HeightDefault, new ConfigDescription("How far above and below your camera to show shop prices, in metres per side (0.25-2). Host setting; can be changed while playing.", new AcceptableValueRange<float>(0.25f, ShopPricePolicy.HeightMax)));
             _price = AccessTools.FieldRefAccess<ItemAttributes, int>("value");
             _shop = AccessTools.FieldRefAccess<ItemAttributes, bool>("shopItem");
             _disabled = AccessTools.FieldRefAccess<ItemAttributes, bool>("disableUI");
@@ -159,9 +159,9 @@ namespace ValuablesPatchpack
             while (at < _near.Count && _near[at].Distance <= distance) at++;
             // The list is kept sorted and holds at most 24 entries; a candidate past the 24th slot
             // is dropped at once.
-            if (at >= 24) return;
+            if (at >= ShopPricePolicy.MaxLabels) return;
             _near.Insert(at, new Candidate { Item = item, Body = body, Distance = distance });
-            if (_near.Count > 24) _near.RemoveAt(_near.Count - 1);
+            if (_near.Count > ShopPricePolicy.MaxLabels) _near.RemoveAt(_near.Count - 1);
         }
         private void Scan(Vector3 center)
         {
@@ -172,7 +172,7 @@ namespace ValuablesPatchpack
             foreach (var candidate in _previous) Offer(candidate.Item, center);
             // At most 256 registrations are visited per scan; the cursor carries on from where it
             // stopped, so long lists are covered over several scans.
-            int count = Math.Min(256, Items.Count);
+            int count = Math.Min(ShopPricePolicy.ScanBudget, Items.Count);
             for (int iteration = 0; iteration < count && Items.Count > 0; iteration++)
             {
                 if (_scanAt >= Items.Count) _scanAt = 0;

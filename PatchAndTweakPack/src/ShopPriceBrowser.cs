@@ -66,8 +66,8 @@ namespace ValuablesPatchpack
             _log = log;
             _enabled = ModuleSettings.File.Bind("Shop price browsing", "Enabled", false, "Show nearby shop prices without pointing at each item. The host controls this for the lobby; everyone needs this pack. Save changes in the menu to apply them while playing.");
             _colored = ModuleSettings.File.Bind("Shop price browsing", "Colored Discounts and Markups", false, "Orange marks the usual price. Better deals fade through yellow toward green. Exactly free items are teal. Markups turn red, then dark red and bolder. The host controls coloring. Works on pointed-at and nearby prices with vanilla Shopkeeper discounts and compatible mod pricing, including AdvanceMyShop and its MoreUpgrades integration. Colors compare each price with the average for that item before discounts or markups. Install the pack on each viewer.");
-            _radius = ModuleSettings.File.Bind("Shop price browsing", "RadiusMeters", 2f, new ConfigDescription("How far around you to show shop prices, in metres (0.5-4). Host setting; can be changed while playing.", new AcceptableValueRange<float>(0.5f, 4f)));
-            _height = ModuleSettings.File.Bind("Shop price browsing", "HeightAboveBelowMeters", 1.5f, new ConfigDescription("How far above and below your camera to show shop prices, in metres per side (0.25-2). Host setting; can be changed while playing.", new AcceptableValueRange<float>(0.25f, 2f)));
+            _radius = ModuleSettings.File.Bind("Shop price browsing", "RadiusMeters", ShopPricePolicy.RadiusDefault, new ConfigDescription("How far around you to show shop prices, in metres (0.5-4). Host setting; can be changed while playing.", new AcceptableValueRange<float>(0.5f, ShopPricePolicy.RadiusMax)));
+            _height = ModuleSettings.File.Bind("Shop price browsing", "HeightAboveBelowMeters", ShopPricePolicy.HeightDefault, new ConfigDescription("How far above and below your camera to show shop prices, in metres per side (0.25-2). Host setting; can be changed while playing.", new AcceptableValueRange<float>(0.25f, ShopPricePolicy.HeightMax)));
             _maximumLabels = ModuleSettings.File.Bind("Shop price browsing", "MaximumLabels", 64, new ConfigDescription("Most nearby prices to show at once, closest first. 0 shows every item in range, up to 512. This is your own display setting, even in a lobby: the host still controls whether prices show and how far. Can be changed while playing.", new AcceptableValueRange<int>(0, 512)));
             _price = AccessTools.FieldRefAccess<ItemAttributes, int>("value");
             _shop = AccessTools.FieldRefAccess<ItemAttributes, bool>("shopItem");
@@ -233,7 +233,7 @@ namespace ValuablesPatchpack
             foreach (Candidate candidate in _previous) Offer(candidate.Item, center);
             // At most 256 registry entries are visited per scan. With 4096 items, a full pass
             // takes 16 scans, about 3.2 s.
-            int checks = Math.Min(256, Items.Count);
+            int checks = Math.Min(ShopPricePolicy.ScanBudget, Items.Count);
             for (int check = 0; check < checks && Items.Count > 0; check++)
             {
                 if (_scanAt >= Items.Count) _scanAt = 0;

@@ -19,11 +19,11 @@ namespace ValuablesPatchpack
         /// Out-of-range values clamp to 0.5 through 4; NaN or infinity fall back to 2, so 9 gives 4
         /// and -1 gives 0.5.
         /// </summary>
-        internal static float Radius(float value) => Clamp(value, 0.5f, 4f, 2f);
+        internal static float Radius(float value) => Clamp(value, 0.5f, RadiusMax, RadiusDefault);
         /// <summary>
         /// Heights clamp to 0.25 through 2, so 3 gives 2; NaN or infinity give 1.5.
         /// </summary>
-        internal static float Height(float value) => Clamp(value, 0.25f, 2f, HeightDefault);
+        internal static float Height(float value) => Clamp(value, 0.25f, HeightMax, HeightDefault);
         /// <summary>
         /// The nearby label limit: 0 or less shows every item in range, up to 512, and larger
         /// values are held to 512.
