@@ -65,8 +65,8 @@ internal sealed class CosmeticCoinSkip : MonoBehaviour
         Extraction = AccessTools.FieldRefAccess<RoundDirector, ExtractionPoint>("extractionPointCurrent");
         var haul = AccessTools.DeclaredMethod(typeof(ExtractionPoint), "UpdateHaulTextShop", Type.EmptyTypes);
         if (haul != null) HaulText = (Action<ExtractionPoint>)Delegate.CreateDelegate(typeof(Action<ExtractionPoint>), haul);
-        var rarity = AccessTools.DeclaredMethod(typeof(CosmeticAsset), "GetRarityColor", Type.EmptyTypes);
-        if (rarity?.ReturnType == typeof(Color)) ColorOf = (Func<CosmeticAsset, Color>)Delegate.CreateDelegate(typeof(Func<CosmeticAsset, Color>), rarity);
+        var rarityColor = AccessTools.DeclaredMethod(typeof(CosmeticAsset), "GetRarityColor", Type.EmptyTypes);
+        if (rarityColor?.ReturnType == typeof(Color)) ColorOf = (Func<CosmeticAsset, Color>)Delegate.CreateDelegate(typeof(Func<CosmeticAsset, Color>), rarityColor);
         var interact = AccessTools.DeclaredMethod(typeof(CosmeticShopMachine), "Interact", Type.EmptyTypes);
         var locked = AccessTools.DeclaredMethod(typeof(MetaManager), "CosmeticLockedGet", [typeof(SemiFunc.Rarity)]);
         if (interact == null || locked?.ReturnType != typeof(CosmeticAsset)) throw new MissingMethodException("CosmeticShopMachine", "Interact");

@@ -187,8 +187,8 @@ internal sealed class ShopWalkMap
             if (cell.Room != 0 || Mathf.Abs(cell.Y - main.y) > 0.5f) continue;
             var dx = cell.X - main.x;
             var dz = cell.Z - main.z;
-            var value = dx * dx + dz * dz;
-            if (value < score) { result = i; score = value; }
+            var distanceSquared = dx * dx + dz * dz;
+            if (distanceSquared < score) { result = i; score = distanceSquared; }
         }
         return result;
     }
@@ -201,14 +201,14 @@ internal sealed class ShopWalkMap
         {
             var other = _cells[to];
             if (Mathf.Abs(cell.Y - other.Y) > ShopReachability.SameFloor) continue;
-            var arc = new Vector3((cell.X + other.X) * 0.5f,
+            var midpoint = new Vector3((cell.X + other.X) * 0.5f,
                 Mathf.Max(cell.Y, other.Y), (cell.Z + other.Z) * 0.5f);
             // The step needs a walkable surface at its midpoint, found from 0.18 above down to
             // 0.37 below the higher floor.
-            if (!Physics.Raycast(arc + Vector3.up * 0.18f, Vector3.down, out var floor, 0.55f,
+            if (!Physics.Raycast(midpoint + Vector3.up * 0.18f, Vector3.down, out var floor, 0.55f,
                     ~0, QueryTriggerInteraction.Ignore) ||
                 floor.normal.y < 0.65f || SupportOutside(floor.collider) ||
-                !WalkClear(arc)) continue;
+                !WalkClear(midpoint)) continue;
             cell.Neighbors.Add(to);
             other.Neighbors.Add(from);
         }
@@ -317,13 +317,13 @@ internal sealed class ShopReachability
         System.Array.Clear(result, 0, result.Length);
         // A blocked seed leaves nothing reachable.
         if (_blocked[_seed] || Blocks(candidate, _cells[_seed])) return;
-        var count = 0;
+        var head = 0;
         var tail = 1;
         _queue[0] = _seed;
         result[_seed] = true;
-        while (count < tail)
+        while (head < tail)
         {
-            var from = _queue[count++];
+            var from = _queue[head++];
             foreach (var to in _cells[from].Neighbors)
             {
                 if (result[to] || _blocked[to] || Blocks(candidate, _cells[to])) continue;

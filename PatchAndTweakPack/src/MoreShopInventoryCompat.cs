@@ -76,41 +76,41 @@ namespace ValuablesPatchpack
                 code[i + 1].operand is Label).ToList();
             // The shop-wide multiplier read, ldarg.0 then ldfld, is swapped for a per-item call,
             // so it must sit inside the loop body.
-            var reads2 = Enumerable.Range(0, Math.Max(0, code.Count - 1)).Where(i =>
+            var multiplierReads = Enumerable.Range(0, Math.Max(0, code.Count - 1)).Where(i =>
                 code[i].opcode == OpCodes.Ldarg_0 &&
                 code[i + 1].opcode == OpCodes.Ldfld &&
                 code[i + 1].operand is FieldInfo field && field.DeclaringType == typeof(ShopManager) &&
                 field.Name == "itemValueMultiplier").ToList();
             // More than one match would make the edit ambiguous, so any count other than exactly
             // one leaves the method unchanged.
-            if (reads.Count != 1 || moves.Count != 1 || reads2.Count != 1) return Unchanged(code,
+            if (reads.Count != 1 || moves.Count != 1 || multiplierReads.Count != 1) return Unchanged(code,
                 "native inventory loop/price sites not unique");
-            int move = reads[0], load = move + 1, branch = moves[0], price = reads2[0];
+            int read = reads[0], store = read + 1, branch = moves[0], price = multiplierReads[0];
             var body = __originalMethod.GetMethodBody();
-            var loadedItem = MoreUpgradesShopCompat.LocalIndex(code[load]);
+            var itemLocal = MoreUpgradesShopCompat.LocalIndex(code[store]);
             // The stored local must really be an Item, and the order has to be store, then price
             // read, then MoveNext. The instruction after the store must not open an exception
             // block, since code is inserted in front of it.
-            if (body == null || loadedItem >= body.LocalVariables.Count ||
-                body.LocalVariables[loadedItem].LocalType != typeof(Item) ||
-                load + 1 >= code.Count || branch <= load || price <= load ||
-                price >= branch || code[load + 1].blocks.Count != 0)
+            if (body == null || itemLocal >= body.LocalVariables.Count ||
+                body.LocalVariables[itemLocal].LocalType != typeof(Item) ||
+                store + 1 >= code.Count || branch <= store || price <= store ||
+                price >= branch || code[store + 1].blocks.Count != 0)
                 return Unchanged(code, "native item local or loop boundary changed");
             var receiver = code[branch - 1];
             // The enumerator load before MoveNext has to match the one before get_Current, which
             // ties both sites to the same loop.
-            if (receiver.opcode != code[move - 1].opcode ||
-                !Equals(receiver.operand, code[move - 1].operand))
+            if (receiver.opcode != code[read - 1].opcode ||
+                !Equals(receiver.operand, code[read - 1].operand))
                 return Unchanged(code, "enumerator receivers differ");
             // Labels on the MoveNext receiver are the loop's continue target. The br that jumps
             // there, found before the item read, gives the label for skipping an item.
             var labels = typeof(CodeInstruction).GetField("labels")?.GetValue(receiver) as System.Collections.IList;
             if (labels == null) return Unchanged(code, "native continue labels unavailable");
-            var continues = code.Take(move - 1).Where(item =>
+            var continues = code.Take(read - 1).Where(item =>
                 (item.opcode == OpCodes.Br || item.opcode == OpCodes.Br_S) &&
                 item.operand is Label && labels.Contains(item.operand)).ToList();
             if (continues.Count != 1) return Unchanged(code, "native continue target not unique");
-            var loadItem = MoreUpgradesShopCompat.LoadFor(code[load]);
+            var loadItem = MoreUpgradesShopCompat.LoadFor(code[store]);
             // Two instructions become two: ldarg.0/ldfld turn into load item/call Multiplier. The
             // stack depth stays the same and no jump offsets move.
             code[price].opcode = loadItem.opcode;
@@ -118,13 +118,13 @@ namespace ValuablesPatchpack
             code[price + 1].opcode = OpCodes.Call;
             code[price + 1].operand = AccessTools.DeclaredMethod(typeof(MoreShopInventoryCompat),
                 nameof(Multiplier));
-            var loadForChecks = MoreUpgradesShopCompat.LoadFor(code[load]);
+            var loadForChecks = MoreUpgradesShopCompat.LoadFor(code[store]);
             // Labels on the old next instruction move to the inserted load, so branches that
             // landed after the store still run the skip check.
-            code[load + 1].MoveLabelsTo(loadForChecks);
+            code[store + 1].MoveLabelsTo(loadForChecks);
             // Inserts a check after the item store: if Skip returns true, jump to the continue
             // path so that item is never stocked.
-            code.InsertRange(load + 1, new[]
+            code.InsertRange(store + 1, new[]
             {
                 loadForChecks,
                 new CodeInstruction(OpCodes.Call, AccessTools.DeclaredMethod(

@@ -25,8 +25,8 @@ namespace ValuablesPatchpack
         internal static bool Apply(HarmonyLib.Harmony harmony, object plugin, Action<string> log)
         {
             if (plugin == null || !ModuleSettings.MoreUpgradesEnabled) return false;
-            Assembly a = plugin.GetType().Assembly;
-            Type patch = a.GetType("MoreUpgrades.Patches.UpgradeStandPatch");
+            Assembly assembly = plugin.GetType().Assembly;
+            Type patch = assembly.GetType("MoreUpgrades.Patches.UpgradeStandPatch");
             // The presence of this plugin method is the gate: without it, the patch does nothing
             // and returns false.
             if (patch?.GetMethod("__ModlistOriginal_GetWeightedUpgradeExcludingTranspiler",
@@ -34,7 +34,7 @@ namespace ValuablesPatchpack
                 return false;
             MethodInfo skipMethod = patch.GetMethod("GetWeightedUpgradeExcluding",
                 BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, new[] { typeof(Item) }, null);
-            MethodInfo multiplierMethod = a.GetType("MoreUpgrades.Classes.MoreUpgradesAPI")?.GetMethod(
+            MethodInfo multiplierMethod = assembly.GetType("MoreUpgrades.Classes.MoreUpgradesAPI")?.GetMethod(
                 "ItemValueMultiplier", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static,
                 null, new[] { typeof(Item) }, null);
             MethodInfo selectMethod = typeof(UpgradeStand).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
@@ -84,25 +84,25 @@ namespace ValuablesPatchpack
 
             // Preserve other lists. Skip disabled mod upgrades only in the exact native per-item filter loop.
             CodeInstruction load = LoadFor(code[store]);
-            int[] mult = Enumerable.Range(0, Math.Max(0, code.Count - 1)).Where(i =>
-                code[i].opcode == OpCodes.Ldsfld && code[i].operand is FieldInfo s && s.DeclaringType == typeof(ShopManager) && s.Name == "instance" &&
-                code[i + 1].opcode == OpCodes.Ldfld && code[i + 1].operand is FieldInfo f2 && f2.DeclaringType == typeof(ShopManager) && f2.Name == "itemValueMultiplier").ToArray();
-            if (mult.Length != 1) return Unchanged(code, "native price multiplier not uniquely identified");
-            int m = mult[0];
+            int[] multiplierReads = Enumerable.Range(0, Math.Max(0, code.Count - 1)).Where(i =>
+                code[i].opcode == OpCodes.Ldsfld && code[i].operand is FieldInfo instanceField && instanceField.DeclaringType == typeof(ShopManager) && instanceField.Name == "instance" &&
+                code[i + 1].opcode == OpCodes.Ldfld && code[i + 1].operand is FieldInfo multiplierField && multiplierField.DeclaringType == typeof(ShopManager) && multiplierField.Name == "itemValueMultiplier").ToArray();
+            if (multiplierReads.Length != 1) return Unchanged(code, "native price multiplier not uniquely identified");
+            int multiplierRead = multiplierReads[0];
             // The two-instruction load of ShopManager.instance.itemValueMultiplier becomes "load
             // item; call Multiplier". The stack shape stays the same and the instruction count
             // does not change.
-            code[m].opcode = load.opcode; code[m].operand = load.operand;
-            code[m + 1].opcode = OpCodes.Call;
-            code[m + 1].operand = AccessTools.DeclaredMethod(typeof(MoreUpgradesShopCompat), nameof(Multiplier));
+            code[multiplierRead].opcode = load.opcode; code[multiplierRead].operand = load.operand;
+            code[multiplierRead + 1].opcode = OpCodes.Call;
+            code[multiplierRead + 1].operand = AccessTools.DeclaredMethod(typeof(MoreUpgradesShopCompat), nameof(Multiplier));
 
             CodeInstruction itemLoad = LoadFor(code[store]);
             // Labels move to the inserted load, so jumps into the loop body also pass through the
             // skip check.
             code[store + 1].MoveLabelsTo(itemLoad);
             // When Skip returns true, this branches to the same continue target as the native
-            // item-type filter. The insert comes after the multiplier edit, so the index m stays
-            // valid.
+            // item-type filter. The insert comes after the multiplier edit, so the index
+            // multiplierRead stays valid.
             code.InsertRange(store + 1, new[] { itemLoad,
                 new CodeInstruction(OpCodes.Call, AccessTools.DeclaredMethod(typeof(MoreUpgradesShopCompat), nameof(Skip))),
                 new CodeInstruction(OpCodes.Brtrue, code[filter + 2].operand) });
@@ -120,16 +120,16 @@ namespace ValuablesPatchpack
         /// Returns the local slot written by a stloc, or -1 for any other opcode. Harmony may give
         /// the operand as a LocalBuilder, LocalVariableInfo, int or byte.
         /// </summary>
-        internal static int LocalIndex(CodeInstruction i)
+        internal static int LocalIndex(CodeInstruction instruction)
         {
-            if (i.opcode == OpCodes.Stloc_0) return 0; if (i.opcode == OpCodes.Stloc_1) return 1;
-            if (i.opcode == OpCodes.Stloc_2) return 2; if (i.opcode == OpCodes.Stloc_3) return 3;
-            if (i.opcode != OpCodes.Stloc && i.opcode != OpCodes.Stloc_S) return -1;
-            var builder = i.operand as System.Reflection.Emit.LocalBuilder;
+            if (instruction.opcode == OpCodes.Stloc_0) return 0; if (instruction.opcode == OpCodes.Stloc_1) return 1;
+            if (instruction.opcode == OpCodes.Stloc_2) return 2; if (instruction.opcode == OpCodes.Stloc_3) return 3;
+            if (instruction.opcode != OpCodes.Stloc && instruction.opcode != OpCodes.Stloc_S) return -1;
+            var builder = instruction.operand as System.Reflection.Emit.LocalBuilder;
             if (builder != null) return builder.LocalIndex;
-            var variable = i.operand as LocalVariableInfo;
+            var variable = instruction.operand as LocalVariableInfo;
             if (variable != null) return variable.LocalIndex;
-            return i.operand is int value ? value : i.operand is byte index ? index : -1;
+            return instruction.operand is int value ? value : instruction.operand is byte index ? index : -1;
         }
         /// <summary>
         /// Gives the matching ldloc form, reusing the store's operand for the long and short forms.

@@ -34,8 +34,8 @@ namespace ValuablesPatchpack
                     + "on top of each item's own Base price multiplier. 100 = unchanged, 50 = half, 200 = double. "
                     + "The game's lowest price of $1K still applies. Takes effect on the next shop.",
                     new AcceptableValueRange<int>(ShopBasePricePolicy.MinimumPercent, ShopBasePricePolicy.MaximumPercent)));
-            var value = AccessTools.DeclaredMethod(typeof(ItemAttributes), "GetValue", Type.EmptyTypes);
-            if (value == null)
+            var getValue = AccessTools.DeclaredMethod(typeof(ItemAttributes), "GetValue", Type.EmptyTypes);
+            if (getValue == null)
             {
                 if (log != null)
                     log("Base price multipliers unavailable: the game's pricing has changed.");
@@ -45,7 +45,7 @@ namespace ValuablesPatchpack
             // First, so the call sits before the conversion while conv.i4 still directly precedes
             // the store; PriceBaselineCapture then inserts its observer between the two and records
             // the scaled price.
-            harmony.Patch(value, transpiler: new HarmonyMethod(typeof(ShopBasePrice), nameof(Transpile)) { priority = Priority.First });
+            harmony.Patch(getValue, transpiler: new HarmonyMethod(typeof(ShopBasePrice), nameof(Transpile)) { priority = Priority.First });
             bool native = _applied;
             ApplyAdvance(harmony, log);
             if (log != null)

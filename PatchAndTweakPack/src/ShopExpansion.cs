@@ -464,17 +464,17 @@ namespace ValuablesPatchpack
                 2.2f)));
             // A stable order, not a random one: rooms holding both a shelf and an extraction point
             // come first, then rooms with the most item volumes, then rooms by name.
-            Module[] shuffled = rooms
+            Module[] shelfRooms = rooms
                 .Where(room => ShopExpansionPolicy.Hosts(room.name))
                 .OrderByDescending(room => room.transform.Find(ShelfPath) != null && room.GetComponentInChildren<ExtractionPoint>() != null)
                 .ThenByDescending(room => room.GetComponentsInChildren<ItemVolume>(true).Length)
                 .ThenBy(room => room.name, StringComparer.Ordinal)
                 .ToArray();
-            if (shuffled.Length == 0)
+            if (shelfRooms.Length == 0)
             {
                 return;
             }
-            foreach (Module room in shuffled)
+            foreach (Module room in shelfRooms)
             {
                 keep.AddRange(Doors(room).Select(point => new Keep(point, ShopExpansionPolicy.DoorGap, "door", 0.8f)));
                 foreach (Transform child in room.GetComponentsInChildren<Transform>())
@@ -487,9 +487,9 @@ namespace ValuablesPatchpack
             }
             // Physics queries see the current transform positions only after this sync.
             Physics.SyncTransforms();
-            ShopWalkMap walk = ShopWalkMap.Create(shuffled);
-            // byRoom[i] belongs to shuffled[i] and is ordered from the walls inward.
-            ShopReachability.Cell[][] byRoom = shuffled.Select((room, index) => OrderByWalls(walk.Places(index))).ToArray();
+            ShopWalkMap walk = ShopWalkMap.Create(shelfRooms);
+            // byRoom[i] belongs to shelfRooms[i] and is ordered from the walls inward.
+            ShopReachability.Cell[][] byRoom = shelfRooms.Select((room, index) => OrderByWalls(walk.Places(index))).ToArray();
             // The longest room sets the turn count. Shorter rooms return false once the index
             // passes their cells.
             int openings = byRoom.Max(points => points.Length);
@@ -498,7 +498,7 @@ namespace ValuablesPatchpack
                 _log?.Invoke("Shop expansion: no verified walkable shop interior; keeping the original shelves and slots.");
                 return;
             }
-            var shelves = new int[shuffled.Length];
+            var shelves = new int[shelfRooms.Length];
             var placed = new List<ShopReachability.Shelf>();
             var refused = new Dictionary<string, int>();
             var blockers = new List<string>();
@@ -543,7 +543,7 @@ namespace ValuablesPatchpack
                 Vector3 point = new(cell.X, cell.Y, cell.Z);
                 // A two-sided unit holds two copies at 0° and 180°, so 0° and 90° cover every
                 // facing.
-                float yaw = shuffled[index].transform.eulerAngles.y + (at % 2) * 90f;
+                float yaw = shelfRooms[index].transform.eulerAngles.y + (at % 2) * 90f;
                 var unit = ShopExpansionPolicy.Unit(point.x, point.z, yaw);
                 var reach = ShopExpansionPolicy.Reach(point.x, point.z, yaw);
                 string refusal = Refusal(walk, index, unit, reach, yaw, point.y, true, keep, placed, out float floor);
@@ -576,7 +576,7 @@ namespace ValuablesPatchpack
                     return false;
                 }
                 ShopReachability.Cell cell = byRoom[index][at / 4];
-                float yaw = shuffled[index].transform.eulerAngles.y + (at % 4) * 90f;
+                float yaw = shelfRooms[index].transform.eulerAngles.y + (at % 4) * 90f;
                 var point = new Vector3(cell.X, cell.Y, cell.Z);
                 // A backed shelf needs a wall behind it. A miss is skipped without being counted
                 // as a refusal.
@@ -607,23 +607,23 @@ namespace ValuablesPatchpack
             if (staleWall == null)
             {
                 ShopExpansionPolicy.TakeTurns(
-                    shuffled.Length,
+                    shelfRooms.Length,
                     openings * 4,
                     () => Limited(ShopExpansionPolicy.SlotsPerWallShelf),
                     (room, at) => Wall(room, at, true));
             }
             ShopExpansionPolicy.TakeTurns(
-                shuffled.Length,
+                shelfRooms.Length,
                 openings * 2,
                 () => Limited(ShopExpansionPolicy.SlotsPerUnit),
-                (room, at) => Place((room + 1) % shuffled.Length, at));
+                (room, at) => Place((room + 1) % shelfRooms.Length, at));
             if (staleWall == null)
             {
                 ShopExpansionPolicy.TakeTurns(
-                    shuffled.Length,
+                    shelfRooms.Length,
                     openings * 4,
                     () => Limited(ShopExpansionPolicy.SlotsPerWallShelf),
-                    (room, at) => Wall((room + 1) % shuffled.Length, at, false));
+                    (room, at) => Wall((room + 1) % shelfRooms.Length, at, false));
             }
             string reasons = refused.Count == 0
                 ? "none"
@@ -635,7 +635,7 @@ namespace ValuablesPatchpack
             string examples = blockers.Count == 0 ? "" : " Examples: " + string.Join("; ", blockers) + ".";
             string counts = string.Join(
                 ", ",
-                shuffled.Select((room, index) => room.name.Replace("Module - Shop - ", "").Replace(" (Clone)", "") + " " + shelves[index]));
+                shelfRooms.Select((room, index) => room.name.Replace("Module - Shop - ", "").Replace(" (Clone)", "") + " " + shelves[index]));
             _log?.Invoke($"Shop expansion: rolled {target}, placed {placed.Count} shelves ({walls} one-sided) with {added} slots, on top of the shop's {filled}. By room: {counts}. Refusals: {reasons}.{examples}");
         }
 

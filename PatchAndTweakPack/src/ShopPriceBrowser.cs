@@ -149,8 +149,8 @@ namespace ValuablesPatchpack
             else
             {
                 // Prefer v2. The v1 fallback below never turns colouring on.
-                if (PhotonNetwork.MasterClient.CustomProperties.TryGetValue(ColorSettingsKey, out object colored) && ShopPricePolicy.ReadColorSettings(colored, out bool enabled, out float radius, out float height, out bool forHost)) { _effectiveEnabled = enabled; _effectiveRadius = radius; _effectiveHeight = height; Colored = forHost; return; }
-                if (!PhotonNetwork.MasterClient.CustomProperties.TryGetValue(SettingsKey, out object value) || !ShopPricePolicy.ReadSettings(value, out bool basicEnabled, out float basicRadius, out float basicHeight)) return;
+                if (PhotonNetwork.MasterClient.CustomProperties.TryGetValue(ColorSettingsKey, out object payloadWithColor) && ShopPricePolicy.ReadColorSettings(payloadWithColor, out bool enabled, out float radius, out float height, out bool colored)) { _effectiveEnabled = enabled; _effectiveRadius = radius; _effectiveHeight = height; Colored = colored; return; }
+                if (!PhotonNetwork.MasterClient.CustomProperties.TryGetValue(SettingsKey, out object payload) || !ShopPricePolicy.ReadSettings(payload, out bool basicEnabled, out float basicRadius, out float basicHeight)) return;
                 _effectiveEnabled = basicEnabled;
                 _effectiveRadius = basicRadius;
                 _effectiveHeight = basicHeight;

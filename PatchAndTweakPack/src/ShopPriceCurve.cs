@@ -86,14 +86,14 @@ namespace ValuablesPatchpack
                 harmony.Patch(advance, prefix: new HarmonyMethod(typeof(ShopPriceCurve), nameof(SkipAdvance)));
             }
 
-            var value = AccessTools.DeclaredMethod(typeof(ItemAttributes), "GetValue", Type.EmptyTypes);
-            if (value == null)
+            var getValue = AccessTools.DeclaredMethod(typeof(ItemAttributes), "GetValue", Type.EmptyTypes);
+            if (getValue == null)
             {
                 if (log != null)
                     log("Shop price curve is unavailable: the game's pricing has changed.");
                 return;
             }
-            harmony.Patch(value, postfix: new HarmonyMethod(typeof(ShopPriceCurve), nameof(AfterPricing)));
+            harmony.Patch(getValue, postfix: new HarmonyMethod(typeof(ShopPriceCurve), nameof(AfterPricing)));
         }
 
         /// <summary>
