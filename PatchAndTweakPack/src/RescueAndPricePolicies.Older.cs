@@ -166,18 +166,18 @@ namespace ValuablesPatchpack
 		internal static void Apply(Harmony harmony, object advanceMyShop, Action<string> log)
 		{
 			_log = log;
-			MethodInfo value = AccessTools.DeclaredMethod(typeof(ItemAttributes), "GetValue", Type.EmptyTypes);
-			if (value != null) harmony.Patch(value, transpiler: new HarmonyMethod(typeof(PriceBaselineCapture), "NativeTranspile"));
+			MethodInfo nativeGet = AccessTools.DeclaredMethod(typeof(ItemAttributes), "GetValue", Type.EmptyTypes);
+			if (nativeGet != null) harmony.Patch(nativeGet, transpiler: new HarmonyMethod(typeof(PriceBaselineCapture), "NativeTranspile"));
 			MethodInfo discount = AccessTools.DeclaredMethod(typeof(ItemAttributes), "ValueDiscount", new[] { typeof(float), typeof(int) });
 			if (discount != null) harmony.Patch(discount, prefix: new HarmonyMethod(typeof(PriceBaselineCapture), nameof(BeforeDiscount)));
 			// The built-in hooks above are installed first so native colouring still works when
 			// AdvanceMyShop is absent, disabled or unrecognised.
 			if (advanceMyShop == null || !ModuleSettings.AdvanceMyShopEnabled) return;
-			MethodInfo method = advanceMyShop.GetType().Assembly.GetType("AdvanceMyShop.ItemAttributesPatch")
+			MethodInfo prefix = advanceMyShop.GetType().Assembly.GetType("AdvanceMyShop.ItemAttributesPatch")
 				?.GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public,
 					null, new[] { typeof(ItemAttributes) }, null);
-			if (method?.ReturnType != typeof(bool)) { log?.Invoke("AdvanceMyShop price-baseline API is unsupported; native price coloring remains available."); return; }
-			harmony.Patch(method, transpiler: new HarmonyMethod(typeof(PriceBaselineCapture), "AdvanceTranspile"));
+			if (prefix?.ReturnType != typeof(bool)) { log?.Invoke("AdvanceMyShop price-baseline API is unsupported; native price coloring remains available."); return; }
+			harmony.Patch(prefix, transpiler: new HarmonyMethod(typeof(PriceBaselineCapture), "AdvanceTranspile"));
 		}
 		private static void BeforeDiscount(ItemAttributes __instance)
 		{
@@ -320,8 +320,8 @@ namespace ValuablesPatchpack
 			if (Host) { if (!_local.TryGetValue(item, out Entry stored)) return false; baseline = stored.Price; return true; }
 			PhotonView view = item.GetComponent<PhotonView>();
 			// The name check stops a reused view id from taking another item's baseline.
-			if (view == null || !_remote.TryGetValue(view.ViewID, out RemoteEntry stored_) || stored_.Name != Identity(item)) return false;
-			baseline = stored_.Price; return true;
+			if (view == null || !_remote.TryGetValue(view.ViewID, out RemoteEntry remote) || remote.Name != Identity(item)) return false;
+			baseline = remote.Price; return true;
 		}
 		internal static void Tick(bool enabled)
 		{

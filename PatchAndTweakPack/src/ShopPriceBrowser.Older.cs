@@ -59,9 +59,9 @@ namespace ValuablesPatchpack
             _body = AccessTools.FieldRefAccess<ItemAttributes, PhysGrabObject>("physGrabObject");
             _worldPosition = AccessTools.FieldRefAccess<WorldSpaceUIChild, Vector3>("worldPosition");
             _rect = AccessTools.FieldRefAccess<WorldSpaceUIChild, RectTransform>("myRect");
-            var set = typeof(WorldSpaceUIChild).GetMethod("SetPosition", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            if (set == null) throw new MissingMethodException("Native world UI positioning");
-            _setPosition = AccessTools.MethodDelegate<System.Action<WorldSpaceUIChild>>(set, null, true);
+            var setPosition = typeof(WorldSpaceUIChild).GetMethod("SetPosition", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            if (setPosition == null) throw new MissingMethodException("Native world UI positioning");
+            _setPosition = AccessTools.MethodDelegate<System.Action<WorldSpaceUIChild>>(setPosition, null, true);
             if (NativeScale == null || NativeColor == null || NativeSize == null) throw new MissingFieldException("Native shop price style");
             var register = typeof(ItemAttributes).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
             var native = typeof(WorldSpaceUIValue).GetMethod("Show", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, new[] { typeof(PhysGrabObject), typeof(int), typeof(bool), typeof(Vector3) }, null);
@@ -116,8 +116,8 @@ namespace ValuablesPatchpack
             }
             // The colour payload is preferred; the older key is a fallback that leaves colours
             // off.
-            if (PhotonNetwork.MasterClient.CustomProperties.TryGetValue(ColorSettingsKey, out var payloadWithColor) && ShopPricePolicy.ReadColorSettings(payloadWithColor, out bool enabled, out float r, out float h, out bool colored)) { _effectiveEnabled = enabled; _effectiveRadius = r; _effectiveHeight = h; Colored = colored; return; }
-            if (PhotonNetwork.MasterClient.CustomProperties.TryGetValue(SettingsKey, out var payload) && ShopPricePolicy.ReadSettings(payload, out bool e, out float rr, out float hh)) { _effectiveEnabled = e; _effectiveRadius = rr; _effectiveHeight = hh; }
+            if (PhotonNetwork.MasterClient.CustomProperties.TryGetValue(ColorSettingsKey, out var payloadWithColor) && ShopPricePolicy.ReadColorSettings(payloadWithColor, out bool enabled, out float colorRadius, out float colorHeight, out bool colored)) { _effectiveEnabled = enabled; _effectiveRadius = colorRadius; _effectiveHeight = colorHeight; Colored = colored; return; }
+            if (PhotonNetwork.MasterClient.CustomProperties.TryGetValue(SettingsKey, out var payload) && ShopPricePolicy.ReadSettings(payload, out bool basicEnabled, out float basicRadius, out float basicHeight)) { _effectiveEnabled = basicEnabled; _effectiveRadius = basicRadius; _effectiveHeight = basicHeight; }
         }
         private void Update()
         {
@@ -150,11 +150,11 @@ namespace ValuablesPatchpack
             if (item == null || !_shop(item) || _disabled(item) || !item.gameObject.activeInHierarchy || !_seen.Add(item.GetInstanceID())) return;
             PhysGrabObject body = _body(item);
             if (body == null) return;
-            Vector3 d = body.centerPoint - center;
-            if (!ShopPricePolicy.Inside(d.x, d.y, d.z, _effectiveRadius, _effectiveHeight)) return;
+            Vector3 offset = body.centerPoint - center;
+            if (!ShopPricePolicy.Inside(offset.x, offset.y, offset.z, _effectiveRadius, _effectiveHeight)) return;
             // Distance is the squared horizontal distance; height only gates membership. For
             // example, an item 1 m east and 2 m north scores 5.
-            float distance = d.x * d.x + d.z * d.z;
+            float distance = offset.x * offset.x + offset.z * offset.z;
             int at = 0;
             while (at < _near.Count && _near[at].Distance <= distance) at++;
             // The list is kept sorted and holds at most 24 entries; a candidate past the 24th slot
@@ -189,18 +189,18 @@ namespace ValuablesPatchpack
                 // A label whose object was destroyed outside this class is rebuilt in place.
                 if (_labels[i].Root == null) _labels[i] = CreateLabel();
                 Label label = _labels[i];
-                var item = _near[i];
-                label.Body = item.Body; label.Offset = item.Item.costOffset;
-                int value = _price(item.Item);
+                var candidate = _near[i];
+                label.Body = candidate.Body; label.Offset = candidate.Item.costOffset;
+                int price = _price(candidate.Item);
                 // Text is rebuilt only when the price changes; the sentinel int.MinValue forces
                 // the first write.
-                if (label.Price != value) { label.Text.text = "-$" + SemiFunc.DollarGetString(value) + "K"; label.Price = value; }
-                var color = ColoredShopPrices.Apply(label.Text, item.Item, value, (Color)NativeColor.GetValue(WorldSpaceUIValue.instance));
+                if (label.Price != price) { label.Text.text = "-$" + SemiFunc.DollarGetString(price) + "K"; label.Price = price; }
+                var color = ColoredShopPrices.Apply(label.Text, candidate.Item, price, (Color)NativeColor.GetValue(WorldSpaceUIValue.instance));
                 if (label.Text.color != color) label.Text.color = color;
-                _worldPosition(label.Anchor) = item.Body.centerPoint + label.Offset;
+                _worldPosition(label.Anchor) = candidate.Body.centerPoint + label.Offset;
                 // SetPosition is called once here so a newly shown label does not appear at a
                 // stale place for one frame.
-                _setPosition(label.Anchor); label.Root.SetActive(true); VisibleBodies.Add(item.Body);
+                _setPosition(label.Anchor); label.Root.SetActive(true); VisibleBodies.Add(candidate.Body);
             }
             // Labels beyond the current count are hidden but kept for reuse.
             for (int i = _near.Count; i < _labels.Count; i++) if (_labels[i].Root != null) _labels[i].Root.SetActive(false);

@@ -272,7 +272,7 @@ namespace ValuablesPatchpack
                 // range.
                 int extra = ShopShelfPolicy.Roll(_minimum.Value, _maximum.Value,
                     _chance.Value, () => Dice.Next(100), 6);
-                var empty = new List<string>();
+                var filled = new List<string>();
                 // Iterates a copy, so the loop is unaffected if Configs changes while spawning.
                 foreach (var entry in Configs.Cast<object>().ToArray())
                 {
@@ -285,17 +285,17 @@ namespace ValuablesPatchpack
                     // Table returns null when it placed, "" when the module is not in this shop
                     // (left out of both lists), and a reason otherwise.
                     string trouble = Table(entry, false, placed);
-                    if (trouble == null) empty.Add(name);
+                    if (trouble == null) filled.Add(name);
                     else if (trouble.Length > 0) refused.Add(name + ": " + trouble);
                 }
                 object rescue = Configs.Cast<object>().FirstOrDefault(entry =>
                     (string)_name.GetValue(entry) == SwCorner);
                 // Second try for the cleanup spot, only if the first pass did not place it. It
                 // skips its CanSpawn rule, but Table then checks door distance instead.
-                if (placed.Count < extra && rescue != null && !empty.Contains(SwCorner))
+                if (placed.Count < extra && rescue != null && !filled.Contains(SwCorner))
                 {
                     string trouble = Table(rescue, true, placed);
-                    if (trouble == null) empty.Add(SwCorner);
+                    if (trouble == null) filled.Add(SwCorner);
                     else if (trouble.Length > 0)
                         refused.Add("Center Extract Item Volume Cleanup (no stand check): "
                             + trouble);
@@ -312,12 +312,12 @@ namespace ValuablesPatchpack
                         // refused.
                         if (GameObject.Find(island.Module) == null) continue;
                         string trouble = missing ?? Place(island, placed);
-                        if (trouble == null) empty.Add(island.Name);
+                        if (trouble == null) filled.Add(island.Name);
                         else refused.Add(island.Name + ": " + trouble);
                     }
                 }
                 _log?.Invoke("Shop shelves: rolled " + extra + ", placed "
-                    + placed.Count + " (" + (empty.Count == 0 ? "none" : string.Join(", ", empty))
+                    + placed.Count + " (" + (filled.Count == 0 ? "none" : string.Join(", ", filled))
                     + "). Refused: " + (refused.Count == 0 ? "none" : string.Join("; ", refused)) + ".");
             }
             catch (Exception error)
