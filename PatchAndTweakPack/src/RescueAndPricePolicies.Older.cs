@@ -349,7 +349,7 @@ namespace ValuablesPatchpack
 				if (_published == signature && PhotonNetwork.LocalPlayer.CustomProperties.ContainsKey(Key)) return;
 				// _published is set only when SetCustomProperties accepts the request, so a
 				// refused send is retried next tick.
-				object value = Key; if (PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { [value] = new object[] { 1, _round, ids.ToArray(), prices.ToArray(), names.ToArray() } })) _published = signature;
+				if (PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { [Key] = new object[] { 1, _round, ids.ToArray(), prices.ToArray(), names.ToArray() } })) _published = signature;
 				return;
 			}
 			if (_shop == null || !enabled || !PhotonNetwork.MasterClient.CustomProperties.TryGetValue(Key, out object raw)) { _remote.Clear(); _raw = null; return; }
