@@ -891,7 +891,7 @@ namespace ValuablesPatchpack
             }
             foreach (Player peer in PhotonNetwork.PlayerList)
             {
-                if (!peer.IsLocal && !supported(peer.CustomProperties.TryGetValue("DorbeRo.patchandtweakpack.startup.v1", out object value) ? value : null))
+                if (!peer.IsLocal && !supported(peer.CustomProperties.TryGetValue(LobbyStartupSettings.Key, out object value) ? value : null))
                 {
                     return "player " + peer.ActorNumber + " needs patchandtweakpack " + version + " or newer";
                 }

@@ -459,7 +459,7 @@ namespace ValuablesPatchpack
                 if (player.IsLocal) continue;
                 object value;
                 if (!StartupSettings.HasShopShelves(
-                    player.CustomProperties.TryGetValue("DorbeRo.patchandtweakpack.startup.v1", out value)
+                    player.CustomProperties.TryGetValue(LobbyStartupSettings.Key, out value)
                         ? value : null))
                     return "player " + player.ActorNumber
                         + " needs patchandtweakpack 1.4.33 or newer";
